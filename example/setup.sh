@@ -1,0 +1,20 @@
+#!/bin/bash
+# Makes what the example needs and git does not keep: the runner zips of the stand-in runtime, the
+# game's icon, and the build-variables file with this checkout's paths under example/work/
+# (or under $1 when given).
+set -e
+root="$(cd "$(dirname "$0")/.." && pwd)"
+work="${1:-$root/example/work}"
+mkdir -p "$work"
+work="$(cd "$work" && pwd)"
+rt="$root/stubs/runtime/linux"
+for d in . arm64 armv7; do
+    mkdir -p "$rt/$d"
+    (cd "$rt" && rm -f "$d/runner.zip" && zip -q -j "$d/runner.zip" runner && echo "runner map" > runner.map && zip -q -j "$d/runner.zip" runner.map && rm runner.map)
+done
+# a 1x1 PNG
+echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
+for f in variables.json macros.json; do
+    sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" "$root/example/$f" > "$work/$f"
+done
+echo "$work/variables.json"

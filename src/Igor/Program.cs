@@ -1,0 +1,298 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace Igor
+{
+	/// <summary>
+	/// The start: Igor -options=&lt;build variables .json&gt; [flags] -- &lt;platform&gt; &lt;verb&gt;.
+	/// Loads the build state, builds the asset compiler's command line, and runs the verb as a
+	/// public method of the platform's builder.
+	/// </summary>
+	static class Program
+	{
+		public static string Runtime = "VM";
+		public static string Config = "Default";
+		public static string Device = null;
+		public static string BuildType = "";
+		public static bool IsDebug;
+		public static bool YYDebug;
+		public static bool IsRerun;
+		public static int Verbose;
+		public static int Timeout = 60;
+		public static bool s_runningOnLinux = OperatingSystem.IsLinux();
+		public static bool s_runningOnMac = OperatingSystem.IsMacOS();
+		public static string IDEErrorString = "Error: ";
+		public static string CommonBuildOptions = "";
+		public static List<string> Manifest = new List<string>();
+		public static GameOptionsData GameOptions = new GameOptionsData();
+
+		/// <summary>
+		/// The project's extensions (extensions/&lt;Name&gt;/&lt;Name&gt;.yy) and the ini lines their
+		/// options give.
+		/// </summary>
+		public class GameOptionsData
+		{
+			public List<GMExtension> Extensions = new List<GMExtension>();
+
+			/// <summary>
+			/// Appends a [Name] section with name=value for each option in an extension's .yy.
+			/// </summary>
+			public void ProcessExtensionOptions(ref List<string> _lines)
+			{
+				foreach (GMExtension ext in Extensions)
+				{
+					YYDictionary<string, object> yy = BuildEnv.GetJsonOptions(Path.Combine(ext.ExtensionDir, ext.Name + ".yy"));
+					if (!yy.ContainsKey("options") || !(yy["options"] is List<object> options) || options.Count == 0) continue;
+					_lines.Add("[" + ext.Name + "]");
+					foreach (YYDictionary<string, object> option in options.OfType<YYDictionary<string, object>>())
+					{
+						_lines.Add(option["name"] + "=" + Convert.ToString(option["value"], System.Globalization.CultureInfo.InvariantCulture));
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Gets output in chunks and reports each whole line that tells of an error to the IDE
+		/// on stderr, prefixed with IDEErrorString and the source.
+		/// </summary>
+		public class ErrorOutputParser
+		{
+			private readonly string m_source;
+			private string m_partial = "";
+
+			public ErrorOutputParser(string _errorSource)
+			{
+				m_source = _errorSource;
+			}
+
+			public void ParseChunk(string _chunk)
+			{
+				string[] lines = (m_partial + _chunk).Split('\n');
+				m_partial = lines[lines.Length - 1];
+				for (int i = 0; i < lines.Length - 1; i++)
+				{
+					string line = lines[i].TrimEnd('\r');
+					if (line.Contains("error", StringComparison.OrdinalIgnoreCase) && !line.StartsWith(IDEErrorString))
+					{
+						Console.Error.WriteLine(IDEErrorString + m_source + ": " + line);
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Runs the asset compiler command line (its program first), streaming its output; a
+		/// failure ends the build.
+		/// </summary>
+		public static void ExecuteAssetCompiler(string _commandLine)
+		{
+			List<string> words = Command.SplitArguments(_commandLine);
+			ProcessStartInfo info = new ProcessStartInfo(words[0]);
+			foreach (string word in words.Skip(1)) info.ArgumentList.Add(word);
+			info.UseShellExecute = false;
+			info.RedirectStandardOutput = true;
+			info.RedirectStandardError = true;
+			Console.WriteLine("Running asset compiler: " + _commandLine);
+			ErrorOutputParser parser = new ErrorOutputParser("Asset Compiler");
+			using (Process process = new Process { StartInfo = info })
+			{
+				DataReceivedEventHandler handler = (sender, e) =>
+				{
+					if (e.Data == null) return;
+					lock (parser)
+					{
+						Console.WriteLine(e.Data);
+						parser.ParseChunk(e.Data + "\n");
+					}
+				};
+				process.OutputDataReceived += handler;
+				process.ErrorDataReceived += handler;
+				process.Start();
+				process.BeginOutputReadLine();
+				process.BeginErrorReadLine();
+				process.WaitForExit();
+				if (process.ExitCode != 0)
+				{
+					Console.WriteLine(IDEErrorString + "asset compiler failed with exit status " + process.ExitCode);
+					Exit(process.ExitCode);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Ends the process; it never returns.
+		/// </summary>
+		public static void Exit(int _code)
+		{
+			Console.Out.Flush();
+			Console.Error.Flush();
+			Environment.Exit(_code);
+		}
+
+		/// <summary>
+		/// The builder class and the asset compiler options of each platform this version has.
+		/// </summary>
+		private static Type BuilderFor(string _platform, out Func<string> _buildOptions)
+		{
+			switch (_platform)
+			{
+				case Modules.kLinux:
+					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(LinuxBuilder);
+			}
+			_buildOptions = null;
+			return null;
+		}
+
+		static int Main(string[] args)
+		{
+			string optionsFile = null;
+			List<string> positional = new List<string>();
+			bool afterDashes = false;
+			foreach (string arg in args)
+			{
+				if (afterDashes || !arg.StartsWith("-"))
+				{
+					positional.Add(arg);
+					continue;
+				}
+				string name = arg.TrimStart('-');
+				string value = null;
+				int eq = name.IndexOf('=');
+				if (eq >= 0)
+				{
+					value = name.Substring(eq + 1);
+					name = name.Substring(0, eq);
+				}
+				switch (name.ToLower())
+				{
+					case "": afterDashes = true; break;
+					case "options": optionsFile = value; break;
+					case "runtime": Runtime = value.ToUpper(); break;
+					case "device": Device = value; break;
+					case "debug": IsDebug = true; break;
+					case "yydebug": YYDebug = true; break;
+					case "rerun": IsRerun = true; break;
+					case "timeout": Timeout = int.Parse(value); break;
+					case "v": Verbose++; break;
+					case "verbose": Verbose = value == null ? Verbose + 1 : int.Parse(value); break;
+					default:
+						Console.Error.WriteLine(IDEErrorString + "unknown option " + arg);
+						return 1;
+				}
+			}
+
+			if (positional.Count != 2)
+			{
+				Console.Error.WriteLine("Usage: Igor -options=<build variables .json> [-runtime=VM|YYC] [-device=<name>] [-debug] [-yydebug] [-rerun] [-timeout=<s>] [-v] -- <platform> <verb>");
+				return 1;
+			}
+			if (optionsFile == null || !File.Exists(optionsFile))
+			{
+				Console.Error.WriteLine(IDEErrorString + "options file not found: " + optionsFile);
+				return 1;
+			}
+
+			string platform = positional[0].ToLower();
+			Type builderType = BuilderFor(platform, out Func<string> buildOptions);
+			if (builderType == null)
+			{
+				Console.Error.WriteLine(IDEErrorString + "unknown platform " + positional[0]);
+				return 1;
+			}
+			MethodInfo verb = builderType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+				.FirstOrDefault(m => m.GetParameters().Length == 0 && m.ReturnType == typeof(void) && m.DeclaringType != typeof(object)
+					&& string.Equals(m.Name, positional[1], StringComparison.OrdinalIgnoreCase));
+			if (verb == null)
+			{
+				Console.Error.WriteLine(IDEErrorString + "unknown verb " + positional[1] + " for " + platform);
+				return 1;
+			}
+			BuildType = verb.Name;
+
+			try
+			{
+				LoadBuildState(optionsFile);
+				if (BuildEnv.HasVariable("assetCompiler"))
+				{
+					BuildEnv.SetVariable("assetCompiler", "\"" + BuildEnv.GetVariable("assetCompiler") + "\" " + buildOptions());
+				}
+				object builder = Activator.CreateInstance(builderType);
+				verb.Invoke(builder, null);
+			}
+			catch (Exception e)
+			{
+				if (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
+				Console.Error.WriteLine(IDEErrorString + e.Message);
+				if (Verbose > 0) Console.Error.WriteLine(e);
+				Exit(1);
+			}
+
+			foreach (string file in Manifest)
+			{
+				Console.WriteLine("Manifest: " + file);
+			}
+			Exit(0);
+			return 0;
+		}
+
+		/// <summary>
+		/// Loads the variables file and the files it names (macros, preferences, devices,
+		/// license); a file that is not named leaves its set empty.
+		/// </summary>
+		private static void LoadBuildState(string _optionsFile)
+		{
+			BuildEnv.LoadVariables(_optionsFile);
+			if (BuildEnv.HasVariable("config")) Config = BuildEnv.GetVariable("config");
+
+			BuildEnv.Macros = new YYDictionary<string, object>();
+			if (BuildEnv.HasVariable("macros") && !BuildEnv.LoadMacros(BuildEnv.GetVariable("macros")))
+			{
+				Exit(1);
+			}
+
+			BuildEnv.PlatformSettings = new YYDictionary<string, string>();
+			if (BuildEnv.HasVariable("preferences"))
+			{
+				foreach (var pair in BuildEnv.GetJsonOptions(BuildEnv.GetVariable("preferences")))
+				{
+					BuildEnv.PlatformSettings[pair.Key] = Convert.ToString(pair.Value, System.Globalization.CultureInfo.InvariantCulture);
+				}
+			}
+
+			BuildEnv.Devices = new YYDictionary<string, object>();
+			if (BuildEnv.HasVariable("devices")) BuildEnv.LoadDevices(BuildEnv.GetVariable("devices"));
+
+			BuildEnv.License = new YYDictionary<string, string>();
+			if (BuildEnv.HasVariable("license")) BuildEnv.LoadLicense(BuildEnv.GetVariable("license"));
+
+			string projectDir = BuildEnv.HasVariable("projectDir") ? BuildEnv.GetVariable("projectDir")
+				: BuildEnv.HasVariable("projectPath") ? Path.GetDirectoryName(BuildEnv.GetVariable("projectPath")) : null;
+			string extensions = projectDir == null ? null : Path.Combine(projectDir, "extensions");
+			if (extensions != null && Directory.Exists(extensions))
+			{
+				foreach (string dir in Directory.GetDirectories(extensions).OrderBy(d => d))
+				{
+					string name = Path.GetFileName(dir);
+					if (File.Exists(Path.Combine(dir, name + ".yy")))
+					{
+						GameOptions.Extensions.Add(new GMExtension { Name = name, ExtensionDir = dir });
+					}
+				}
+			}
+
+			string cache = BuildEnv.Macros.ContainsKey("project_cache_directory_name") ? BuildEnv.MacroExpand(BuildEnv.Macros["project_cache_directory_name"] as string) : "";
+			if (cache != "" && !Path.IsPathRooted(cache) && BuildEnv.Macros.ContainsKey("asset_compiler_cache_directory"))
+			{
+				cache = Path.Combine(BuildEnv.Macros["asset_compiler_cache_directory"] as string, cache);
+			}
+			string output = BuildEnv.HasVariable("compile_output_file_name") ? BuildEnv.GetVariable("compile_output_file_name") : "";
+			CommonBuildOptions = "/of=\"" + output + "\" /cd=\"" + cache + "\"";
+		}
+	}
+}

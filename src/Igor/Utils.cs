@@ -1,0 +1,266 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Igor
+{
+	/// <summary>
+	/// File, zip, naming and user-step helpers shared by all builders.
+	/// </summary>
+	static class Utils
+	{
+		/// <summary>
+		/// One POSIX shell word in single quotes, so it can be joined to more text.
+		/// </summary>
+		public static string BashEscapeString(string _text)
+		{
+			return "'" + _text.Replace("'", "'\\''") + "'";
+		}
+
+		/// <summary>
+		/// Deletes the folder and everything in it; false when it could not be deleted.
+		/// </summary>
+		public static bool CleanDirectory(string _dir)
+		{
+			try
+			{
+				if (Directory.Exists(_dir))
+				{
+					Directory.Delete(_dir, true);
+				}
+				return true;
+			}
+			catch (Exception e)
+			{
+				Console.WriteLine(e.Message);
+				return false;
+			}
+		}
+
+		/// <summary>
+		/// Replaces each character that is not a letter, digit, '_', '[' or ']' with '_'.
+		/// </summary>
+		public static string MakeValidName(string _name)
+		{
+			return new string(_name.Select(c => (char.IsLetterOrDigit(c) || c == '_' || c == '[' || c == ']') ? c : '_').ToArray());
+		}
+
+		public static string MakeValidNameNoSquareBrackets(string _name)
+		{
+			return MakeValidName(_name).Replace('[', '_').Replace(']', '_');
+		}
+
+		/// <summary>
+		/// Decrypts base64 text (a 16-byte IV, then AES-CBC data) with a key made from _key by SHA-256.
+		/// </summary>
+		public static string Decrypt(string _cipher, string _key)
+		{
+			byte[] data = Convert.FromBase64String(_cipher);
+			using (Aes aes = Aes.Create())
+			{
+				aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(_key));
+				aes.IV = data.Take(16).ToArray();
+				return Encoding.UTF8.GetString(aes.DecryptCbc(data.Skip(16).ToArray(), aes.IV));
+			}
+		}
+
+		/// <summary>
+		/// The user's script for a step: &lt;projectDir&gt;/&lt;step&gt;.sh (.bat on Windows).
+		/// </summary>
+		private static string UserStepScript(string _stepName)
+		{
+			string projectDir = BuildEnv.HasVariable("projectDir") ? BuildEnv.GetVariable("projectDir") : Path.GetDirectoryName(BuildEnv.GetVariable("projectPath"));
+			return Path.Combine(projectDir, _stepName + (OperatingSystem.IsWindows() ? ".bat" : ".sh"));
+		}
+
+		/// <summary>
+		/// Runs the user's script for the step in the project folder, if there is one; a failing
+		/// script stops the build.
+		/// </summary>
+		public static void RunUserCmdStep(string _stepName)
+		{
+			string script = UserStepScript(_stepName);
+			if (File.Exists(script))
+			{
+				Console.WriteLine("Running " + script);
+				if (OperatingSystem.IsWindows())
+				{
+					Command.ExecuteCommandSync("cmd.exe", "/c \"" + script + "\"", true, Path.GetDirectoryName(script));
+				}
+				else
+				{
+					Command.ExecuteCommandSync("/bin/bash", BashEscapeString(script), true, Path.GetDirectoryName(script));
+				}
+			}
+		}
+
+		/// <summary>
+		/// Sends the user's script for the step to the remote folder and runs it there.
+		/// </summary>
+		public static void RunRemoteUserCmdStep(string _remoteBasePath, string _stepName)
+		{
+			string script = UserStepScript(_stepName);
+			if (File.Exists(script))
+			{
+				string remoteScript = _remoteBasePath + "/" + Path.GetFileName(script);
+				SSH.s_putty.pscp(script, remoteScript);
+				SSH.s_putty.plink_script(remoteScript, true);
+			}
+		}
+
+		public static void UnzipFolder(string _zipFile, string _destDir)
+		{
+			ExtractZipFile(_zipFile, _destDir);
+		}
+
+		/// <summary>
+		/// Zips the folder's contents to _zipFile, replacing it.
+		/// </summary>
+		public static void ZipFolder(string _zipFile, string _srcDir)
+		{
+			MakeZipFile(_srcDir, _zipFile);
+		}
+
+		/// <summary>
+		/// Extracts every entry, overwriting; Unix permission bits are kept.
+		/// </summary>
+		public static void ExtractZipFile(string _zipFile, string _destDir)
+		{
+			Directory.CreateDirectory(_destDir);
+			ZipFile.ExtractToDirectory(_zipFile, _destDir, true);
+		}
+
+		/// <summary>
+		/// Zips the folder's contents; files ending in _storeExtension are stored uncompressed.
+		/// </summary>
+		public static void MakeZipFile(string _srcDir, string _zipFile, string _storeExtension = "")
+		{
+			if (File.Exists(_zipFile))
+			{
+				File.Delete(_zipFile);
+			}
+			using (ZipArchive zip = ZipFile.Open(_zipFile, ZipArchiveMode.Create))
+			{
+				foreach (string file in Directory.GetFiles(_srcDir, "*", SearchOption.AllDirectories))
+				{
+					string name = Path.GetRelativePath(_srcDir, file).Replace('\\', '/');
+					bool store = !string.IsNullOrEmpty(_storeExtension) && file.EndsWith(_storeExtension, StringComparison.OrdinalIgnoreCase);
+					zip.CreateEntryFromFile(file, name, store ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
+				}
+			}
+		}
+
+		public static void DeleteFiles(string _dir, string _pattern = "*", bool _recursive = true)
+		{
+			if (!Directory.Exists(_dir)) return;
+			foreach (string file in Directory.GetFiles(_dir, _pattern, _recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+			{
+				File.Delete(file);
+			}
+		}
+
+		public static void ForceDirectories(string _dir)
+		{
+			Directory.CreateDirectory(_dir);
+		}
+
+		/// <summary>
+		/// Extracts game.yydebug from the zip into outputFolder and returns its path, or null when
+		/// the zip has none.
+		/// </summary>
+		public static string ExtractYYDebugFile(string _zipFile)
+		{
+			string target = Path.Combine(BuildEnv.GetVariable("outputFolder"), "game.yydebug");
+			if (!File.Exists(_zipFile)) return null;
+			using (ZipArchive zip = ZipFile.OpenRead(_zipFile))
+			{
+				ZipArchiveEntry entry = zip.Entries.FirstOrDefault(e => e.Name == "game.yydebug");
+				if (entry == null) return null;
+				entry.ExtractToFile(target, true);
+			}
+			return target;
+		}
+
+		/// <summary>
+		/// Tells the IDE that runs this program to attach its debugger to the game at
+		/// _host:debuggerPort with the given .yydebug file.
+		/// </summary>
+		public static void LaunchIDEDebugger(string _host, string _yydebugFile, bool _needFile = true)
+		{
+			if (_needFile && !File.Exists(_yydebugFile))
+			{
+				Console.WriteLine("Debugger not started: no " + _yydebugFile);
+				return;
+			}
+			string port = BuildEnv.HasVariable("debuggerPort") ? BuildEnv.GetVariable("debuggerPort") : "";
+			Console.WriteLine("Launching debugger: " + _host + ":" + port + " \"" + _yydebugFile + "\"");
+		}
+
+		/// <summary>
+		/// Replaces each ${key} in the file with its value from _vars. _expandMacros also
+		/// expands the global macros; _removeUnknown drops placeholders that nothing replaced.
+		/// </summary>
+		public static void FileExpandEnvironmentVariables(string _file, YYDictionary<string, string> _vars, bool _expandMacros = false, bool _removeUnknown = false)
+		{
+			string text = File.ReadAllText(_file);
+			foreach (var pair in _vars)
+			{
+				text = text.Replace("${" + pair.Key + "}", pair.Value);
+			}
+			if (_expandMacros)
+			{
+				text = BuildEnv.MacroExpand(text);
+			}
+			if (_removeUnknown)
+			{
+				text = System.Text.RegularExpressions.Regex.Replace(text, @"\$\{[A-Za-z0-9_]+\}", "");
+			}
+			File.WriteAllText(_file, text);
+		}
+
+		public static string FileGetMD5(string _file)
+		{
+			using (FileStream stream = File.OpenRead(_file))
+			{
+				return Convert.ToHexString(MD5.HashData(stream)).ToLowerInvariant();
+			}
+		}
+
+		/// <summary>
+		/// Copies the folder's tree over _dst, leaving out _excludePath and what is under it.
+		/// </summary>
+		public static void CopyDirectory(string _src, string _dst, string _excludePath = null)
+		{
+			string exclude = string.IsNullOrEmpty(_excludePath) ? null : Path.GetFullPath(_excludePath);
+			Directory.CreateDirectory(_dst);
+			foreach (string file in Directory.GetFiles(_src))
+			{
+				if (exclude != null && Path.GetFullPath(file) == exclude) continue;
+				File.Copy(file, Path.Combine(_dst, Path.GetFileName(file)), true);
+			}
+			foreach (string dir in Directory.GetDirectories(_src))
+			{
+				if (exclude != null && Path.GetFullPath(dir) == exclude) continue;
+				CopyDirectory(dir, Path.Combine(_dst, Path.GetFileName(dir)), _excludePath);
+			}
+		}
+
+		/// <summary>
+		/// Copies the folder's tree, then expands ${key} from _vars in every text file copied.
+		/// </summary>
+		public static void CopyDirectoryExpand(string _src, string _dst, YYDictionary<string, string> _vars)
+		{
+			CopyDirectory(_src, _dst);
+			foreach (string file in Directory.GetFiles(_dst, "*", SearchOption.AllDirectories))
+			{
+				if (!File.ReadAllBytes(file).Contains((byte)0))
+				{
+					FileExpandEnvironmentVariables(file, _vars);
+				}
+			}
+		}
+	}
+}
