@@ -7,6 +7,9 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 work="${1:-$root/example/work}"
 mkdir -p "$work"
 work="$(cd "$work" && pwd)"
+# the SSH login users of this checkout (stubs/sshd/start.sh makes them): the remote Linux machine and the stand-in Mac
+id=$(printf %s "$root" | md5sum | cut -c1-6)
+sshuser="igor$id"; macuser="mac$id"
 rt="$root/stubs/runtime/linux"
 for d in . arm64 armv7; do
     mkdir -p "$rt/$d"
@@ -15,6 +18,6 @@ done
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
 for f in variables.json macros.json; do
-    sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" "$root/example/$f" > "$work/$f"
+    sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
 echo "$work/variables.json"
