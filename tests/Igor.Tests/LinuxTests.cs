@@ -95,6 +95,40 @@ namespace Igor.Tests
         }
 
         [Fact]
+        public void PackageZip_LeavesOutFilesOfAnEarlierPackage()
+        {
+            var igor = Target("package-stale", "aarch64");
+            Directory.CreateDirectory(igor.InWork("out", "package"));
+            File.WriteAllText(igor.InWork("out", "package", "stale.txt"), "old");
+            igor.Igor("linux", "Package", out string output).ShouldBe(0, output);
+            using var zip = ZipFile.OpenRead(igor.InWork("Example.zip"));
+            Assert.DoesNotContain(zip.Entries, e => e.Name == "stale.txt");
+        }
+
+        [Fact]
+        public void PackageZip_YYCProjectNameWithSquareBracketsKeepsTheExecutable()
+        {
+            var igor = Target("package-brackets", "aarch64");
+            string project = CopyProjectWithScript(igor, "show_debug_message(\"x\");\n");
+            File.WriteAllText(project, File.ReadAllText(project).Replace("\"name\": \"Example\"", "\"name\": \"Ex[1]\""));
+            igor.Set("projectPath", project);
+            File.WriteAllText(igor.InWork("macros.json"), File.ReadAllText(igor.InWork("macros.json")).Replace("\"project_name\": \"Example\"", "\"project_name\": \"Ex[1]\""));
+            igor.Igor("linux", "Package", out string output, "-runtime=YYC").ShouldBe(0, output);
+            using var zip = ZipFile.OpenRead(igor.InWork("Example.zip"));
+            Assert.Contains(zip.Entries, e => e.Name == "Ex_1_");
+        }
+
+        [Fact]
+        public void PackageZip_WithPackageLaunchRunsThePackageOnTheTarget()
+        {
+            var igor = Target("package-launch", "aarch64");
+            igor.Set("package_launch", "True");
+            igor.Igor("linux", "Package", out string output).ShouldBe(0, output);
+            Assert.Contains("Running game from", output);
+            Assert.Contains("Hello from the example game", output);
+        }
+
+        [Fact]
         public void PackageAppImage_RunsTheGame()
         {
             var igor = Target("package-appimage", "x86_64");
