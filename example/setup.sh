@@ -5,7 +5,7 @@
 set -e
 root="$(cd "$(dirname "$0")/.." && pwd)"
 work="${1:-$root/example/work}"
-mkdir -p "$work"
+mkdir -p "$work/temp"
 work="$(cd "$work" && pwd)"
 # the SSH login users of this checkout (stubs/sshd/start.sh makes them): the remote Linux machine and the stand-in Mac
 id=$(printf %s "$root" | md5sum | cut -c1-6)

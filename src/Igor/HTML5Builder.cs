@@ -790,7 +790,7 @@ namespace Igor
         // returns string for specified option chose in IDE
         public static string GetBuildOptions(string active_config)
         {
-            YYDictionary<string, object> PlatformOptions = BuildEnv.GetJsonOptions(active_config);
+            YYDictionary<string, object> PlatformOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
             
             string cfg = String.Format("/cfg=\"{0}\"", active_config);
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Igor
 {
@@ -144,6 +145,9 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kHTML5:
+					_buildOptions = () => HTML5Builder.GetBuildOptions(Config);
+					return typeof(HTML5Builder);
 			}
 			_buildOptions = null;
 			return null;
@@ -293,6 +297,32 @@ namespace Igor
 			}
 			string output = BuildEnv.HasVariable("compile_output_file_name") ? BuildEnv.GetVariable("compile_output_file_name") : "";
 			CommonBuildOptions = "/of=\"" + output + "\" /cd=\"" + cache + "\"";
+		}
+
+		/// <summary>
+		/// Adds the code that the project's extensions inject into the HTML5 index page: each
+		/// &lt;TAG&gt;text&lt;/TAG&gt; of an extension's HTML5CodeInjection is appended to _env[TAG].
+		/// </summary>
+		public static void HandleHTML5Extensions(YYDictionary<string, string> _env)
+		{
+			foreach (GMExtension ext in GameOptions.Extensions)
+			{
+				YYDictionary<string, object> yy = BuildEnv.GetJsonOptions(Path.Combine(ext.ExtensionDir, ext.Name + ".yy"));
+				string code = yy.ContainsKey("HTML5CodeInjection") ? yy["HTML5CodeInjection"] as string : null;
+				foreach (Match match in Regex.Matches(code ?? "", @"<(\w+)>(.*?)</\1>", RegexOptions.Singleline))
+				{
+					string tag = match.Groups[1].Value;
+					_env[tag] = (_env.ContainsKey(tag) ? _env[tag] + "\n" : "") + match.Groups[2].Value.Trim();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Prints how long this run took, from the start of the process to the game's end.
+		/// </summary>
+		public static void WriteTimingStats()
+		{
+			Console.WriteLine("Total time: {0:F2}s", (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds);
 		}
 	}
 }

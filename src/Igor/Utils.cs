@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace Igor
 {
@@ -261,6 +267,76 @@ namespace Igor
 					FileExpandEnvironmentVariables(file, _vars);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Copies each entry of _src into _env as _prefix + key = the value's text.
+		/// </summary>
+		public static void AddDictionaryToEnv(YYDictionary<string, string> _env, YYDictionary<string, object> _src, string _prefix)
+		{
+			foreach (var pair in _src)
+			{
+				_env[_prefix + pair.Key] = Convert.ToString(pair.Value, CultureInfo.InvariantCulture);
+			}
+		}
+
+		/// <summary>
+		/// Adds each option of the project's extensions as YYEXTOPT_&lt;extension&gt;_&lt;option&gt; = value.
+		/// </summary>
+		public static void AddExtensionDataToEnv(YYDictionary<string, string> _env)
+		{
+			List<string> lines = new List<string>();
+			Program.GameOptions.ProcessExtensionOptions(ref lines);
+			string extension = "";
+			foreach (string line in lines)
+			{
+				int eq = line.IndexOf('=');
+				if (line.StartsWith("[")) extension = line.Trim('[', ']');
+				else _env["YYEXTOPT_" + extension + "_" + line.Substring(0, eq)] = line.Substring(eq + 1);
+			}
+		}
+
+		/// <summary>
+		/// Starts the runtime's web server on _folder and returns it once it listens. The port "0"
+		/// lets the server choose; the port it listens on comes back in _actualPort. Loopback is
+		/// always allowed besides _allowedIps (addresses or subnets joined with ';'). The server is
+		/// stopped when this program ends.
+		/// </summary>
+		public static Process RunWebServer(string _folder, string _port, string _allowedIps, bool _enableDebugProxy, ref int _actualPort)
+		{
+			string server = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "html5", OperatingSystem.IsWindows() ? "GMWebServer.exe" : "GMWebServer");
+			string allowed = string.Join(";", new[] { IPAddress.Loopback.ToString(), IPAddress.IPv6Loopback.ToString(), _allowedIps }.Where(s => !string.IsNullOrEmpty(s)));
+			string args = "-root " + BashEscapeString(_folder) + " -port " + BashEscapeString(_port) + " -allow " + BashEscapeString(allowed) + (_enableDebugProxy ? " -debugproxy" : "");
+			int port = -1;
+			ManualResetEventSlim listening = new ManualResetEventSlim();
+			Process process = Command.ExecuteCommandASync(server, args, (line, isError) =>
+			{
+				Match match = Regex.Match(line ?? "", @"^Listening on port (\d+)");
+				if (match.Success)
+				{
+					port = int.Parse(match.Groups[1].Value);
+					listening.Set();
+				}
+				else if (line != null)
+				{
+					Console.WriteLine(line);
+				}
+			});
+			Stopwatch started = Stopwatch.StartNew();
+			while (!listening.Wait(100))
+			{
+				if (process.HasExited || started.Elapsed.TotalSeconds > Program.Timeout)
+				{
+					if (!process.HasExited) process.Kill(true);
+					throw new Exception("GMWebServer.exe did not start successfully");
+				}
+			}
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+			{
+				if (!process.HasExited) process.Kill(true);
+			};
+			_actualPort = port;
+			return process;
 		}
 	}
 }
