@@ -334,6 +334,7 @@ namespace Igor
 			AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
 			{
 				if (!process.HasExited) process.Kill(true);
+				process.WaitForExit();
 			};
 			_actualPort = port;
 			return process;
