@@ -17,7 +17,9 @@ for d in . arm64 armv7; do
 done
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
-for f in variables.json macros.json; do
+for f in variables.json macros.json ps4-devkit.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
+# the stand-in Target Manager's targets: the devkit of this work folder
+cp "$work/ps4-devkit.json" "$root/stubs/ps4-sdk/tools/Tools/Target Manager Server/targets.json"
 echo "$work/variables.json"

@@ -343,7 +343,7 @@ namespace Igor
 			string pRunPath = Path.Combine(Pref_PS4ToolsDir, "Tools", "Target Manager Server", "bin", "orbis-run");
 			// The working directory is the output folder, and the game file is passed by name
 			// alone through -game.
-			Command.ExecuteCommandSync("\"" + pRunPath + "\"", @"/console:process /workingDirectory: """ + Path.GetDirectoryName(exe)
+			Command.ExecuteCommandSync(pRunPath, @"/console:process /workingDirectory: """ + Path.GetDirectoryName(exe)
 			+ @""" /elf """ + PS4runner + @""" "
 			+ args + " -game " + Path.GetFileName(exe));
         }

@@ -144,6 +144,9 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kPS4:
+					_buildOptions = () => PS4Builder.GetBuildOptions(Config, Runtime);
+					return typeof(PS4Builder);
 			}
 			_buildOptions = null;
 			return null;
@@ -293,6 +296,19 @@ namespace Igor
 			}
 			string output = BuildEnv.HasVariable("compile_output_file_name") ? BuildEnv.GetVariable("compile_output_file_name") : "";
 			CommonBuildOptions = "/of=\"" + output + "\" /cd=\"" + cache + "\"";
+		}
+
+		/// <summary>
+		/// Stops the build with the message when a configured path is not an existing folder, or,
+		/// with _fileAllowed, not an existing file or folder.
+		/// </summary>
+		public static void CheckPath(string _path, string _message, bool _fileAllowed = false)
+		{
+			if (string.IsNullOrEmpty(_path) || !(Directory.Exists(_path) || (_fileAllowed && File.Exists(_path))))
+			{
+				Console.Error.WriteLine(IDEErrorString + _message + ": \"" + _path + "\"");
+				Exit(1);
+			}
 		}
 	}
 }

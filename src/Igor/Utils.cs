@@ -262,5 +262,27 @@ namespace Igor
 				}
 			}
 		}
+
+		/// <summary>
+		/// The path without surrounding blanks and trailing separators.
+		/// </summary>
+		public static string TrimDirectoryPath(string _path)
+		{
+			string path = _path.Trim();
+			while (path.Length > 1 && (path.EndsWith("/") || path.EndsWith("\\")))
+			{
+				path = path.Substring(0, path.Length - 1);
+			}
+			return path;
+		}
+
+		/// <summary>
+		/// Moves the file to _dst, making _dst's folder first and replacing a file there.
+		/// </summary>
+		public static void Move(string _src, string _dst)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(_dst));
+			File.Move(_src, _dst, true);
+		}
 	}
 }
