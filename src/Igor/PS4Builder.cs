@@ -219,7 +219,7 @@ namespace Igor
                     
 
 			// This returned ELF path must match the path Run builds for rerun YYC builds.
-			return buildpath + @"\" + Path.Combine("Scripts", MachineTypeName(), "PS4solution", Utils.MakeValidName(BuildEnv.Macros["project_name"].ToString()) + ".elf");
+			return buildpath + @"/" + Path.Combine("Scripts", MachineTypeName(), "PS4solution", Utils.MakeValidName(BuildEnv.Macros["project_name"].ToString()) + ".elf");
 		}
 
 		public override void Compile()
@@ -261,7 +261,7 @@ namespace Igor
 
 				if (Program.Runtime == "YYC")
 				{
-					PS4runner = System.IO.Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), BuildEnv.GetVariable("config")) + @"\" + Path.Combine("Scripts", MachineTypeName(), "PS4solution", Utils.MakeValidName(BuildEnv.Macros["project_name"].ToString()) + ".elf");
+					PS4runner = System.IO.Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), BuildEnv.GetVariable("config")) + @"/" + Path.Combine("Scripts", MachineTypeName(), "PS4solution", Utils.MakeValidName(BuildEnv.Macros["project_name"].ToString()) + ".elf");
 				}
 			}
 			else
