@@ -60,7 +60,7 @@ namespace Igor
 			StringBuilder psoutput = new StringBuilder();
 			int result = Command.ExecuteCommandSyncGetOutput(Path.Combine(Pref_PS4ToolsDir, "Tools", "Target Manager Server", "bin", "orbis-ctrl.exe"), "default", psoutput);
 			if (result == 0)
-				return psoutput.ToString();
+				return psoutput.ToString().Trim();
 			else
 				return "";
 		}
@@ -245,7 +245,7 @@ namespace Igor
 			{
 				string ip = GetPS4AddressIP();
 				string yydbgFile = System.IO.Path.Combine(BuildEnv.GetVariable("outputFolder"), "game.yydebug");
-				Utils.LaunchIDEDebugger(ip, yydbgFile);
+				Utils.LaunchIDEDebugger(ip, yydbgFile, false);
 
 				if (Pref_TraceGMLInDebug)
 				{
@@ -512,7 +512,7 @@ namespace Igor
 
 			Utils.CleanDirectory(outputFolder);
             ForceDirectories(Path.Combine(outputFolder, "app"));
-            ForceDirectories(Path.Combine(outputFolder, "app", "PS4"));
+            ForceDirectories(Path.Combine(outputFolder, "app", "ps4"));
             ForceDirectories(Path.Combine(outputFolder, "app", "games"));
             ForceDirectories(Path.Combine(outputFolder, "app", "sce_sys"));
             ForceDirectories(Path.Combine(outputFolder, "app", "sce_module"));
