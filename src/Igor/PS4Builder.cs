@@ -60,7 +60,7 @@ namespace Igor
 			StringBuilder psoutput = new StringBuilder();
 			int result = Command.ExecuteCommandSyncGetOutput(Path.Combine(Pref_PS4ToolsDir, "Tools", "Target Manager Server", "bin", "orbis-ctrl.exe"), "default", psoutput);
 			if (result == 0)
-				return psoutput.ToString();
+				return psoutput.ToString().Trim();
 			else
 				return "";
 		}
@@ -219,7 +219,7 @@ namespace Igor
                     
 
 			// This returned ELF path must match the path Run builds for rerun YYC builds.
-			return buildpath + @"\" + Path.Combine("Scripts", MachineTypeName(), "PS4solution", Utils.MakeValidName(BuildEnv.Macros["project_name"].ToString()) + ".elf");
+			return buildpath + @"/" + Path.Combine("Scripts", MachineTypeName(), "PS4solution", Utils.MakeValidName(BuildEnv.Macros["project_name"].ToString()) + ".elf");
 		}
 
 		public override void Compile()
@@ -261,7 +261,7 @@ namespace Igor
 
 				if (Program.Runtime == "YYC")
 				{
-					PS4runner = System.IO.Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), BuildEnv.GetVariable("config")) + @"\" + Path.Combine("Scripts", MachineTypeName(), "PS4solution", Utils.MakeValidName(BuildEnv.Macros["project_name"].ToString()) + ".elf");
+					PS4runner = System.IO.Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), BuildEnv.GetVariable("config")) + @"/" + Path.Combine("Scripts", MachineTypeName(), "PS4solution", Utils.MakeValidName(BuildEnv.Macros["project_name"].ToString()) + ".elf");
 				}
 			}
 			else
@@ -343,7 +343,7 @@ namespace Igor
 			string pRunPath = Path.Combine(Pref_PS4ToolsDir, "Tools", "Target Manager Server", "bin", "orbis-run");
 			// The working directory is the output folder, and the game file is passed by name
 			// alone through -game.
-			Command.ExecuteCommandSync("\"" + pRunPath + "\"", @"/console:process /workingDirectory: """ + Path.GetDirectoryName(exe)
+			Command.ExecuteCommandSync(pRunPath, @"/console:process /workingDirectory: """ + Path.GetDirectoryName(exe)
 			+ @""" /elf """ + PS4runner + @""" "
 			+ args + " -game " + Path.GetFileName(exe));
         }
@@ -512,7 +512,7 @@ namespace Igor
 
 			Utils.CleanDirectory(outputFolder);
             ForceDirectories(Path.Combine(outputFolder, "app"));
-            ForceDirectories(Path.Combine(outputFolder, "app", "PS4"));
+            ForceDirectories(Path.Combine(outputFolder, "app", "ps4"));
             ForceDirectories(Path.Combine(outputFolder, "app", "games"));
             ForceDirectories(Path.Combine(outputFolder, "app", "sce_sys"));
             ForceDirectories(Path.Combine(outputFolder, "app", "sce_module"));

@@ -148,6 +148,9 @@ namespace Igor
 				case Modules.kHTML5:
 					_buildOptions = () => HTML5Builder.GetBuildOptions(Config);
 					return typeof(HTML5Builder);
+				case Modules.kPS4:
+					_buildOptions = () => PS4Builder.GetBuildOptions(Config, Runtime);
+					return typeof(PS4Builder);
 			}
 			_buildOptions = null;
 			return null;
@@ -323,6 +326,19 @@ namespace Igor
 		public static void WriteTimingStats()
 		{
 			Console.WriteLine("Total time: {0:F2}s", (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds);
+		}
+
+		/// <summary>
+		/// Stops the build with the message when a configured path is not an existing folder, or,
+		/// with _fileAllowed, not an existing file or folder.
+		/// </summary>
+		public static void CheckPath(string _path, string _message, bool _fileAllowed = false)
+		{
+			if (string.IsNullOrEmpty(_path) || !(Directory.Exists(_path) || (_fileAllowed && File.Exists(_path))))
+			{
+				Console.Error.WriteLine(IDEErrorString + _message + ": \"" + _path + "\"");
+				Exit(1);
+			}
 		}
 	}
 }
