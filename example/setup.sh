@@ -15,9 +15,11 @@ for d in . arm64 armv7; do
     mkdir -p "$rt/$d"
     (cd "$rt" && rm -f "$d/runner.zip" && zip -q -j "$d/runner.zip" runner && echo "runner map" > runner.map && zip -q -j "$d/runner.zip" runner.map && rm runner.map)
 done
+# the Android keystore named by the preferences (the stand-in Gradle only needs it to exist)
+[ -f "$work/android.keystore" ] || head -c 256 /dev/urandom > "$work/android.keystore"
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
-for f in variables.json macros.json; do
+for f in variables.json macros.json preferences.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
 echo "$work/variables.json"

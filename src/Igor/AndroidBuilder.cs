@@ -344,7 +344,7 @@ namespace Igor
 			// the assets, so the game zip and temp textures are not copied twice.
 			File.Delete(sGameZip);
 
-			Utils.DeleteWildcard(BuildEnv.GetVariable("outputFolder"), "texture_*.png");
+			Utils.DeleteFiles(BuildEnv.GetVariable("outputFolder"), "texture_*.png");
 
 			File.Delete(sExeFile);
 			Utils.CleanDirectory(Path.Combine(BuildEnv.GetVariable("outputFolder"), "lib"));
@@ -436,7 +436,7 @@ namespace Igor
 			else
 			{
 				File.Delete(sTargetFile);
-				File.Copy(Path.Combine(androidBuildPath, "build", "outputs", "apk", "release", package_name+"-universal-release.apk"), sTargetFile);
+				File.Copy(Path.Combine(androidBuildPath, "build", "outputs", "apk", Program.IsDebug ? "debug" : "release", package_name+"-universal-"+(Program.IsDebug ? "debug" : "release")+".apk"), sTargetFile);
 			}
 
 			// Stops the Gradle daemon so it does not keep files in the build folder locked.

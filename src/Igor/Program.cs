@@ -144,6 +144,12 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kAndroid:
+					_buildOptions = () => AndroidBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(AndroidBuilder);
+				case Modules.kAmazonFire:
+					_buildOptions = () => AmazonFireBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(AmazonFireBuilder);
 			}
 			_buildOptions = null;
 			return null;

@@ -262,5 +262,19 @@ namespace Igor
 				}
 			}
 		}
+
+		/// <summary>
+		/// Copies the folder's tree (the files matching _filter, all when it is empty) over _dst,
+		/// with each space in a file or folder name made '_'.
+		/// </summary>
+		public static void CopyDirectorySpaceToUnderbar(string _src, string _dst, string _filter)
+		{
+			foreach (string file in Directory.GetFiles(_src, string.IsNullOrEmpty(_filter) ? "*" : _filter, SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(_dst, Path.GetRelativePath(_src, file).Replace(' ', '_'));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target, true);
+			}
+		}
 	}
 }
