@@ -151,6 +151,12 @@ namespace Igor
 				case Modules.kPS4:
 					_buildOptions = () => PS4Builder.GetBuildOptions(Config, Runtime);
 					return typeof(PS4Builder);
+				case Modules.kAndroid:
+					_buildOptions = () => AndroidBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(AndroidBuilder);
+				case Modules.kAmazonFire:
+					_buildOptions = () => AmazonFireBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(AmazonFireBuilder);
 			}
 			_buildOptions = null;
 			return null;
