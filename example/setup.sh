@@ -15,6 +15,8 @@ for d in . arm64 armv7; do
     mkdir -p "$rt/$d"
     (cd "$rt" && rm -f "$d/runner.zip" && zip -q -j "$d/runner.zip" runner && echo "runner map" > runner.map && zip -q -j "$d/runner.zip" runner.map && rm runner.map)
 done
+# the console SDK stand-in's Target Manager library
+bash "$root/stubs/switch-sdk/setup.sh"
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
 for f in variables.json macros.json; do

@@ -144,6 +144,9 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kSwitch:
+					_buildOptions = () => SwitchBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(SwitchBuilder);
 			}
 			_buildOptions = null;
 			return null;
@@ -293,6 +296,19 @@ namespace Igor
 			}
 			string output = BuildEnv.HasVariable("compile_output_file_name") ? BuildEnv.GetVariable("compile_output_file_name") : "";
 			CommonBuildOptions = "/of=\"" + output + "\" /cd=\"" + cache + "\"";
+		}
+
+		/// <summary>
+		/// Stops the build with the message when the configured path is not an existing folder
+		/// (or, with _allowFile, an existing file).
+		/// </summary>
+		public static void CheckPath(string _path, string _message, bool _allowFile = false)
+		{
+			if (string.IsNullOrEmpty(_path) || !(Directory.Exists(_path) || (_allowFile && File.Exists(_path))))
+			{
+				Console.Error.WriteLine(IDEErrorString + _message + ": \"" + _path + "\"");
+				Exit(1);
+			}
 		}
 	}
 }

@@ -422,14 +422,14 @@ namespace Igor
             if(pathToCopyTo.StartsWith(destination))
             {
                 string subPath = pathToCopyTo.Substring(destination.Length);
-                if(subPath.StartsWith("\\"))
+                if(subPath.StartsWith("/"))
                 {
                     subPath = subPath.Substring(1);
                 }
                 // This seems gross, but it's the only way to exclude nested folders....
-                int index = subPath.IndexOf("\\");
+                int index = subPath.IndexOf("/");
                 // Assumes the package lives at least one folder below destination; with no
-                // backslash left, IndexOf returns -1 and Substring throws.
+                // slash left, IndexOf returns -1 and Substring throws.
                 subPath = subPath.Substring(0, index);
                 pathToExclude = Path.Combine(destination, subPath);
             }

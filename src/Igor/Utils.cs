@@ -262,5 +262,43 @@ namespace Igor
 				}
 			}
 		}
+
+		/// <summary>
+		/// The path without surrounding white space or trailing separators.
+		/// </summary>
+		public static string TrimDirectoryPath(string _path)
+		{
+			return _path.Trim().TrimEnd('/', '\\');
+		}
+
+		/// <summary>
+		/// Copies only the files that end in _extension from the folder's tree to _dst.
+		/// </summary>
+		public static void CopyDirectoryOnlyExtension(string _src, string _dst, string _extension)
+		{
+			Directory.CreateDirectory(_dst);
+			foreach (string file in Directory.GetFiles(_src, "*" + _extension))
+			{
+				File.Copy(file, Path.Combine(_dst, Path.GetFileName(file)), true);
+			}
+			foreach (string dir in Directory.GetDirectories(_src))
+			{
+				CopyDirectoryOnlyExtension(dir, Path.Combine(_dst, Path.GetFileName(dir)), _extension);
+			}
+		}
+
+		public static bool IsDirectoryEmpty(string _dir)
+		{
+			return !Directory.EnumerateFileSystemEntries(_dir).Any();
+		}
+
+		/// <summary>
+		/// The files in the folder that match the pattern, as one comma-separated list; "" when
+		/// there are none.
+		/// </summary>
+		public static string GetFilesInDirectoryMatchingPatternAsString(string _dir, string _pattern)
+		{
+			return Directory.Exists(_dir) ? string.Join(",", Directory.GetFiles(_dir, _pattern).OrderBy(f => f)) : "";
+		}
 	}
 }
