@@ -17,6 +17,8 @@ for d in . arm64 armv7; do
 done
 # the Android keystore named by the preferences (the stand-in Gradle only needs it to exist)
 [ -f "$work/android.keystore" ] || head -c 256 /dev/urandom > "$work/android.keystore"
+# the console SDK stand-in's Target Manager library
+bash "$root/stubs/switch-sdk/setup.sh"
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
 for f in variables.json macros.json ps4-devkit.json preferences.json; do

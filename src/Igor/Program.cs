@@ -157,6 +157,9 @@ namespace Igor
 				case Modules.kAmazonFire:
 					_buildOptions = () => AmazonFireBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(AmazonFireBuilder);
+				case Modules.kSwitch:
+					_buildOptions = () => SwitchBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(SwitchBuilder);
 			}
 			_buildOptions = null;
 			return null;
