@@ -17,6 +17,18 @@ for d in . arm64 armv7; do
 done
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
+# the UWP target: the runtime's temporary signing certificate, the kernel32 stand-in library and the
+# package options the IDE leaves in the project's cache folder
+uap="$root/stubs/runtime/WindowsUAP"
+if [ ! -f "$uap/WinUAPRunner_Temp.pfx" ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -keyout "$uap/temp.key" -out "$uap/WinUAPRunner_Temp.cer" -days 3650 -subj "/CN=Example Publisher" 2>/dev/null
+    openssl pkcs12 -export -inkey "$uap/temp.key" -in "$uap/WinUAPRunner_Temp.cer" -out "$uap/WinUAPRunner_Temp.pfx" -passout pass: && rm "$uap/temp.key"
+fi
+lib="$root/stubs/winuwp/lib"
+if [ ! "$lib/libkernel32.dll.so" -nt "$root/stubs/winuwp/kernel32.c" ]; then
+    mkdir -p "$lib" && gcc -shared -fPIC -O2 -o "$lib/libkernel32.dll.so" "$root/stubs/winuwp/kernel32.c" -lcrypto && ln -sf libkernel32.dll.so "$lib/libKernel32.Dll.so"
+fi
+mkdir -p "$work/cache/Example_cache" && cp "$root/example/winuwp-package-options.json" "$work/cache/Example_cache/PackageOptions.json"
 for f in variables.json macros.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done

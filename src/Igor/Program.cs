@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 
@@ -144,6 +145,9 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kWindowsUWP:
+					_buildOptions = () => WinUWPBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(WinUWPBuilder);
 			}
 			_buildOptions = null;
 			return null;
@@ -293,6 +297,37 @@ namespace Igor
 			}
 			string output = BuildEnv.HasVariable("compile_output_file_name") ? BuildEnv.GetVariable("compile_output_file_name") : "";
 			CommonBuildOptions = "/of=\"" + output + "\" /cd=\"" + cache + "\"";
+		}
+
+		/// <summary>
+		/// Hands a file over: with _local it is moved into the folder _dest on this machine (made
+		/// if missing); otherwise _dest is the address of the device and the file stays where it
+		/// is for the debugger that attaches there.
+		/// </summary>
+		public static void MoveFile(string _dest, string _file, bool _local)
+		{
+			if (_local)
+			{
+				Directory.CreateDirectory(_dest);
+				File.Move(_file, Path.Combine(_dest, Path.GetFileName(_file)), true);
+			}
+			else
+			{
+				Console.WriteLine("Debug data for " + _dest + ": " + _file);
+			}
+		}
+
+		/// <summary>
+		/// Writes _dest as a zip that holds the file _src under the name _nameInside (a Store
+		/// upload that wraps the package).
+		/// </summary>
+		public static void AddExpandFile(string _src, string _dest, string _nameInside)
+		{
+			File.Delete(_dest);
+			using (ZipArchive zip = ZipFile.Open(_dest, ZipArchiveMode.Create))
+			{
+				zip.CreateEntryFromFile(_src, _nameInside);
+			}
 		}
 	}
 }

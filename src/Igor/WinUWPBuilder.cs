@@ -13,7 +13,7 @@ using System.Xml.Linq;
 
 namespace Igor
 {
-	class WinUWPBuilder : YYRuntimeBuilder
+	class WinUWPBuilder : BaseTargetBuilder
 	{
 		/// <summary>
 		/// Build a win uwp+certificate
@@ -46,7 +46,7 @@ namespace Igor
 		public override string MachineTypeName()
 		{
 			string output = "winUAP";
-			if (Program.runtime == "YYC")
+			if (Program.Runtime == "YYC")
 			{
 				output = "llvm-winUAP";
 			}
@@ -57,17 +57,17 @@ namespace Igor
 
 		public WinUWPBuilder()
 		{
-			PlatformOptions = Program.LoadJsonToDictionary(Program.options["platformConfig"] as string);
-			MainOptions = Program.LoadJsonToDictionary(Program.options["mainConfig"] as string);
-			PackageOptions = Program.LoadJsonToDictionary(Path.Combine(Program.options["project_cache_directory_name"] as string, "PackageOptions.json"));
+			PlatformOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
+			MainOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("mainConfig"));
+			PackageOptions = BuildEnv.GetJsonOptions(Path.Combine(BuildEnv.Macros["project_cache_directory_name"] as string, "PackageOptions.json"));
 
-			Pref_ProjectName = Program.options["project_name"] as string;
-			Pref_WinUAPToolsLocation = Program.GetOption("machine.Platform Settings.Windows UWP.win_uwp_tools_folder", "");
+			Pref_ProjectName = BuildEnv.Macros["project_name"] as string;
+			Pref_WinUAPToolsLocation = BuildEnv.GetPlatformSetting("machine.Platform Settings.Windows UWP.win_uwp_tools_folder", "");
 
 			cmd_path = Path.Combine(Environment.SystemDirectory, "cmd.exe");
 
-			TargetOptions = Program.GetSpecificOptGroup("windowsuap", false);
-			if (TargetOptions != null)
+			TargetOptions = BuildEnv.GetDevice("winuwp", false);
+			if (TargetOptions.ContainsKey("hostname"))
 			{
 				m_username = TargetOptions["username"] as string;
 				m_hostname = TargetOptions["hostname"] as string;
@@ -75,7 +75,7 @@ namespace Igor
 
 				if (TargetOptions.ContainsKey("encrypted_password"))
 				{
-					m_password = Program.DecryptString(TargetOptions["encrypted_password"] as string, Program.agaOptions["email"]);
+					m_password = Utils.Decrypt(TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
 				}
 
 				m_ishostlocal = IsHostLocal(m_hostname);
@@ -236,7 +236,7 @@ namespace Igor
 			
 
 			// Debugging
-			bool debuggerOn = Program.debug_mode;
+			bool debuggerOn = Program.IsDebug;
 			file_contents.AppendLine("NewDebugger=" + BoolToStr(debuggerOn));
 			// Remote debugging is switched on only when the debugger is on and the device is
 			// another machine.
@@ -259,14 +259,14 @@ namespace Igor
 			// Each module plugin adds its own lines to the ini, and they are appended after the
 			// built-in settings.
 			List<string> module_config = new List<string>();
-			Program.module_platform.plugin_list_options(ref module_config);
+			Program.GameOptions.ProcessExtensionOptions(ref module_config);
 			foreach (string o in module_config)
 			{
 				file_contents.AppendLine(o);
 			}
 
 			// write the file					    
-			string options_ini_filepath = Path.Combine(Program.options["outputFolder"] as string, "options.ini");
+			string options_ini_filepath = Path.Combine(BuildEnv.GetVariable("outputFolder"), "options.ini");
 			// Any earlier file is deleted before the new one is written.
 			if (File.Exists(options_ini_filepath))
 				File.Delete(options_ini_filepath);
@@ -303,30 +303,40 @@ namespace Igor
 
 		}
 
+		public override bool RequiresLocalSettings()
+		{
+			return true;
+		}
+
+		public override void Compile()
+		{
+			Compile("", false);
+		}
+
 		public void Compile(string options, bool _final)
 		{
 			IniFile(_final);
-			Program.LoadJsonToDictionary(Program.options["platformConfig"] as string);
+			BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
 			Console.WriteLine("[Compile] Run asset compiler");
-			string options_ini_filepath = Path.Combine(Program.options["outputFolder"] as string, "options.ini");
+			string options_ini_filepath = Path.Combine(BuildEnv.GetVariable("outputFolder"), "options.ini");
 
-			string assetCompilerCommand = Program.options["assetCompiler"] as string;
-			if (Program.debug_mode)
+			string assetCompilerCommand = BuildEnv.GetVariable("assetCompiler");
+			if (Program.IsDebug)
 			{
-				assetCompilerCommand += " /dbgp=" + Program.options["debuggerPort"] + " /debug";
+				assetCompilerCommand += " /dbgp=" + BuildEnv.GetVariable("debuggerPort") + " /debug";
 				// On a local host /nofs is added alongside the debug flags.
 				if (m_ishostlocal)
 					assetCompilerCommand += " /nofs";
 			}
 			assetCompilerCommand += " /optionsini=\"" + options_ini_filepath + "\" ";
-			assetCompilerCommand += Program.get_compile_parameters(_final);
-			Program.AssetCompilerOutput(assetCompilerCommand);
+			assetCompilerCommand += BuildEnv.GetBuildTypeCommandline(_final);
+			Program.ExecuteAssetCompiler(assetCompilerCommand);
 
 		}
 
 		string GetPathFromPlatformOptions(string key)
 		{
-			return Program.ExpandEnvironmentVariables(PlatformOptions[key] as string, null);
+			return BuildEnv.MacroExpand(PlatformOptions[key] as string, null);
 		}
 
 		string GetCertUtilLocation()
@@ -357,10 +367,10 @@ namespace Igor
 			// File-system redirection is switched off so that a 32-bit process reaches the real
 			// System32 certutil. It is switched back on straight after the call.
 			Wow64EnableWow64FsRedirection(false);
-			Command.Execute(certutil, Program.ExpandEnvironmentVariables(parameters, null), outputString);
+			Command.ExecuteCommandSyncGetOutput(certutil, BuildEnv.MacroExpand(parameters, null), outputString);
 			Wow64EnableWow64FsRedirection(true);
 			string issuer_prefix = "Issuer: ";
-			foreach (string s in Program.GetLinesFromString(outputString.ToString()))
+			foreach (string s in outputString.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
 			{
 				if (s.StartsWith(issuer_prefix))
 				{
@@ -375,7 +385,7 @@ namespace Igor
 
 		private string GetVersionString()
 		{
-			YYDictionary<string, object> version = Program.PackageVersion(PlatformOptions["option_windowsuap_version"] as string);
+			YYDictionary<string, object> version = VersionNumUtil.GetVersionDictionary(PlatformOptions["option_windowsuap_version"] as string);
 			return version["major"] + "." + version["minor"] + "." + version["build"] + "." + version["revision"];
 		}
 
@@ -453,7 +463,7 @@ namespace Igor
 
 			info.Add("YYInitialRotationPreference", ipr.ToString());
 
-			bool debuggerOn = Program.debug_mode;
+			bool debuggerOn = Program.IsDebug;
 			// capabilities	
 			string caps = "  <Capabilities>\r\n";
 			// Network capabilities are also added when remote debugging is on, because the
@@ -525,7 +535,7 @@ namespace Igor
 
 			// and write it out to the file
 
-			Program.ReplaceVarsInFile(filename, info);
+			Utils.FileExpandEnvironmentVariables(filename, info);
 		}
 
 		/// <summary>
@@ -535,7 +545,7 @@ namespace Igor
 		/// <returns>The returned sting from dp deploy</returns>
 		private string DpDeploy(string command)
 		{
-			string executable = Path.Combine(Program.options["runtimeLocation"] as string, "bin", "dpdeploy.exe");
+			string executable = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "bin", "dpdeploy.exe");
 			string outputString = "";
 			bool retry = false;
 			StringBuilder stdString = null;
@@ -551,12 +561,12 @@ namespace Igor
 				if (!String.IsNullOrWhiteSpace(m_username) && !String.IsNullOrWhiteSpace(m_password))
 				{
 					Console.WriteLine("Connecting to {0} with username {1} and password", executable, m_username);
-					Command.Execute(executable, String.Format(" -c \"{4}\" -h={0} -u={1} -p={2} {3}", m_hostname, m_username, m_password, command, m_cookiefile), stdString);
+					Command.ExecuteCommandSyncGetOutput(executable, String.Format(" -c \"{4}\" -h={0} -u={1} -p={2} {3}", m_hostname, m_username, m_password, command, m_cookiefile), stdString);
 				}
 				else
 				{
 					Console.WriteLine("Connecting to {0} without password", executable);
-					Command.Execute(executable, String.Format("-s -c \"{2}\" -h={0} {1}", m_hostname, command, m_cookiefile), stdString);
+					Command.ExecuteCommandSyncGetOutput(executable, String.Format("-s -c \"{2}\" -h={0} {1}", m_hostname, command, m_cookiefile), stdString);
 				}
 				outputString = stdString.ToString();
 				if (retry)
@@ -588,7 +598,7 @@ namespace Igor
 			{
 				// The cast throws if the JSON root is not an object, and that case is reported as
 				// null, the same as a parse failure.
-				YYDictionary<string, object> package_list = (YYDictionary<string, object>)JSONHelper.Parse(json_text);
+				YYDictionary<string, object> package_list = (YYDictionary<string, object>)new JsonParser(json_text).Decode();
 				if (package_list == null)
 					Console.WriteLine("Unable to decode the returned string from dpdeploy (null info):" + json_text);
 				return package_list;
@@ -622,16 +632,16 @@ namespace Igor
 		/// <returns>A dictionary of information about the installed package</returns>
 		public YYDictionary<string, object> BuildWindowsUAPProject(string package_name, string _targetfile, bool _final)
 		{
-			string normal_path = Program.options["outputFolder"] as string;
-			string project_name = Program.options["project_name"] as string;
+			string normal_path = BuildEnv.GetVariable("outputFolder");
+			string project_name = BuildEnv.Macros["project_name"] as string;
 			string bundlepath = Path.Combine(normal_path, project_name + ".appxbundle");
 			if (!String.IsNullOrEmpty(_targetfile)) bundlepath = _targetfile;
-			bool debuggerOn = Program.debug_mode;
-			string platform_dir = Program.options["runtimeLocation"] as string;
+			bool debuggerOn = Program.IsDebug;
+			string platform_dir = BuildEnv.GetVariable("runtimeLocation");
 			StringBuilder stdString = new StringBuilder();
 
 			// build the local project directory
-			string norm_dir = Program.options["outputFolder"] as string;
+			string norm_dir = BuildEnv.GetVariable("outputFolder");
 			string yyc_coredir = Path.Combine(platform_dir, "YYC");
 
 			Compile("", _final);
@@ -652,9 +662,9 @@ namespace Igor
 
 				// With an unmapped temp folder, the .yydebug is moved there, and m_yydebugFile
 				// points at that copy for Run to send to the device.
-				if (Program.options.ContainsKey("tempFolderUnmapped"))
+				if (BuildEnv.HasVariable("tempFolderUnmapped"))
 				{
-					m_yydebugFile = Path.Combine(Program.options["tempFolderUnmapped"] as string, "game.yydebug");
+					m_yydebugFile = Path.Combine(BuildEnv.GetVariable("tempFolderUnmapped"), "game.yydebug");
 					File.Delete(m_yydebugFile);
 					File.Move(win_filename, m_yydebugFile);
 				}
@@ -666,9 +676,9 @@ namespace Igor
 			}
 
 			string sourceproj_dir = Path.Combine(norm_dir, "projectdata");
-			Program.DirectoryDelete(sourceproj_dir);
-			Program.DirectoryCreate(sourceproj_dir);
-			Program.DirectoryCopy(normal_path, sourceproj_dir, sourceproj_dir);
+			Utils.CleanDirectory(sourceproj_dir);
+			Utils.ForceDirectories(sourceproj_dir);
+			Utils.CopyDirectory(normal_path, sourceproj_dir, sourceproj_dir);
 
 			// copy over images
 			File.Copy(GetPathFromPlatformOptions("option_windowsuap_logo"), Path.Combine(sourceproj_dir, "Logo.scale-100.png"), true);
@@ -710,13 +720,13 @@ namespace Igor
 			string package_data_folder = Path.Combine(norm_dir, "packagedata");
 			// The staging and intermediate package folders are rebuilt from empty, because
 			// MakeAppx bundles every appx found in the packages folder.
-			Program.DirectoryDelete(package_data_folder);
-			Program.DirectoryCreate(package_data_folder);
+			Utils.CleanDirectory(package_data_folder);
+			Utils.ForceDirectories(package_data_folder);
 
 			// create a folder to put the intermediate packages into
 			string package_folder = Path.Combine(norm_dir, "packages");
-			Program.DirectoryDelete(package_folder);
-			Program.DirectoryCreate(package_folder);
+			Utils.CleanDirectory(package_folder);
+			Utils.ForceDirectories(package_folder);
 
 			foreach (string architecture in architectures)
 			{
@@ -724,47 +734,47 @@ namespace Igor
 
 				// package for each architecture
 				string package_data = Path.Combine(package_data_folder, platform_name);
-				Program.DirectoryDelete(package_data);
-				Program.DirectoryCreate(package_data);
+				Utils.CleanDirectory(package_data);
+				Utils.ForceDirectories(package_data);
 
-				Program.DirectoryCreate(Path.Combine(package_data, "Assets"));
+				Utils.ForceDirectories(Path.Combine(package_data, "Assets"));
 
 				string appx_platform = architecture;
 
 				// find the location of the and build the version to be copied over
-				string manifest_template_folder = Path.Combine(Program.ExpandEnvironmentVariables("${project_cache_directory_name}", null), project_name, Program.options["config"] as string);
+				string manifest_template_folder = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), project_name, BuildEnv.GetVariable("config"));
 
-				if (Program.runtime == "YYC")
+				if (Program.Runtime == "YYC")
 				{
 					// evaluate what target we have been asked for
-					string vscrtPath = Program.GetOption("machine.Platform Settings.Windows UWP.win_uwp_visual_studio_path", "");
+					string vscrtPath = BuildEnv.GetPlatformSetting("machine.Platform Settings.Windows UWP.win_uwp_visual_studio_path", "");
 					string pathSubstitutePlatformToolset = string.Empty;
 
 					stdString.Clear();
-					Command.Execute(cmd_path, " /c \"\"" + vscrtPath + "\"", stdString);
+					Command.ExecuteCommandSyncGetOutput(cmd_path, " /c \"\"" + vscrtPath + "\"", stdString);
 					// If the Visual Studio environment script reports Visual Studio 2017, msbuild
 					// is made to use the v141 toolset.
 					int testPos = stdString.ToString().IndexOf("Visual Studio 2017");
 					if (testPos >= 0) pathSubstitutePlatformToolset = " /p:PlatformToolset=v141";
 
-					string vscrt_params = "/m:%NUMBER_OF_PROCESSORS% \"" + Program.ConvertOptionToValidFilename(project_name) + ".sln\"" + pathSubstitutePlatformToolset + " /p:Configuration=Release /p:Platform=\"" + appx_platform + "\" /t:build /verbosity:normal";
+					string vscrt_params = "/m:%NUMBER_OF_PROCESSORS% \"" + Utils.MakeValidName(project_name) + ".sln\"" + pathSubstitutePlatformToolset + " /p:Configuration=Release /p:Platform=\"" + appx_platform + "\" /t:build /verbosity:normal";
 					string vscrt_dir = Path.Combine(manifest_template_folder, "Scripts", MachineTypeName(), "WinUAPSolution");
 					// cmd starts on its own drive, so the script switches to the project's drive
 					// letter (for example "D:") before the cd.
 					string drive_bit = manifest_template_folder.Substring(0, 2);
-					Command.Execute(cmd_path, " /c \"\"" + vscrtPath + "\" && " + drive_bit + " && cd \"" + vscrt_dir + "\" && msbuild " + vscrt_params + "\"", true);
+					Command.ExecuteCommandSync(cmd_path, " /c \"\"" + vscrtPath + "\" && " + drive_bit + " && cd \"" + vscrt_dir + "\" && msbuild " + vscrt_params + "\"", true);
 				}
 
 				string lib_dir;
-				if (Program.runtime == "YYC")
+				if (Program.Runtime == "YYC")
 					lib_dir = Path.Combine(platform_dir, "YYC", "WindowsUAP", "exe", appx_platform);
 				else
 					lib_dir = Path.Combine(platform_dir, "WindowsUAP", appx_platform);
 
-				Program.DirectoryCopy(lib_dir, package_data, "");
+				Utils.CopyDirectory(lib_dir, package_data, "");
 
 				// copy the data assets in - these are this specific appx's version
-				Program.DirectoryCopy(sourceproj_dir, Path.Combine(package_data, "Assets"), package_data);
+				Utils.CopyDirectory(sourceproj_dir, Path.Combine(package_data, "Assets"), package_data);
 
 				// remove the inapp purchase simulator
 				if (!PlatformOptionsContainsTrue("option_in_app_purchase_sandbox_mode"))
@@ -783,27 +793,27 @@ namespace Igor
 				string vscrt_lib_dir = "";
 				string vscrt_data_dir = "";
 
-				if (Program.runtime == "YYC")
+				if (Program.Runtime == "YYC")
 				{
 					// Any architecture other than x86 or arm falls through to x64 here.
 					if (appx_platform.StartsWith("x86"))
 					{
 						vscrt_lib_dir = Path.Combine(yyc_coredir, "WindowsUAP", "exe", "x86");
-						vscrt_data_dir = Path.Combine(manifest_template_folder, "Scripts", MachineTypeName(), "WinUAPSolution", "Win32", "Release", Program.ConvertOptionToValidFilename(project_name));
+						vscrt_data_dir = Path.Combine(manifest_template_folder, "Scripts", MachineTypeName(), "WinUAPSolution", "Win32", "Release", Utils.MakeValidName(project_name));
 					}
 					else if (appx_platform.StartsWith("arm"))
 					{
 						vscrt_lib_dir = Path.Combine(yyc_coredir, "WindowsUAP", "exe", "arm");
-						vscrt_data_dir = Path.Combine(manifest_template_folder, "Scripts", MachineTypeName(), "WinUAPSolution", "ARM", "Release", Program.ConvertOptionToValidFilename(project_name));
+						vscrt_data_dir = Path.Combine(manifest_template_folder, "Scripts", MachineTypeName(), "WinUAPSolution", "ARM", "Release", Utils.MakeValidName(project_name));
 					}
 					else
 					{
 						vscrt_lib_dir = Path.Combine(yyc_coredir, "WindowsUAP", "exe", "x64");
-						vscrt_data_dir = Path.Combine(manifest_template_folder, "Scripts", MachineTypeName(), "WinUAPSolution", "x64", "Release", Program.ConvertOptionToValidFilename(project_name));
+						vscrt_data_dir = Path.Combine(manifest_template_folder, "Scripts", MachineTypeName(), "WinUAPSolution", "x64", "Release", Utils.MakeValidName(project_name));
 					}
 
 					// copy in the project specific CPP code
-					File.Copy(Path.Combine(vscrt_data_dir, Program.ConvertOptionToValidFilename(project_name) + ".dll"), Path.Combine(package_data, "game.dll"), true);
+					File.Copy(Path.Combine(vscrt_data_dir, Utils.MakeValidName(project_name) + ".dll"), Path.Combine(package_data, "game.dll"), true);
 					File.Copy(Path.Combine(vscrt_lib_dir, "WinUAPRunner.exe"), Path.Combine(package_data, "WinUAPRunner.exe"), true);
 					File.Copy(Path.Combine(vscrt_lib_dir, "WinUAPRunner.winmd"), Path.Combine(package_data, "WinUAPRunner.winmd"), true);
 
@@ -819,10 +829,10 @@ namespace Igor
 
 					string sign_command_line = String.Format("/c \"\"{0}\" sign /a /v /fd SHA256 /f \"{1}\" \"{2}\"\"", sign_tool_cmd, certificate_path, Path.Combine(package_data, "game.dll"));
 					// A non-zero exit code from signtool ends the whole build with exit code 1.
-					if (Command.Execute(cmd_path, sign_command_line) != 0)
+					if (Command.ExecuteCommandSync(cmd_path, sign_command_line) != 0)
 					{
 						Console.WriteLine("Signing Failed: ensure publisher name in Game Options - Windows UWP matches your certificate");
-						Program.CleanExit(1);
+						Program.Exit(1);
 					}
 				}
 
@@ -839,21 +849,21 @@ namespace Igor
 				string prifile = Path.Combine(platform_dir, "WindowsUAP", "bin", "priconfig.xml");
 				// makepri indexes the package folder, so it must run after all files and the
 				// manifest are in place.
-				Command.Execute(Path.Combine(Pref_WinUAPToolsLocation, "makepri.exe"), "new /pr \"" + package_data + "\" /cf \"" + prifile + "\"  /mn \"" + Path.Combine(package_data, "AppxManifest.xml") + "\" /of \"" + Path.Combine(package_data, "resources.pri") + "\" /o ");
+				Command.ExecuteCommandSync(Path.Combine(Pref_WinUAPToolsLocation, "makepri.exe"), "new /pr \"" + package_data + "\" /cf \"" + prifile + "\"  /mn \"" + Path.Combine(package_data, "AppxManifest.xml") + "\" /of \"" + Path.Combine(package_data, "resources.pri") + "\" /o ");
 
 				// finally package the appx
 				string architecture_appx = Path.Combine(package_folder, platform_name + ".appx");
 				if (File.Exists(architecture_appx))
 					File.Delete(architecture_appx);
 
-				Command.Execute(cmd_path, String.Format("/c \"\"{0}\" pack /v /l /o /d \"{1}\" /p \"{2}\"\"", make_appx_cmd, package_data, architecture_appx), true);
+				Command.ExecuteCommandSync(cmd_path, String.Format("/c \"\"{0}\" pack /v /l /o /d \"{1}\" /p \"{2}\"\"", make_appx_cmd, package_data, architecture_appx), true);
 
 				// and sign it
 				string package_sign_command_line = String.Format("/c \"\"{0}\" sign /a /v /fd SHA256 /f \"{1}\" \"{2}\"\"", sign_tool_cmd, certificate_path, architecture_appx);
-				if (Command.Execute(cmd_path, package_sign_command_line) != 0)
+				if (Command.ExecuteCommandSync(cmd_path, package_sign_command_line) != 0)
 				{
 					Console.WriteLine("Signing Failed: ensure publisher name in Game Options - Windows UWP matches your certificate");
-					Program.CleanExit(1);
+					Program.Exit(1);
 				}
 			}
 
@@ -862,14 +872,14 @@ namespace Igor
 				File.Delete(bundlepath);
 
 			// The bundle version comes from the same option as each package version.
-			Command.Execute(cmd_path, String.Format("/c \"\"{0}\" bundle /bv " + GetVersionString() + " /v /o /d \"{1}\" /p \"{2}\"\"", make_appx_cmd, package_folder, bundlepath), true);
+			Command.ExecuteCommandSync(cmd_path, String.Format("/c \"\"{0}\" bundle /bv " + GetVersionString() + " /v /o /d \"{1}\" /p \"{2}\"\"", make_appx_cmd, package_folder, bundlepath), true);
 
 			// and sign it
 			string bundle_sign_command_line = String.Format("/c \"\"{0}\" sign /a /v /fd SHA256 /f \"{1}\" \"{2}\"\"", sign_tool_cmd, certificate_path, bundlepath);
-			if (Command.Execute(cmd_path, bundle_sign_command_line) != 0)
+			if (Command.ExecuteCommandSync(cmd_path, bundle_sign_command_line) != 0)
 			{
 				Console.WriteLine("Signing Failed: ensure publisher name in Game Options - Windows UWP matches your certificate");
-				Program.CleanExit(1);
+				Program.Exit(1);
 			}
 
 			// and install
@@ -880,7 +890,7 @@ namespace Igor
 			{
 				// This install step runs only for test builds. The inner native-cpu check can
 				// therefore never decide anything here, because _final is false.
-				Program.DirectoryCopy(Path.Combine(platform_dir, "WindowsUAP", "bin", "Add-AppDevPackage.resources"), Path.Combine(Path.GetDirectoryName(bundlepath), "Add-AppDevPackage.resources"), "");
+				Utils.CopyDirectory(Path.Combine(platform_dir, "WindowsUAP", "bin", "Add-AppDevPackage.resources"), Path.Combine(Path.GetDirectoryName(bundlepath), "Add-AppDevPackage.resources"), "");
 
 				// copy in the certificate that we used
 				File.Copy(Path.Combine(platform_dir, "WindowsUAP", "WinUAPRunner_Temp.cer"), Path.Combine(Path.GetDirectoryName(bundlepath), "WinUAPRunner_Temp.cer"), true);
@@ -933,7 +943,7 @@ namespace Igor
 
 			packageId.name = package_name;   // APP_NAME
 			packageId.publisher = ExtractPfxPublisherName();  // CERT_PUB;
-			YYDictionary<string, object> packageVersion = Program.PackageVersion(PlatformOptions["option_windowsuap_version"] as string);
+			YYDictionary<string, object> packageVersion = VersionNumUtil.GetVersionDictionary(PlatformOptions["option_windowsuap_version"] as string);
 			var Build = packageVersion["major"];
 			var Build_rev = packageVersion["minor"];
 			var QFE = packageVersion["build"];
@@ -1131,14 +1141,14 @@ namespace Igor
 
 			if (appv2_info != null)
 			{
-				if (!Program.debug_mode)
+				if (!Program.IsDebug)
 				{
 					LaunchWindowsUniversalAppWithConsoleOutput(appv2_info);
 				}
 				else
 				{
 					// start up the debugger here
-					Program.LaunchDebugger("GMDebug.exe");
+					Utils.LaunchIDEDebugger(GetHostAddressIP(), m_yydebugFile, false);
 
 					if (m_ishostlocal)
 					{
@@ -1182,7 +1192,7 @@ namespace Igor
 		public void PackageArmStore()
 		{
 			PlatformOptions["option_windowsuap_native_cpu"] = 2;
-			Program.options["targetStore"] = "true";
+			BuildEnv.SetVariable("targetStore", "true");
 			Package();
 		}
 
@@ -1201,7 +1211,7 @@ namespace Igor
 		public void PackageX86Store()
 		{
 			PlatformOptions["option_windowsuap_native_cpu"] = 0;
-			Program.options["targetStore"] = "true";
+			BuildEnv.SetVariable("targetStore", "true");
 			Package();
 		}
 
@@ -1220,7 +1230,7 @@ namespace Igor
 		public void PackageX64Store()
 		{
 			PlatformOptions["option_windowsuap_native_cpu"] = 1;
-			Program.options["targetStore"] = "true";
+			BuildEnv.SetVariable("targetStore", "true");
 			Package();
 		}
 
@@ -1229,7 +1239,7 @@ namespace Igor
 		/// </summary>
 		public override void Package()
 		{
-			string we_specified_the_executable_name = Program.options["targetFile"] as string;
+			string we_specified_the_executable_name = BuildEnv.GetVariable("targetFile");
 			// GetExtension includes the leading dot, so this check is always true and the
 			// extension is always reset to appxbundle.
 			if (Path.GetExtension(we_specified_the_executable_name) != "appxbundle")
@@ -1242,9 +1252,9 @@ namespace Igor
 
 			if (Directory.Exists(folder_name))
 			{
-				Program.DirectoryDelete(folder_name);
+				Utils.CleanDirectory(folder_name);
 			}
-			Program.DirectoryCreate(folder_name);
+			Utils.ForceDirectories(folder_name);
 
 			string target_file = Path.Combine(folder_name, Path.GetFileName(we_specified_the_executable_name));
 
@@ -1256,13 +1266,13 @@ namespace Igor
 			{
 				Program.AddExpandFile(target_file, Path.ChangeExtension(target_file, "appxupload"),
 										  Path.GetFileName(target_file));
-				Program.output_files_to_package.Add(Path.ChangeExtension(target_file, "appxupload"));
+				Program.Manifest.Add(Path.ChangeExtension(target_file, "appxupload"));
 			}
 
 			DirectoryInfo dirinfo = new DirectoryInfo(folder_name);
 			foreach (FileInfo file_to_add in dirinfo.GetFiles())
 			{
-				Program.output_files_to_package.Add(file_to_add.FullName);
+				Program.Manifest.Add(file_to_add.FullName);
 			}
 
 			Console.WriteLine("Igor complete.");
@@ -1287,14 +1297,14 @@ namespace Igor
 
 			// The runner type is taken from runner_type["winuwp"], and the machine name depends on
 			// the runtime, just as in MachineTypeName.
-			string machine = String.Format("/m={1} /tgt={0}", Program.runner_type["winuwp"], runtimeString);
+			string machine = String.Format("/m={1} /tgt={0}", Targets.TargetMask["winuwp"], runtimeString);
 
 			if (runtime == "YYC")
-				machine += string.Format(" /llvmSource=\"{0}/yyc/\" ", Program.options["runtimeLocation"]);
+				machine += string.Format(" /llvmSource=\"{0}/yyc/\" ", BuildEnv.variables["runtimeLocation"]);
 
 			string sandbox = "True";
-			string baseProjectPath = Path.Combine(Program.options["runtimeLocation"] as string, "BaseProject", "BaseProject.yyp");
-			string outputFolderPath = Program.options["outputFolder"] as string;
+			string baseProjectPath = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "BaseProject", "BaseProject.yyp");
+			string outputFolderPath = BuildEnv.GetVariable("outputFolder");
 
 			string options = Program.CommonBuildOptions + " " + machine + " " + "/nodnd " + config + " /o=\"" + outputFolderPath + "\" /sh=" + sandbox + " ";
 			options += "/optionsini=\"" + Path.Combine(outputFolderPath, "options.ini") + "\" ";
@@ -1305,7 +1315,7 @@ namespace Igor
 
 			options += "/baseproject=\"" + baseProjectPath + "\" ";
 
-			options += "\"" + Program.options["projectPath"] + "\"";
+			options += "\"" + BuildEnv.GetVariable("projectPath") + "\"";
 
 			return options;
 		}
