@@ -739,7 +739,7 @@ namespace Igor
 
 				Utils.ForceDirectories(Path.Combine(package_data, "Assets"));
 
-				string appx_platform = architecture;
+				string appx_platform = m_arch = architecture;
 
 				// find the location of the and build the version to be copied over
 				string manifest_template_folder = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), project_name, BuildEnv.GetVariable("config"));
