@@ -760,8 +760,8 @@ namespace Igor
 					string vscrt_params = "/m:%NUMBER_OF_PROCESSORS% \"" + Utils.MakeValidName(project_name) + ".sln\"" + pathSubstitutePlatformToolset + " /p:Configuration=Release /p:Platform=\"" + appx_platform + "\" /t:build /verbosity:normal";
 					string vscrt_dir = Path.Combine(manifest_template_folder, "Scripts", MachineTypeName(), "WinUAPSolution");
 					// cmd starts on its own drive, so the script switches to the project's drive
-					// letter (for example "D:") before the cd.
-					string drive_bit = manifest_template_folder.Substring(0, 2);
+					// letter (for example "D:", from the root "D:\"; a root "/" has none) before the cd.
+					string drive_bit = Path.GetPathRoot(manifest_template_folder)[..^1];
 					Command.ExecuteCommandSync(cmd_path, " /c \"\"" + vscrtPath + "\" && " + drive_bit + " && cd \"" + vscrt_dir + "\" && msbuild " + vscrt_params + "\"", true);
 				}
 

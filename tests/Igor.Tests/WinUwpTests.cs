@@ -36,11 +36,13 @@ namespace Igor.Tests
 
         private static string Bundle(IgorProcess igor) => igor.InWork("Example_1.0.0.0", "Example.appxbundle");
 
-        [Fact]
-        public void Run_PairsInstallsTheBundleAndStartsTheGame()
+        [Theory]
+        [InlineData("VM")]
+        [InlineData("YYC")]
+        public void Run_PairsInstallsTheBundleAndStartsTheGame(string runtime)
         {
             var igor = Target("run");
-            igor.Igor("winuwp", "Run", out string output, Device).ShouldBe(0, output);
+            igor.Igor("winuwp", "Run", out string output, Device, "-runtime=" + runtime).ShouldBe(0, output);
             Assert.Single(Directory.GetFiles(igor.InWork("tmp"), "dpdeploy-container-*"));
             Assert.Matches(@"Package full name is : ExampleCompany\.ExampleGame_1\.0\.0\.0_(x64|arm)__[0-9a-z]{13}", output);
             Assert.Contains("Installed ExampleCompany.ExampleGame_1.0.0.0_", output);
