@@ -5,7 +5,7 @@
 set -e
 root="$(cd "$(dirname "$0")/.." && pwd)"
 work="${1:-$root/example/work}"
-mkdir -p "$work"
+mkdir -p "$work/temp"
 work="$(cd "$work" && pwd)"
 # the SSH login users of this checkout (stubs/sshd/start.sh makes them): the remote Linux machine and the stand-in Mac
 id=$(printf %s "$root" | md5sum | cut -c1-6)
@@ -29,7 +29,9 @@ if [ ! "$lib/libkernel32.dll.so" -nt "$root/stubs/winuwp/kernel32.c" ]; then
     mkdir -p "$lib" && gcc -shared -fPIC -O2 -o "$lib/libkernel32.dll.so" "$root/stubs/winuwp/kernel32.c" -lcrypto && ln -sf libkernel32.dll.so "$lib/libKernel32.Dll.so"
 fi
 mkdir -p "$work/cache/Example_cache" && cp "$root/example/winuwp-package-options.json" "$work/cache/Example_cache/PackageOptions.json"
-for f in variables.json macros.json; do
+for f in variables.json macros.json ps4-devkit.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
+# the stand-in Target Manager's targets: the devkit of this work folder
+cp "$work/ps4-devkit.json" "$root/stubs/ps4-sdk/tools/Tools/Target Manager Server/targets.json"
 echo "$work/variables.json"

@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Igor
 {
@@ -145,6 +146,12 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kHTML5:
+					_buildOptions = () => HTML5Builder.GetBuildOptions(Config);
+					return typeof(HTML5Builder);
+				case Modules.kPS4:
+					_buildOptions = () => PS4Builder.GetBuildOptions(Config, Runtime);
+					return typeof(PS4Builder);
 				case Modules.kWindowsUWP:
 					_buildOptions = () => WinUWPBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(WinUWPBuilder);
@@ -300,16 +307,54 @@ namespace Igor
 		}
 
 		/// <summary>
-		/// Hands a file over: with _local it is moved into the folder _dest on this machine (made
-		/// if missing); otherwise _dest is the address of the device and the file stays where it
+		/// Adds the code that the project's extensions inject into the HTML5 index page: each
+		/// &lt;TAG&gt;text&lt;/TAG&gt; of an extension's HTML5CodeInjection is appended to _env[TAG].
+		/// </summary>
+		public static void HandleHTML5Extensions(YYDictionary<string, string> _env)
+		{
+			foreach (GMExtension ext in GameOptions.Extensions)
+			{
+				YYDictionary<string, object> yy = BuildEnv.GetJsonOptions(Path.Combine(ext.ExtensionDir, ext.Name + ".yy"));
+				string code = yy.ContainsKey("HTML5CodeInjection") ? yy["HTML5CodeInjection"] as string : null;
+				foreach (Match match in Regex.Matches(code ?? "", @"<(\w+)>(.*?)</\1>", RegexOptions.Singleline))
+				{
+					string tag = match.Groups[1].Value;
+					_env[tag] = (_env.ContainsKey(tag) ? _env[tag] + "\n" : "") + match.Groups[2].Value.Trim();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Prints how long this run took, from the start of the process to the game's end.
+		/// </summary>
+		public static void WriteTimingStats()
+		{
+			Console.WriteLine("Total time: {0:F2}s", (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds);
+		}
+
+		/// <summary>
+		/// Stops the build with the message when a configured path is not an existing folder, or,
+		/// with _fileAllowed, not an existing file or folder.
+		/// </summary>
+		public static void CheckPath(string _path, string _message, bool _fileAllowed = false)
+		{
+			if (string.IsNullOrEmpty(_path) || !(Directory.Exists(_path) || (_fileAllowed && File.Exists(_path))))
+			{
+				Console.Error.WriteLine(IDEErrorString + _message + ": \"" + _path + "\"");
+				Exit(1);
+			}
+		}
+
+		/// <summary>
+		/// Hands a file over: with _local it is moved into the folder _dest on this machine;
+		/// otherwise _dest is the address of the device and the file stays where it
 		/// is for the debugger that attaches there.
 		/// </summary>
 		public static void MoveFile(string _dest, string _file, bool _local)
 		{
 			if (_local)
 			{
-				Directory.CreateDirectory(_dest);
-				File.Move(_file, Path.Combine(_dest, Path.GetFileName(_file)), true);
+				Utils.Move(_file, Path.Combine(_dest, Path.GetFileName(_file)));
 			}
 			else
 			{

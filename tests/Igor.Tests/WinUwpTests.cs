@@ -4,7 +4,7 @@ using Xunit;
 namespace Igor.Tests
 {
     /// <summary>
-    /// The winuwp target with the UWP stand-ins (stubs/winuwp, the kernel32 library that
+    /// The winuwp target with the UWP stand-ins (stubs/winuwp, stubs/bin, the kernel32 library that
     /// example/setup.sh builds) and the stand-in device behind stubs/runtime/bin/dpdeploy.exe,
     /// which keeps its state under the test's home.
     /// </summary>
@@ -15,7 +15,6 @@ namespace Igor.Tests
         private static IgorProcess Target(string name)
         {
             var igor = new IgorProcess("winuwp-" + name);
-            igor.PathFirst.Add(Path.Combine(IgorProcess.Stubs, "winuwp", "bin"));
             igor.Env["LD_LIBRARY_PATH"] = Path.Combine(IgorProcess.Stubs, "winuwp", "lib");
             igor.Env["XDG_DATA_HOME"] = Path.Combine(igor.Home, ".local", "share");
             igor.Env["TMPDIR"] = igor.InWork("tmp");
