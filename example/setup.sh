@@ -15,6 +15,8 @@ for d in . arm64 armv7; do
     mkdir -p "$rt/$d"
     (cd "$rt" && rm -f "$d/runner.zip" && zip -q -j "$d/runner.zip" runner && echo "runner map" > runner.map && zip -q -j "$d/runner.zip" runner.map && rm runner.map)
 done
+# the Android keystore named by the preferences (the stand-in Gradle only needs it to exist)
+[ -f "$work/android.keystore" ] || head -c 256 /dev/urandom > "$work/android.keystore"
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
 # the UWP target: the runtime's temporary signing certificate, the kernel32 stand-in library and the
@@ -29,7 +31,7 @@ if [ ! "$lib/libkernel32.dll.so" -nt "$root/stubs/winuwp/kernel32.c" ]; then
     mkdir -p "$lib" && gcc -shared -fPIC -O2 -o "$lib/libkernel32.dll.so" "$root/stubs/winuwp/kernel32.c" -lcrypto && ln -sf libkernel32.dll.so "$lib/libKernel32.Dll.so"
 fi
 mkdir -p "$work/cache/Example_cache" && cp "$root/example/winuwp-package-options.json" "$work/cache/Example_cache/PackageOptions.json"
-for f in variables.json macros.json ps4-devkit.json; do
+for f in variables.json macros.json ps4-devkit.json preferences.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
 # the stand-in Target Manager's targets: the devkit of this work folder
