@@ -1,12 +1,13 @@
 #!/bin/bash
 # Makes what the example needs and git does not keep: the runner zips of the stand-in runtime, the
-# game's icon, and the build-variables file with this checkout's paths under example/work/
-# (or under $1 when given).
+# game's icon, and the build-variables, macros and devices files with this checkout's paths and the user
+# folder (SSH keys) under example/work/ (or under $1 when given).
 set -e
 root="$(cd "$(dirname "$0")/.." && pwd)"
 work="${1:-$root/example/work}"
 mkdir -p "$work"
 work="$(cd "$work" && pwd)"
+mkdir -p "$work/user"
 # the SSH login users of this checkout (stubs/sshd/start.sh makes them): the remote Linux machine and the stand-in Mac
 id=$(printf %s "$root" | md5sum | cut -c1-6)
 sshuser="igor$id"; macuser="mac$id"
@@ -17,7 +18,7 @@ for d in . arm64 armv7; do
 done
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
-for f in variables.json macros.json; do
+for f in variables.json macros.json devices.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
 echo "$work/variables.json"

@@ -236,10 +236,9 @@ namespace Igor {
     /// times) share one open connection; only the first acquire actually connects.
     /// </summary>
     void ClientAcquireConnection() {
-      if (m_client_connectCount == 0) {
+      if (m_client_connectCount++ == 0) {
         m_client.Connect();
       }
-      m_client_connectCount++;
     }
     void ClientReleaseConnection() {
       if (m_client_connectCount == 0) {
@@ -694,7 +693,7 @@ namespace Igor {
       // regenerated key is never paired with a stale copy.
       if (!File.Exists(ssh_key_path) || File.GetLastWriteTimeUtc(ssh_key_path) < File.GetLastWriteTimeUtc(cur_ppk_path)) {
         if (Program.s_runningOnMac || Program.s_runningOnLinux) {
-          File.Copy(cur_ppk_path, ssh_key_path);
+          File.Copy(cur_ppk_path, ssh_key_path, true);
         } else {
           sb.Clear();
           Console.WriteLine("Get private key");

@@ -17,6 +17,14 @@ fi
 chown -R "$user:" "$home/.ssh"
 chmod 700 "$home/.ssh"
 mkdir -p /etc/ssh/sshd_config.d /run/sshd
-printf 'ListenAddress 127.0.0.1\nPort 22\nPasswordAuthentication yes\nKbdInteractiveAuthentication yes\nPermitUserEnvironment yes\n' > /etc/ssh/sshd_config.d/igor.conf
+conf='ListenAddress 127.0.0.1\nPort 22\nPasswordAuthentication yes\nKbdInteractiveAuthentication yes\nPermitUserEnvironment yes\n'
+changed=no
+[ "$(cat /etc/ssh/sshd_config.d/igor.conf 2>/dev/null)" = "$(printf "$conf")" ] || { printf "$conf" > /etc/ssh/sshd_config.d/igor.conf; changed=yes; }
 ssh-keygen -A >/dev/null
-pgrep -x sshd >/dev/null || /usr/sbin/sshd
+# an sshd that runs (e.g. started by the package's install) re-reads its settings when they changed
+pid=$(cat /run/sshd.pid 2>/dev/null || true)
+if [ -n "$pid" ] && kill -0 "$pid" 2>/dev/null; then
+    [ $changed = no ] || kill -HUP "$pid"
+else
+    /usr/sbin/sshd
+fi
