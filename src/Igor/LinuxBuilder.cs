@@ -837,9 +837,7 @@ namespace Igor
                 string validProjectName = Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string);
                 string tempOutputFolder2 = Path.GetDirectoryName(BuildEnv.GetVariable("compile_output_file_name"));
                 string packageFolder = Path.Combine(tempOutputFolder2, "package");
-                // File.Exists is false for a directory, so an existing package folder is not
-                // cleared by this test.
-                if (File.Exists(packageFolder))
+                if (Directory.Exists(packageFolder))
                 {
                     Utils.DeleteFiles(packageFolder);
                 }

@@ -65,11 +65,13 @@ namespace Igor.Tests
         }
 
         [Fact]
-        public void Package_CopiesTheZipBack()
+        public void Package_TwiceCopiesTheZipBack()
         {
             var igor = new IgorProcess("remote-package");
             string zip = igor.InWork("Example.zip");
             Remote(igor, "Package", out string output).ShouldBe(0, output);
+            File.Delete(zip);
+            Remote(igor, "Package", out output).ShouldBe(0, output);
             Assert.Contains("Manifest: " + zip, output);
             using ZipArchive archive = ZipFile.OpenRead(zip);
             Assert.NotNull(archive.GetEntry("Example"));
