@@ -852,7 +852,7 @@ namespace Igor
                 // copy the runner into place and rename the zip to the project name
                 if (Program.Runtime == "YYC")
                 {
-                    pscp_from(LinuxPathCombine(workdir, projectName), Path.Combine(packageFolder, projectName));
+                    pscp_from(LinuxPathCombine(workdir, projectName), Path.Combine(packageFolder, validProjectName));
                 }
                 else
                 {
