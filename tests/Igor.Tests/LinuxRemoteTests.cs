@@ -6,7 +6,8 @@ namespace Igor.Tests
 {
     /// <summary>
     /// The linux target on a remote machine (RealSSH): the example's device "remote" names the real sshd on this
-    /// machine and this checkout's login user, whose PATH puts the stand-in ARM uname first.
+    /// machine and this checkout's login user, whose PATH puts the stand-in x86_64 uname first (the AppImage branch:
+    /// unshare and chroot run as that user, not as root).
     /// </summary>
     public class LinuxRemoteTests : IClassFixture<LinuxRemoteTests.Sshd>
     {
@@ -20,7 +21,7 @@ namespace Igor.Tests
                 var igor = new IgorProcess("sshd");
                 JsonNode remote = JsonNode.Parse(File.ReadAllText(igor.InWork("devices.json")))["linux"]["remote"];
                 string user = (string)remote["username"];
-                string path = Path.Combine(IgorProcess.Stubs, "bin") + ":" + Path.Combine(IgorProcess.Stubs, "arch", "aarch64");
+                string path = Path.Combine(IgorProcess.Stubs, "bin") + ":" + Path.Combine(IgorProcess.Stubs, "arch", "x86_64");
                 IgorProcess.Run("bash", new[] { Path.Combine(IgorProcess.Stubs, "sshd", "start.sh"), user, (string)remote["password"], path }, IgorProcess.Root, null, out string output).ShouldBe(0, output);
                 IgorProcess.Run("getent", new[] { "passwd", user }, IgorProcess.Root, null, out output).ShouldBe(0, output);
                 Home = output.Trim().Split(':')[5];
