@@ -194,7 +194,7 @@ namespace Igor
 		/// Tells the IDE that runs this program to attach its debugger to the game at
 		/// _host:debuggerPort with the given .yydebug file.
 		/// </summary>
-		public static void LaunchIDEDebugger(string _host, string _yydebugFile, bool _needFile = true)
+		public static void LaunchIDEDebugger(string _host, string _yydebugFile, bool _needFile = false)
 		{
 			if (_needFile && !File.Exists(_yydebugFile))
 			{
@@ -338,6 +338,28 @@ namespace Igor
 			};
 			_actualPort = port;
 			return process;
+		}
+
+		/// <summary>
+		/// The path without surrounding blanks and trailing separators.
+		/// </summary>
+		public static string TrimDirectoryPath(string _path)
+		{
+			string path = _path.Trim();
+			while (path.Length > 1 && (path.EndsWith("/") || path.EndsWith("\\")))
+			{
+				path = path.Substring(0, path.Length - 1);
+			}
+			return path;
+		}
+
+		/// <summary>
+		/// Moves the file to _dst, making _dst's folder first and replacing a file there.
+		/// </summary>
+		public static void Move(string _src, string _dst)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(_dst));
+			File.Move(_src, _dst, true);
 		}
 	}
 }
