@@ -1,11 +1,11 @@
 #!/bin/bash
 # Makes what the example needs and git does not keep: the runner zips of the stand-in runtime, the
-# game's icon, and the build-variables file with this checkout's paths under example/work/
-# (or under $1 when given).
+# game's icon, and the build-variables, macros and devices files with this checkout's paths and the user
+# folder (SSH keys) under example/work/ (or under $1 when given).
 set -e
 root="$(cd "$(dirname "$0")/.." && pwd)"
 work="${1:-$root/example/work}"
-mkdir -p "$work/temp"
+mkdir -p "$work/temp" "$work/user"
 work="$(cd "$work" && pwd)"
 # the SSH login users of this checkout (stubs/sshd/start.sh makes them): the remote Linux machine and the stand-in Mac
 id=$(printf %s "$root" | md5sum | cut -c1-6)
@@ -33,7 +33,7 @@ if [ ! "$lib/libkernel32.dll.so" -nt "$root/stubs/winuwp/kernel32.c" ]; then
     mkdir -p "$lib" && gcc -shared -fPIC -O2 -o "$lib/libkernel32.dll.so" "$root/stubs/winuwp/kernel32.c" -lcrypto && ln -sf libkernel32.dll.so "$lib/libKernel32.Dll.so"
 fi
 mkdir -p "$work/cache/Example_cache" && cp "$root/example/winuwp-package-options.json" "$work/cache/Example_cache/PackageOptions.json"
-for f in variables.json macros.json ps4-devkit.json preferences.json; do
+for f in variables.json macros.json devices.json ps4-devkit.json preferences.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
 # the stand-in Target Manager's targets: the devkit of this work folder
