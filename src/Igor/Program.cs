@@ -83,6 +83,14 @@ namespace Igor
 					}
 				}
 			}
+
+			/// <summary>
+			/// Reports the error lines of a whole file, e.g. a runner's log; a missing file has none.
+			/// </summary>
+			public void ParseFile(string _path)
+			{
+				if (File.Exists(_path)) ParseChunk(File.ReadAllText(_path) + "\n");
+			}
 		}
 
 		/// <summary>
@@ -144,6 +152,9 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kMac:
+					_buildOptions = () => MacBuilder.GetMacBuildOptions(Config, Runtime);
+					return typeof(MacBuilder);
 			}
 			_buildOptions = null;
 			return null;
@@ -293,6 +304,44 @@ namespace Igor
 			}
 			string output = BuildEnv.HasVariable("compile_output_file_name") ? BuildEnv.GetVariable("compile_output_file_name") : "";
 			CommonBuildOptions = "/of=\"" + output + "\" /cd=\"" + cache + "\"";
+		}
+
+		/// <summary>
+		/// Copies the native code of each project extension whose .yy names a folder on the Mac
+		/// (macSourceDir) into the Xcode project on the Mac, under &lt;bundle&gt;/Extensions/&lt;name&gt;.
+		/// </summary>
+		public static void HandleMacOsExtensions(string _remoteDir, string _bundleName)
+		{
+			CopyExtensionSourcesOnMac("macSourceDir", _remoteDir, _bundleName);
+		}
+
+		/// <summary>
+		/// HandleMacOsExtensions for iOS: the extensions' iosSourceDir folders.
+		/// </summary>
+		public static void HandleiOSExtensions(string _remoteDir, string _bundleName)
+		{
+			CopyExtensionSourcesOnMac("iosSourceDir", _remoteDir, _bundleName);
+		}
+
+		/// <summary>
+		/// HandleMacOsExtensions for tvOS: the extensions' tvosSourceDir folders.
+		/// </summary>
+		public static void HandleTvOSExtensions(string _remoteDir, string _bundleName)
+		{
+			CopyExtensionSourcesOnMac("tvosSourceDir", _remoteDir, _bundleName);
+		}
+
+		private static void CopyExtensionSourcesOnMac(string _sourceKey, string _remoteDir, string _bundleName)
+		{
+			foreach (GMExtension ext in GameOptions.Extensions)
+			{
+				YYDictionary<string, object> yy = BuildEnv.GetJsonOptions(Path.Combine(ext.ExtensionDir, ext.Name + ".yy"));
+				string source = yy.ContainsKey(_sourceKey) ? yy[_sourceKey] as string : null;
+				if (string.IsNullOrWhiteSpace(source)) continue;
+				string dest = _remoteDir + "/" + _bundleName + "/" + _bundleName + "/Extensions/" + ext.Name;
+				Console.WriteLine("Extension " + ext.Name + ": " + source + " -> " + dest);
+				SSH.s_putty.plink("mkdir -p " + Utils.BashEscapeString(dest) + " && cp -R " + Utils.BashEscapeString(source) + "/. " + Utils.BashEscapeString(dest), true);
+			}
 		}
 	}
 }

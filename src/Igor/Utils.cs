@@ -13,11 +13,23 @@ namespace Igor
 	static class Utils
 	{
 		/// <summary>
-		/// One POSIX shell word in single quotes, so it can be joined to more text.
+		/// One POSIX shell word that can be joined to more text: a backslash goes before each
+		/// character other than a letter, a digit or one of _ . / - + , :, so a plain path comes back
+		/// unchanged (it is also used inside double quotes and as an scp path) and a leading ~ still
+		/// expands.
 		/// </summary>
 		public static string BashEscapeString(string _text)
 		{
-			return "'" + _text.Replace("'", "'\\''") + "'";
+			if (_text.Length == 0) return "''";
+			StringBuilder sb = new StringBuilder();
+			for (int i = 0; i < _text.Length; i++)
+			{
+				char c = _text[i];
+				if (c == '\n') sb.Append("'\n'");
+				else if (char.IsLetterOrDigit(c) || "_./-+,:".IndexOf(c) >= 0 || (c == '~' && i == 0)) sb.Append(c);
+				else sb.Append('\\').Append(c);
+			}
+			return sb.ToString();
 		}
 
 		/// <summary>
@@ -259,6 +271,25 @@ namespace Igor
 				if (!File.ReadAllBytes(file).Contains((byte)0))
 				{
 					FileExpandEnvironmentVariables(file, _vars);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Deletes the file, retrying for up to five seconds while another process still holds it.
+		/// </summary>
+		public static void WaitAndDeleteFile(string _file)
+		{
+			for (int i = 0; ; i++)
+			{
+				try
+				{
+					File.Delete(_file);
+					return;
+				}
+				catch (IOException) when (i < 50)
+				{
+					System.Threading.Thread.Sleep(100);
 				}
 			}
 		}
