@@ -15,9 +15,22 @@ for d in . arm64 armv7; do
     mkdir -p "$rt/$d"
     (cd "$rt" && rm -f "$d/runner.zip" && zip -q -j "$d/runner.zip" runner && echo "runner map" > runner.map && zip -q -j "$d/runner.zip" runner.map && rm runner.map)
 done
+# the stand-in Mac runtime's disk images (a disk image here is a zip), named as the Mac code asks for them
+mac="$root/stubs/runtime/mac"
+runner_dmg=$(grep -o 'Mac-[A-Za-z]*Runner-Release\.dmg' "$root/src/Igor/MacUtils.cs" | head -1)
+runner_app=$(grep -o '/[A-Za-z]* Runner\.app' "$root/src/Igor/MacUtils.cs" | head -1 | cut -c2-)
+mkdmg() { # <image> <app> <executable name> <executable>
+    local tmp; tmp=$(mktemp -d)
+    mkdir -p "$tmp/$2/Contents/MacOS" && cp -p "$4" "$tmp/$2/Contents/MacOS/$3"
+    (cd "$tmp" && rm -f "$mac/$1" && zip -qryXD "$mac/$1" "$2")
+    rm -rf "$tmp"
+}
+mkdmg "$runner_dmg" "$runner_app" Mac_Runner "$mac/runner"
+mkdmg Application-Oven-1.0.dmg "Application Oven.app" "Application Oven" "$mac/app-oven"
+mkdir -p "$work/user"
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
-for f in variables.json macros.json; do
+for f in variables.json macros.json mac-target.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
 echo "$work/variables.json"

@@ -1,0 +1,1 @@
+install_dmg.sh

@@ -1,0 +1,1 @@
+-- Stand-in for the runtime's create-dmg Finder layout script; the stand-in create-dmg lays the volume out itself.
