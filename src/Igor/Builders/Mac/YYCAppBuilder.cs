@@ -103,7 +103,7 @@ namespace Igor.Builders.Mac
 
 		void PackageXcodeDirectory()
 		{
-			SSH.s_putty.pscp(ProjectDirectory + "/", RemoteInstallDirectory + "/" + ProjectName + "FromPC/");
+			SSH.s_putty.pscp(ProjectDirectory + "/", RemoteInstallDirectory + "/" + ProjectName + "FromPC/", true);
 			// The icon is written into the FromPC tree, so it must be created before the rsync
 			// below carries that tree into the build tree.
 			PackageIcon();
