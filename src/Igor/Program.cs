@@ -308,7 +308,8 @@ namespace Igor
 
 		/// <summary>
 		/// Copies the native code of each project extension whose .yy names a folder on the Mac
-		/// (macSourceDir) into the Xcode project on the Mac, under &lt;bundle&gt;/Extensions/&lt;name&gt;.
+		/// (macSourceDir) into the sources of the Xcode project there:
+		/// &lt;dir&gt;/&lt;bundle&gt;/&lt;bundle&gt;/Extensions/&lt;name&gt;.
 		/// </summary>
 		public static void HandleMacOsExtensions(string _remoteDir, string _bundleName)
 		{
