@@ -5,7 +5,7 @@
 set -e
 root="$(cd "$(dirname "$0")/.." && pwd)"
 work="${1:-$root/example/work}"
-mkdir -p "$work"
+mkdir -p "$work/temp"
 work="$(cd "$work" && pwd)"
 # the SSH login users of this checkout (stubs/sshd/start.sh makes them): the remote Linux machine and the stand-in Mac
 id=$(printf %s "$root" | md5sum | cut -c1-6)
@@ -28,9 +28,13 @@ mkdmg() { # <image> <app> <executable name> <executable>
 mkdmg "$runner_dmg" "$runner_app" Mac_Runner "$mac/runner"
 mkdmg Application-Oven-1.0.dmg "Application Oven.app" "Application Oven" "$mac/app-oven"
 mkdir -p "$work/user"
+# the Android keystore named by the preferences (the stand-in Gradle only needs it to exist)
+[ -f "$work/android.keystore" ] || head -c 256 /dev/urandom > "$work/android.keystore"
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
-for f in variables.json macros.json mac-target.json; do
+for f in variables.json macros.json ps4-devkit.json preferences.json mac-target.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
+# the stand-in Target Manager's targets: the devkit of this work folder
+cp "$work/ps4-devkit.json" "$root/stubs/ps4-sdk/tools/Tools/Target Manager Server/targets.json"
 echo "$work/variables.json"
