@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
-using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Igor.Tests
@@ -37,15 +36,6 @@ namespace Igor.Tests
             var igor = new IgorProcess("mac-" + name);
             igor.Set("targetOptions", igor.InWork("mac-target.json"));
             return igor;
-        }
-
-        /// <summary>The example's platform options with these changed, as the run's platformConfig.</summary>
-        private static void Options(IgorProcess igor, params (string Key, JsonNode Value)[] changes)
-        {
-            JsonObject options = JsonNode.Parse(File.ReadAllText(Path.Combine(IgorProcess.Root, "example", "platform.json"))).AsObject();
-            foreach (var (key, value) in changes) options[key] = value;
-            File.WriteAllText(igor.InWork("platform.json"), options.ToJsonString());
-            igor.Set("platformConfig", igor.InWork("platform.json"));
         }
 
         /// <summary>
@@ -177,7 +167,7 @@ namespace Igor.Tests
         public void PackageZip_SignsWithTheSigningIdentity()
         {
             var igor = Mac("package-sign");
-            Options(igor, ("option_mac_signing_identity", "Developer ID Application: Example"));
+            Ps4Tests.SetPlatformOption(igor, "option_mac_signing_identity", "Developer ID Application: Example");
             Shell("mkdir -p " + MacHome + "/Library/Keychains && echo 'Developer ID Application: Example' > " + MacHome + "/Library/Keychains/identities && chown -R " + MacUser + ": " + MacHome + "/Library");
             igor.Igor("mac", "PackageZip", out string output, "-runtime=YYC").ShouldBe(0, output);
             using ZipArchive zip = ZipFile.OpenRead(igor.InWork("Example.zip"));
@@ -189,7 +179,7 @@ namespace Igor.Tests
         public void PackageZip_UnknownSigningIdentityFails()
         {
             var igor = Mac("package-sign-unknown");
-            Options(igor, ("option_mac_signing_identity", "Nobody"));
+            Ps4Tests.SetPlatformOption(igor, "option_mac_signing_identity", "Nobody");
             igor.Igor("mac", "PackageZip", out string output).ShouldBe(1, output);
             Assert.Contains("Could not find matching certificate for Nobody", output);
             Assert.False(File.Exists(igor.InWork("Example.zip")), output);
@@ -199,7 +189,7 @@ namespace Igor.Tests
         public void Constructor_AppStoreYYCWithoutTeamIdIsRefused()
         {
             var igor = Mac("app-store");
-            Options(igor, ("option_mac_build_app_store", true));
+            Ps4Tests.SetPlatformOption(igor, "option_mac_build_app_store", true);
             igor.Igor("mac", "Compile", out string output, "-runtime=YYC").ShouldBe(1, output);
             Assert.Contains("'Mac App Store' YYC builds require", output);
         }

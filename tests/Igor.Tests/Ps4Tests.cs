@@ -18,7 +18,7 @@ namespace Igor.Tests
         }
 
         /// <summary>The example's platform options with one changed, as the build's platformConfig.</summary>
-        private static void SetPlatformOption(IgorProcess igor, string key, JsonNode value)
+        internal static void SetPlatformOption(IgorProcess igor, string key, JsonNode value)
         {
             JsonObject options = JsonNode.Parse(File.ReadAllText(Path.Combine(IgorProcess.Root, "example", "platform.json"))).AsObject();
             options[key] = value;
