@@ -1,24 +1,22 @@
-using System;
-
 namespace Igor
 {
 	/// <summary>
-	/// Splits a version option such as "1.2.3.4" into its parts.
+	/// Reads the version numbers of a platform's version option.
 	/// </summary>
 	static class VersionNumUtil
 	{
 		/// <summary>
-		/// major, minor, build and revision of a dotted version; a part that is missing (or a null
-		/// version) is "0".
+		/// Splits "major.minor.build.revision" into those four keys, each a string of digits; a part
+		/// that is missing or empty is "0".
 		/// </summary>
 		public static YYDictionary<string, object> GetVersionDictionary(string _version)
 		{
 			string[] parts = (_version ?? "").Split('.');
-			string[] keys = { "major", "minor", "build", "revision" };
+			string[] names = { "major", "minor", "build", "revision" };
 			YYDictionary<string, object> result = new YYDictionary<string, object>();
-			for (int i = 0; i < keys.Length; i++)
+			for (int i = 0; i < names.Length; i++)
 			{
-				result[keys[i]] = (i < parts.Length && parts[i].Trim() != "") ? parts[i].Trim() : "0";
+				result[names[i]] = i < parts.Length && parts[i] != "" ? parts[i] : "0";
 			}
 			return result;
 		}
