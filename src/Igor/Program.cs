@@ -144,6 +144,12 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kIOS:
+					_buildOptions = () => iOSBuilder.GetiOSBuildOptions(Config, Runtime);
+					return typeof(iOSBuilder);
+				case Modules.kTVOS:
+					_buildOptions = () => tvOSBuilder.GettvOSBuildOptions(Config, Runtime);
+					return typeof(tvOSBuilder);
 			}
 			_buildOptions = null;
 			return null;
@@ -205,7 +211,7 @@ namespace Igor
 				Console.Error.WriteLine(IDEErrorString + "unknown platform " + positional[0]);
 				return 1;
 			}
-			MethodInfo verb = builderType.GetMethods(BindingFlags.Public | BindingFlags.Instance)
+			MethodInfo verb = builderType.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
 				.FirstOrDefault(m => m.GetParameters().Length == 0 && m.ReturnType == typeof(void) && m.DeclaringType != typeof(object)
 					&& string.Equals(m.Name, positional[1], StringComparison.OrdinalIgnoreCase));
 			if (verb == null)

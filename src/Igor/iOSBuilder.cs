@@ -1244,10 +1244,7 @@ namespace Igor
                         YYDictionary<string, object> device_info = new YYDictionary<string, object>();
 
                         Match match = DeviceInformationPattern.Match(t.Trim());
-                        // Regex.Match never returns null, so a line that does not match is not
-                        // skipped. It is written with empty name and UDID instead. A useful check
-                        // is match.Success.
-                        if (match == null)
+                        if (!match.Success)
                             continue;
 
                         string displayName = match.Groups["displayName"].Value.Trim();

@@ -172,7 +172,7 @@ namespace Igor
                 .Replace(")", "_");
             remote_install_path = remote_install_path + "/" + TVOS_OUTPUT_MONIKER;
             string workingFolder = remote_install_path;
-            MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "mkdir -p " + workingFolder, suppressLog: true);
+            MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "mkdir -p " + workingFolder, true);
 
             if (!BuildEnv.HasVariable("targetDevice"))
                 return;
