@@ -30,7 +30,7 @@ mkdmg Application-Oven-1.0.dmg "Application Oven.app" "Application Oven" "$mac/a
 mkdir -p "$work/user"
 # a 1x1 PNG
 echo iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg== | base64 -d > "$root/example/game/icon.png"
-for f in variables.json macros.json mac-target.json; do
+for f in variables.json macros.json mac-target.json ios-target.json tvos-target.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
 echo "$work/variables.json"
