@@ -1636,7 +1636,7 @@ namespace Igor
                     {
                         cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; " +
                                                                     "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
-                                                                    "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
+                                                                    "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " + (_podfilePresent ? "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " : "") +
                                                                     "-xcconfig \"" + Utils.BashEscapeString(output_dir) + "/" + projectName + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                     "-scheme " + projectName + " " + command, out shellStream);
 

@@ -916,7 +916,7 @@ namespace Igor
                                     "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " +
                                     Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName + "/" + MacUtils.s_ProjectName + ".xcworkspace") + " " +
                                     "-sdk iphoneos -allowProvisioningUpdates -xcconfig " +
-                                    "\"" + Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName) + "/" + MacUtils.s_ProjectName + "/__yy_certificate.xcconfig" + "\" " +
+                                    "\"" + Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName) + "/__yy_certificate.xcconfig" + "\" " +
                                     "-scheme " +
                                     MacUtils.s_ProjectName + " archive ; ", out reader);
                 XCodeOutputReader xor = new XCodeOutputReader(reader, their_results);

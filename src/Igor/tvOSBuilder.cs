@@ -612,7 +612,7 @@ namespace Igor
             SSH.s_putty.pscp(full_src_path + "/", expandedOutputPath + "/" + tvos_project_name + "FromPC/", true);
             RemoteBuildStep(expandedOutputPath + "/" + tvos_project_name + "FromPC/");
 
-            SSH.s_putty.plink("rsync -c -r -l " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "FromPC/ " + Utils.BashEscapeString(expandedOutputPath), true);
+            SSH.s_putty.plink("rsync -c -r -l " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "FromPC/ " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name, true);
 
             // cocoapods prefers xcworkspace
             if (isCocoaPods == false)
@@ -623,16 +623,16 @@ namespace Igor
                     // The loop waits until Xcode has created the xcuserdata folder, which shows
                     // the project has opened, before building. It waits forever if that folder
                     // never appears.
-                    SSH.s_putty.plink("cd " + Utils.BashEscapeString(expandedOutputPath) + "; open " + tvos_project_name + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
+                    SSH.s_putty.plink("cd " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "; open " + tvos_project_name + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "/" + tvos_project_name + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                 }
                 else
                 {
-                    SSH.s_putty.plink("cd " + Utils.BashEscapeString(expandedOutputPath) + "; open -a \"" + developerPath + "\" " + tvos_project_name + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
+                    SSH.s_putty.plink("cd " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "; open -a \"" + developerPath + "\" " + tvos_project_name + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "/" + tvos_project_name + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                 }
                 if (m_suppressBuild)
                 {
                     // Open in Xcode then build
-                    SSH.s_putty.plink("cd " + Utils.BashEscapeString(expandedOutputPath) + "; open " + tvos_project_name + ".xcodeproj; ", true);
+                    SSH.s_putty.plink("cd " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "; open " + tvos_project_name + ".xcodeproj; ", true);
                 }
                 else
                 {
@@ -641,8 +641,8 @@ namespace Igor
                     ISSHAsyncResult asyncResult;
                     // The keychain is unlocked within the same shell session, because signing over
                     // SSH runs without a logged-in user session.
-                    asyncResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(expandedOutputPath) + "; security unlock-keychain -p " + ShellQuote(password) + ";"
-                        + "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -sdk appletvos -xcconfig \"" + Utils.BashEscapeString(expandedOutputPath) + "/__yy_certificate.xcconfig\" -scheme " + tvos_project_name + " archive ; ", out stdout);
+                    asyncResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "; security unlock-keychain -p " + ShellQuote(password) + ";"
+                        + "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -sdk appletvos -xcconfig \"" + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "/__yy_certificate.xcconfig\" -scheme " + tvos_project_name + " archive ; ", out stdout);
 
                     var reader = new XCodeOutputReader(stdout, asyncResult);
                     reader.Process(Console.Out);
@@ -793,7 +793,7 @@ namespace Igor
                 ISSHAsyncResult asyncResult;
                 asyncResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/; " +
                     (String.IsNullOrWhiteSpace(password) ? "" : ("security unlock-keychain -p " + ShellQuote(password) + ";")) +
-                    "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName + "/" + MacUtils.s_ProjectName + ".xcworkspace") + " -sdk appletvos -allowProvisioningUpdates -xcconfig \"" + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/" + MacUtils.s_ProjectName + "/__yy_certificate.xcconfig\" -scheme " + MacUtils.s_ProjectName + " archive ; ", out stdout);
+                    "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName + "/" + MacUtils.s_ProjectName + ".xcworkspace") + " -sdk appletvos -allowProvisioningUpdates -xcconfig \"" + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/__yy_certificate.xcconfig\" -scheme " + MacUtils.s_ProjectName + " archive ; ", out stdout);
 
                 var reader = new XCodeOutputReader(stdout, asyncResult);
                 reader.Process(Console.Out);
@@ -846,15 +846,15 @@ namespace Igor
 
             if (m_suppressBuild)
             {
-                SSH.s_putty.plink("cd " + Utils.BashEscapeString(expandedOutputPath) + "; open " + tvos_project_name + ".xcworkspace; ", true);
+                SSH.s_putty.plink("cd " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "; open " + tvos_project_name + ".xcworkspace; ", true);
             }
             else
             {
                 StreamReader stdout = null;
                 ISSHAsyncResult asyncResult;
-                asyncResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(expandedOutputPath) + "; "
+                asyncResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "; "
                     + "security unlock-keychain -p " + ShellQuote(password) + "; "
-                    + "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " + Utils.BashEscapeString(expandedOutputPath + "/" + tvos_project_name + ".xcworkspace") + " -sdk appletvos"
+                    + "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " + Utils.BashEscapeString(expandedOutputPath + "/" + tvos_project_name + "/" + tvos_project_name + ".xcworkspace") + " -sdk appletvos"
                     + " -xcconfig \"" + Utils.BashEscapeString(expandedOutputPath) + "/" + tvos_project_name + "/__yy_certificate.xcconfig\" -scheme " + tvos_project_name + " archive ; ", out stdout);
 
                 var reader = new XCodeOutputReader(stdout, asyncResult);
