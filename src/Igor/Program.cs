@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Igor
 {
@@ -152,6 +153,18 @@ namespace Igor
 				case Modules.kLinux:
 					_buildOptions = () => LinuxBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(LinuxBuilder);
+				case Modules.kHTML5:
+					_buildOptions = () => HTML5Builder.GetBuildOptions(Config);
+					return typeof(HTML5Builder);
+				case Modules.kPS4:
+					_buildOptions = () => PS4Builder.GetBuildOptions(Config, Runtime);
+					return typeof(PS4Builder);
+				case Modules.kAndroid:
+					_buildOptions = () => AndroidBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(AndroidBuilder);
+				case Modules.kAmazonFire:
+					_buildOptions = () => AmazonFireBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(AmazonFireBuilder);
 				case Modules.kMac:
 					_buildOptions = () => MacBuilder.GetMacBuildOptions(Config, Runtime);
 					return typeof(MacBuilder);
@@ -313,8 +326,48 @@ namespace Igor
 		}
 
 		/// <summary>
+		/// Adds the code that the project's extensions inject into the HTML5 index page: each
+		/// &lt;TAG&gt;text&lt;/TAG&gt; of an extension's HTML5CodeInjection is appended to _env[TAG].
+		/// </summary>
+		public static void HandleHTML5Extensions(YYDictionary<string, string> _env)
+		{
+			foreach (GMExtension ext in GameOptions.Extensions)
+			{
+				YYDictionary<string, object> yy = BuildEnv.GetJsonOptions(Path.Combine(ext.ExtensionDir, ext.Name + ".yy"));
+				string code = yy.ContainsKey("HTML5CodeInjection") ? yy["HTML5CodeInjection"] as string : null;
+				foreach (Match match in Regex.Matches(code ?? "", @"<(\w+)>(.*?)</\1>", RegexOptions.Singleline))
+				{
+					string tag = match.Groups[1].Value;
+					_env[tag] = (_env.ContainsKey(tag) ? _env[tag] + "\n" : "") + match.Groups[2].Value.Trim();
+				}
+			}
+		}
+
+		/// <summary>
+		/// Prints how long this run took, from the start of the process to the game's end.
+		/// </summary>
+		public static void WriteTimingStats()
+		{
+			Console.WriteLine("Total time: {0:F2}s", (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds);
+		}
+
+		/// <summary>
+		/// Stops the build with the message when a configured path is not an existing folder, or,
+		/// with _fileAllowed, not an existing file or folder.
+		/// </summary>
+		public static void CheckPath(string _path, string _message, bool _fileAllowed = false)
+		{
+			if (string.IsNullOrEmpty(_path) || !(Directory.Exists(_path) || (_fileAllowed && File.Exists(_path))))
+			{
+				Console.Error.WriteLine(IDEErrorString + _message + ": \"" + _path + "\"");
+				Exit(1);
+			}
+		}
+
+		/// <summary>
 		/// Copies the native code of each project extension whose .yy names a folder on the Mac
-		/// (macSourceDir) into the Xcode project on the Mac, under &lt;bundle&gt;/Extensions/&lt;name&gt;.
+		/// (macSourceDir) into the sources of the Xcode project there:
+		/// &lt;dir&gt;/&lt;bundle&gt;/&lt;bundle&gt;/Extensions/&lt;name&gt;.
 		/// </summary>
 		public static void HandleMacOsExtensions(string _remoteDir, string _bundleName)
 		{

@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace Igor
 {
@@ -200,7 +206,7 @@ namespace Igor
 		/// Tells the IDE that runs this program to attach its debugger to the game at
 		/// _host:debuggerPort with the given .yydebug file.
 		/// </summary>
-		public static void LaunchIDEDebugger(string _host, string _yydebugFile, bool _needFile = true)
+		public static void LaunchIDEDebugger(string _host, string _yydebugFile, bool _needFile = false)
 		{
 			if (_needFile && !File.Exists(_yydebugFile))
 			{
@@ -272,6 +278,113 @@ namespace Igor
 				{
 					FileExpandEnvironmentVariables(file, _vars);
 				}
+			}
+		}
+
+		/// <summary>
+		/// Copies each entry of _src into _env as _prefix + key = the value's text.
+		/// </summary>
+		public static void AddDictionaryToEnv(YYDictionary<string, string> _env, YYDictionary<string, object> _src, string _prefix)
+		{
+			foreach (var pair in _src)
+			{
+				_env[_prefix + pair.Key] = Convert.ToString(pair.Value, CultureInfo.InvariantCulture);
+			}
+		}
+
+		/// <summary>
+		/// Adds each option of the project's extensions as YYEXTOPT_&lt;extension&gt;_&lt;option&gt; = value.
+		/// </summary>
+		public static void AddExtensionDataToEnv(YYDictionary<string, string> _env)
+		{
+			List<string> lines = new List<string>();
+			Program.GameOptions.ProcessExtensionOptions(ref lines);
+			string extension = "";
+			foreach (string line in lines)
+			{
+				int eq = line.IndexOf('=');
+				if (line.StartsWith("[")) extension = line.Trim('[', ']');
+				else _env["YYEXTOPT_" + extension + "_" + line.Substring(0, eq)] = line.Substring(eq + 1);
+			}
+		}
+
+		/// <summary>
+		/// Starts the runtime's web server on _folder and returns it once it listens. The port "0"
+		/// lets the server choose; the port it listens on comes back in _actualPort. Loopback is
+		/// always allowed besides _allowedIps (addresses or subnets joined with ';'). The server is
+		/// stopped when this program ends.
+		/// </summary>
+		public static Process RunWebServer(string _folder, string _port, string _allowedIps, bool _enableDebugProxy, ref int _actualPort)
+		{
+			string server = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "html5", OperatingSystem.IsWindows() ? "GMWebServer.exe" : "GMWebServer");
+			string allowed = string.Join(";", new[] { IPAddress.Loopback.ToString(), IPAddress.IPv6Loopback.ToString(), _allowedIps }.Where(s => !string.IsNullOrEmpty(s)));
+			string args = "-root " + BashEscapeString(_folder) + " -port " + BashEscapeString(_port) + " -allow " + BashEscapeString(allowed) + (_enableDebugProxy ? " -debugproxy" : "");
+			int port = -1;
+			ManualResetEventSlim listening = new ManualResetEventSlim();
+			Process process = Command.ExecuteCommandASync(server, args, (line, isError) =>
+			{
+				Match match = Regex.Match(line ?? "", @"^Listening on port (\d+)");
+				if (match.Success)
+				{
+					port = int.Parse(match.Groups[1].Value);
+					listening.Set();
+				}
+				else if (line != null)
+				{
+					Console.WriteLine(line);
+				}
+			});
+			Stopwatch started = Stopwatch.StartNew();
+			while (!listening.Wait(100))
+			{
+				if (process.HasExited || started.Elapsed.TotalSeconds > Program.Timeout)
+				{
+					if (!process.HasExited) process.Kill(true);
+					throw new Exception("GMWebServer.exe did not start successfully");
+				}
+			}
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+			{
+				if (!process.HasExited) process.Kill(true);
+				process.WaitForExit();
+			};
+			_actualPort = port;
+			return process;
+		}
+
+		/// <summary>
+		/// The path without surrounding blanks and trailing separators.
+		/// </summary>
+		public static string TrimDirectoryPath(string _path)
+		{
+			string path = _path.Trim();
+			while (path.Length > 1 && (path.EndsWith("/") || path.EndsWith("\\")))
+			{
+				path = path.Substring(0, path.Length - 1);
+			}
+			return path;
+		}
+
+		/// <summary>
+		/// Moves the file to _dst, making _dst's folder first and replacing a file there.
+		/// </summary>
+		public static void Move(string _src, string _dst)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(_dst));
+			File.Move(_src, _dst, true);
+		}
+
+		/// <summary>
+		/// Copies the folder's tree (the files matching _filter, all when it is empty) over _dst,
+		/// with each space in a file or folder name made '_'.
+		/// </summary>
+		public static void CopyDirectorySpaceToUnderbar(string _src, string _dst, string _filter)
+		{
+			foreach (string file in Directory.GetFiles(_src, string.IsNullOrEmpty(_filter) ? "*" : _filter, SearchOption.AllDirectories))
+			{
+				string target = Path.Combine(_dst, Path.GetRelativePath(_src, file).Replace(' ', '_'));
+				Directory.CreateDirectory(Path.GetDirectoryName(target));
+				File.Copy(file, target, true);
 			}
 		}
 
