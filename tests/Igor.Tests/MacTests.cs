@@ -12,8 +12,8 @@ namespace Igor.Tests
     /// </summary>
     public class MacTests
     {
-        private static readonly string MacUser = StartMac();
-        private static readonly string MacHome = Shell("getent passwd " + MacUser + " | cut -d: -f6");
+        internal static readonly string MacUser = StartMac();
+        internal static readonly string MacHome = Shell("getent passwd " + MacUser + " | cut -d: -f6");
         private static readonly string MacGame = Path.Combine(MacHome, "igor-mac", "GM_MAC", "Example");
 
         private static string StartMac()
@@ -22,7 +22,7 @@ namespace Igor.Tests
             return output.Trim().Split('\n').Last();
         }
 
-        private static string Shell(string command)
+        internal static string Shell(string command)
         {
             IgorProcess.Run("bash", new[] { "-c", command }, "/", null, out string output).ShouldBe(0, output);
             return output.Trim();
