@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -165,6 +166,12 @@ namespace Igor
 				case Modules.kAmazonFire:
 					_buildOptions = () => AmazonFireBuilder.GetBuildOptions(Config, Runtime);
 					return typeof(AmazonFireBuilder);
+				case Modules.kSwitch:
+					_buildOptions = () => SwitchBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(SwitchBuilder);
+				case Modules.kWindowsUWP:
+					_buildOptions = () => WinUWPBuilder.GetBuildOptions(Config, Runtime);
+					return typeof(WinUWPBuilder);
 				case Modules.kMac:
 					_buildOptions = () => MacBuilder.GetMacBuildOptions(Config, Runtime);
 					return typeof(MacBuilder);
@@ -361,6 +368,36 @@ namespace Igor
 			{
 				Console.Error.WriteLine(IDEErrorString + _message + ": \"" + _path + "\"");
 				Exit(1);
+			}
+		}
+
+		/// <summary>
+		/// Hands a file over: with _local it is moved into the folder _dest on this machine;
+		/// otherwise _dest is the address of the device and the file stays where it
+		/// is for the debugger that attaches there.
+		/// </summary>
+		public static void MoveFile(string _dest, string _file, bool _local)
+		{
+			if (_local)
+			{
+				Utils.Move(_file, Path.Combine(_dest, Path.GetFileName(_file)));
+			}
+			else
+			{
+				Console.WriteLine("Debug data for " + _dest + ": " + _file);
+			}
+		}
+
+		/// <summary>
+		/// Writes _dest as a zip that holds the file _src under the name _nameInside (a Store
+		/// upload that wraps the package).
+		/// </summary>
+		public static void AddExpandFile(string _src, string _dest, string _nameInside)
+		{
+			File.Delete(_dest);
+			using (ZipArchive zip = ZipFile.Open(_dest, ZipArchiveMode.Create))
+			{
+				zip.CreateEntryFromFile(_src, _nameInside);
 			}
 		}
 
