@@ -45,7 +45,7 @@ if [ ! "$lib/libkernel32.dll.so" -nt "$root/stubs/winuwp/kernel32.c" ]; then
     mkdir -p "$lib" && gcc -shared -fPIC -O2 -o "$lib/libkernel32.dll.so" "$root/stubs/winuwp/kernel32.c" -lcrypto && ln -sf libkernel32.dll.so "$lib/libKernel32.Dll.so"
 fi
 mkdir -p "$work/cache/Example_cache" && cp "$root/example/winuwp-package-options.json" "$work/cache/Example_cache/PackageOptions.json"
-for f in variables.json macros.json devices.json ps4-devkit.json preferences.json mac-target.json; do
+for f in variables.json macros.json devices.json ps4-devkit.json preferences.json mac-target.json ios-target.json tvos-target.json; do
     sed -e "s#@ROOT@#$root#g" -e "s#@WORK@#$work#g" -e "s#@SSHUSER@#$sshuser#g" -e "s#@MACUSER@#$macuser#g" "$root/example/$f" > "$work/$f"
 done
 # the stand-in Target Manager's targets: the devkit of this work folder

@@ -916,7 +916,7 @@ namespace Igor
                                     "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " +
                                     Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName + "/" + MacUtils.s_ProjectName + ".xcworkspace") + " " +
                                     "-sdk iphoneos -allowProvisioningUpdates -xcconfig " +
-                                    "\"" + Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName) + "/" + MacUtils.s_ProjectName + "/__yy_certificate.xcconfig" + "\" " +
+                                    "\"" + Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName) + "/__yy_certificate.xcconfig" + "\" " +
                                     "-scheme " +
                                     MacUtils.s_ProjectName + " archive ; ", out reader);
                 XCodeOutputReader xor = new XCodeOutputReader(reader, their_results);
@@ -1244,10 +1244,7 @@ namespace Igor
                         YYDictionary<string, object> device_info = new YYDictionary<string, object>();
 
                         Match match = DeviceInformationPattern.Match(t.Trim());
-                        // Regex.Match never returns null, so a line that does not match is not
-                        // skipped. It is written with empty name and UDID instead. A useful check
-                        // is match.Success.
-                        if (match == null)
+                        if (!match.Success)
                             continue;
 
                         string displayName = match.Groups["displayName"].Value.Trim();
