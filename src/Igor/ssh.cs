@@ -541,9 +541,7 @@ namespace Igor {
         int totalRead = ReadFromBuffers(buffer, offset, count);
         if (totalRead > 0) { return totalRead; } // If we read any bytes then we're done!
 
-        // Otherwise wait until we do have something to read, if necessary starting reads; a source that
-        // has ended reads 0 at once, so the wait goes on while another source still has a read in flight.
-        do {
+        // Otherwise wait until we do have something to read, if necessary starting reads
         foreach (BufferedStream f in streams) {
           // A source is only given a new read when it has no read in flight and nothing left
           // unconsumed, so its buffer is never overwritten while it still holds data.
@@ -559,9 +557,8 @@ namespace Igor {
           }
         }
         WaitForReadTasks(TimeSpan.FromMilliseconds(-1)); // Wait until one of the tasks we just issued has completed.
-        } while ((totalRead = ReadFromBuffers(buffer, offset, count)) == 0 && streams.Any(s => s.read_task != null));
 
-        return totalRead;
+        return ReadFromBuffers(buffer, offset, count);
       }
 
       public override long Seek(long offset, SeekOrigin origin) {
