@@ -541,9 +541,8 @@ namespace Igor {
         int totalRead = ReadFromBuffers(buffer, offset, count);
         if (totalRead > 0) { return totalRead; } // If we read any bytes then we're done!
 
-        // Otherwise wait until we do have something to read, if necessary starting reads; a source that
-        // has ended reads 0 at once, so the wait goes on while another source still has a read in flight.
-        do {
+        // Otherwise wait until we do have something to read, if necessary starting reads
+        var issued = new List<BufferedStream>();
         foreach (BufferedStream f in streams) {
           // A source is only given a new read when it has no read in flight and nothing left
           // unconsumed, so its buffer is never overwritten while it still holds data.
@@ -556,12 +555,15 @@ namespace Igor {
             }
             f.read_length = count;
             f.read_task = f.source.ReadAsync(f.read_buffer, 0, count);
+            issued.Add(f);
           }
         }
         WaitForReadTasks(TimeSpan.FromMilliseconds(-1)); // Wait until one of the tasks we just issued has completed.
-        } while ((totalRead = ReadFromBuffers(buffer, offset, count)) == 0 && streams.Any(s => s.read_task != null));
+        // A source with nothing to give completes at once with 0 bytes; a read just issued to the other gets a moment
+        // too, or the last output of a finished command stays behind in it.
+        if (issued.Any(f => f.read_task != null) && streams.All(f => f.read_buffer_used == 0)) WaitForReadTasks(TimeSpan.FromMilliseconds(100));
 
-        return totalRead;
+        return ReadFromBuffers(buffer, offset, count);
       }
 
       public override long Seek(long offset, SeekOrigin origin) {
