@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Nintendo.Tm")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Release")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+09308dcfa300588619855b182967afeb97b4a4cc")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+2edb7ae46a7d0ad7f36ca92f7560da9978e7ab7b")]
 [assembly: System.Reflection.AssemblyProductAttribute("Nintendo.Tm")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Nintendo.Tm")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
