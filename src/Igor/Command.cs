@@ -48,13 +48,12 @@ namespace Igor
 		/// </summary>
 		public static Process ExecuteCommandASync(string file, string args = "", Action<string, bool> onLine = null, string workingDir = "")
 		{
-			Process process = Start(file, args, workingDir, null, onLine);
-			return process;
+			return Start(file, SplitArguments(args ?? ""), workingDir, null, onLine);
 		}
 
 		private static int Run(string file, string args, bool failOnError, string workingDir, YYDictionary<string, string> env, Action<string, bool> onLine)
 		{
-			Process process = Start(file, args, workingDir, env, (line, isError) =>
+			Process process = Start(file, SplitArguments(args ?? ""), workingDir, env, (line, isError) =>
 			{
 				if (line != null) onLine(line, isError);
 			});
@@ -68,10 +67,13 @@ namespace Igor
 			return exitCode;
 		}
 
-		private static Process Start(string file, string args, string workingDir, YYDictionary<string, string> env, Action<string, bool> onLine)
+		/// <summary>
+		/// Starts the program with the given words as its arguments, its output going to onLine.
+		/// </summary>
+		internal static Process Start(string file, IEnumerable<string> args, string workingDir, YYDictionary<string, string> env, Action<string, bool> onLine)
 		{
 			ProcessStartInfo info = new ProcessStartInfo(file);
-			foreach (string arg in SplitArguments(args ?? ""))
+			foreach (string arg in args)
 			{
 				info.ArgumentList.Add(arg);
 			}

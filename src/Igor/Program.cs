@@ -102,29 +102,18 @@ namespace Igor
 		public static void ExecuteAssetCompiler(string _commandLine)
 		{
 			List<string> words = Command.SplitArguments(_commandLine);
-			ProcessStartInfo info = new ProcessStartInfo(words[0]);
-			foreach (string word in words.Skip(1)) info.ArgumentList.Add(word);
-			info.UseShellExecute = false;
-			info.RedirectStandardOutput = true;
-			info.RedirectStandardError = true;
 			Console.WriteLine("Running asset compiler: " + _commandLine);
 			ErrorOutputParser parser = new ErrorOutputParser("Asset Compiler");
-			using (Process process = new Process { StartInfo = info })
+			using (Process process = Command.Start(words[0], words.Skip(1), "", null, (line, isError) =>
 			{
-				DataReceivedEventHandler handler = (sender, e) =>
+				if (line == null) return;
+				lock (parser)
 				{
-					if (e.Data == null) return;
-					lock (parser)
-					{
-						Console.WriteLine(e.Data);
-						parser.ParseChunk(e.Data + "\n");
-					}
-				};
-				process.OutputDataReceived += handler;
-				process.ErrorDataReceived += handler;
-				process.Start();
-				process.BeginOutputReadLine();
-				process.BeginErrorReadLine();
+					Console.WriteLine(line);
+					parser.ParseChunk(line + "\n");
+				}
+			}))
+			{
 				process.WaitForExit();
 				if (process.ExitCode != 0)
 				{

@@ -204,15 +204,12 @@ namespace Igor
 
 		/// <summary>
 		/// Tells the IDE that runs this program to attach its debugger to the game at
-		/// _host:debuggerPort with the given .yydebug file.
+		/// _host:debuggerPort with the given .yydebug file. The file may not exist yet (PS4 hands
+		/// it over before compiling), so it is not checked; the third argument of some callers
+		/// changes nothing.
 		/// </summary>
 		public static void LaunchIDEDebugger(string _host, string _yydebugFile, bool _needFile = false)
 		{
-			if (_needFile && !File.Exists(_yydebugFile))
-			{
-				Console.WriteLine("Debugger not started: no " + _yydebugFile);
-				return;
-			}
 			string port = BuildEnv.HasVariable("debuggerPort") ? BuildEnv.GetVariable("debuggerPort") : "";
 			Console.WriteLine("Launching debugger: " + _host + ":" + port + " \"" + _yydebugFile + "\"");
 		}
