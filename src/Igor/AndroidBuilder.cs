@@ -456,7 +456,7 @@ namespace Igor
 			string packageName = AndroidUtils.GetPackageName(mOptionTarget);
 			string activityName = "RunnerActivity";
 
-			string logcatString = (AndroidUtils.PlatformOptions["option_android_logcat"] as string) + " " + AndroidUtils.androidlogcat;
+			string logcatString = (AndroidUtils.PlatformOptions["option_" + mOptionTarget + "_logcat"] as string) + " " + AndroidUtils.androidlogcat;
 			// Newlines and repeated spaces are collapsed so the filter passes as single-spaced adb
 			// arguments.
 			logcatString = logcatString.Replace("\n", " ");

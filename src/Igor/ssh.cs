@@ -433,6 +433,8 @@ namespace Igor {
       m_scpClient.Connect();
       Console.Out.WriteLine("pscp " + remote+ " " + local);
       FileInfo local_info = new FileInfo(local);
+      // The download writes over an existing file without shortening it.
+      local_info.Delete();
       m_scpClient.Download(remote, local_info);
       m_scpClient.Disconnect();
       return 0;

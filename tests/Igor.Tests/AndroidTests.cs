@@ -54,6 +54,42 @@ namespace Igor.Tests
         }
 
         [Fact]
+        public void Run_AmazonFireReadsOnlyItsOwnOptions()
+        {
+            var igor = new IgorProcess("amazonfire-options");
+            JsonObject options = JsonNode.Parse(File.ReadAllText(Path.Combine(IgorProcess.Root, "example", "platform.json"))).AsObject();
+            foreach (string key in options.Select(p => p.Key).Where(k => !k.StartsWith("option_amazonfire_")).ToList())
+            {
+                options.Remove(key);
+            }
+            File.WriteAllText(igor.InWork("platform.json"), options.ToJsonString());
+            igor.Set("platformConfig", igor.InWork("platform.json"));
+            igor.Igor("amazonfire", "Run", out string output, "-device=firetv").ShouldBe(0, output);
+            Assert.Contains(Hello, output);
+        }
+
+        [Fact]
+        public void Run_WithoutDeviceUsesTheFirstOfTwoConnected()
+        {
+            var igor = new IgorProcess("android-twodevices");
+            igor.Igor("android", "Run", out string output, "-device=phone").ShouldBe(0, output);
+            igor.Igor("android", "Run", out output, "-device=tablet").ShouldBe(0, output);
+            var env = new Dictionary<string, string> { ["HOME"] = igor.Home };
+            string[] serials = new[] { "phone", "tablet" }.Select(d => Device("android", d)["address"] + ":" + Device("android", d)["port"]).ToArray();
+            IgorProcess.Run(Adb, new[] { "devices" }, igor.Work, env, out output).ShouldBe(0, output);
+            Assert.Contains(serials[0] + "\tdevice", output);
+            Assert.Contains(serials[1] + "\tdevice", output);
+            foreach (string serial in serials)
+            {
+                IgorProcess.Run(Adb, new[] { "-s", serial, "logcat", "-c" }, igor.Work, env, out output).ShouldBe(0, output);
+            }
+            igor.Igor("android", "Run", out output, "-rerun").ShouldBe(0, output);
+            Assert.Contains(Hello, output);
+            IgorProcess.Run(Adb, new[] { "-s", serials[1], "logcat", "-d" }, igor.Work, env, out output).ShouldBe(0, output);
+            Assert.DoesNotContain(Hello, output);
+        }
+
+        [Fact]
         public void Run_WithNoDeviceConnectedExitsBeforeBuildingTheApk()
         {
             var igor = new IgorProcess("android-nodevice");

@@ -148,6 +148,18 @@ namespace Igor.Tests
             Assert.Contains("Hello from the example game", game);
         }
 
+        [Fact]
+        public void PackageZip_OverALargerTargetFileLeavesOnlyTheNewZip()
+        {
+            var igor = Mac("package-over");
+            byte[] stale = new byte[1_000_000];
+            new Random(1).NextBytes(stale);
+            File.WriteAllBytes(igor.InWork("Example.zip"), stale);
+            igor.Igor("mac", "PackageZip", out string output).ShouldBe(0, output);
+            using ZipArchive zip = ZipFile.OpenRead(igor.InWork("Example.zip"));
+            Assert.Contains("Example Game.app/Contents/Info.plist", zip.Entries.Select(e => e.FullName));
+        }
+
         [Theory]
         [InlineData("VM", "Example Game.app")]
         [InlineData("YYC", "Example.app")]
