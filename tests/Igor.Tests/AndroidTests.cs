@@ -18,6 +18,9 @@ namespace Igor.Tests
         private static JsonNode Device(string platform, string name) =>
             JsonNode.Parse(File.ReadAllText(Path.Combine(IgorProcess.Root, "example", "devices.json")))[platform]["User"][name];
 
+        /// <summary>The adb serial (address:port) of a device of example/devices.json.</summary>
+        private static string Serial(string platform, string name) => Device(platform, name)["address"] + ":" + Device(platform, name)["port"];
+
         private static string[] Entries(string zip)
         {
             using ZipArchive archive = ZipFile.OpenRead(zip);
@@ -45,7 +48,7 @@ namespace Igor.Tests
         {
             var igor = new IgorProcess("android-run");
             igor.Igor(platform, "Run", out string output, "-device=" + device, "-runtime=" + runtime).ShouldBe(0, output);
-            Assert.Contains("connected to " + Device(platform, device)["address"] + ":" + Device(platform, device)["port"], output);
+            Assert.Contains("connected to " + Serial(platform, device), output);
             Assert.Contains("Success", output);
             Assert.Contains("cmp=" + package + "/.RunnerActivity", output);
             Assert.Contains("I/yoyo", output);
@@ -75,7 +78,7 @@ namespace Igor.Tests
             igor.Igor("android", "Run", out string output, "-device=phone").ShouldBe(0, output);
             igor.Igor("android", "Run", out output, "-device=tablet").ShouldBe(0, output);
             var env = new Dictionary<string, string> { ["HOME"] = igor.Home };
-            string[] serials = new[] { "phone", "tablet" }.Select(d => Device("android", d)["address"] + ":" + Device("android", d)["port"]).ToArray();
+            string[] serials = { Serial("android", "phone"), Serial("android", "tablet") };
             IgorProcess.Run(Adb, new[] { "devices" }, igor.Work, env, out output).ShouldBe(0, output);
             Assert.Contains(serials[0] + "\tdevice", output);
             Assert.Contains(serials[1] + "\tdevice", output);
@@ -160,7 +163,7 @@ namespace Igor.Tests
             igor.Igor("android", "Stop", out output, "-device=phone").ShouldBe(0, output);
             Assert.Contains("Igor complete.", output);
             var env = new Dictionary<string, string> { ["HOME"] = igor.Home };
-            IgorProcess.Run(Adb, new[] { "connect", Device("android", "phone")["address"] + ":" + Device("android", "phone")["port"] }, igor.Work, env, out output);
+            IgorProcess.Run(Adb, new[] { "connect", Serial("android", "phone") }, igor.Work, env, out output);
             IgorProcess.Run(Adb, new[] { "shell", "ps" }, igor.Work, env, out output).ShouldBe(0, output);
             Assert.DoesNotContain("com.example.game", output);
         }
