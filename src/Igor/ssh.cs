@@ -89,7 +89,8 @@ namespace Igor {
       ManualResetEvent exit_event = new ManualResetEvent(false);
 
       MemoryStream ms = new MemoryStream();
-      _stream = new StreamReader(ms);
+      // The synchronized wrapper reads under the same lock on ms that the writes below take.
+      _stream = new StreamReader(Stream.Synchronized(ms));
       long writePosition = 0L;
 
       StringBuilder sb = new StringBuilder();
@@ -236,20 +237,40 @@ namespace Igor {
     /// times) share one open connection; only the first acquire actually connects.
     /// </summary>
     void ClientAcquireConnection() {
-      if (m_client_connectCount++ == 0) {
-        m_client.Connect();
+      lock (this) {
+        if (m_client_connectCount++ == 0) {
+          m_client.Connect();
+        }
       }
     }
     void ClientReleaseConnection() {
-      if (m_client_connectCount == 0) {
-        // Releases one hold on the shared client; the last matching release disconnects it, and a
-        // release with no outstanding acquire throws rather than letting the count go negative.
-        throw new System.InvalidOperationException("Mismatched call to Igor.RealSSH.ClientReleaseConnection()");
+      lock (this) {
+        if (m_client_connectCount == 0) {
+          // Releases one hold on the shared client; the last matching release disconnects it, and a
+          // release with no outstanding acquire throws rather than letting the count go negative.
+          throw new System.InvalidOperationException("Mismatched call to Igor.RealSSH.ClientReleaseConnection()");
+        }
+        m_client_connectCount--;
+        if (m_client_connectCount == 0) {
+          m_client.Disconnect();
+        }
       }
-      m_client_connectCount--;
-      if (m_client_connectCount == 0) {
-        m_client.Disconnect();
+    }
+
+    /// <summary>
+    /// Trusts a host's key on first use: it is added to known_hosts in the user's folder, and a
+    /// later connection to that host that shows another key is refused.
+    /// </summary>
+    static void CheckHostKey(object _sender, Renci.SshNet.Common.HostKeyEventArgs _e) {
+      string known_hosts = Path.Combine(BuildEnv.GetVariable("userDir"), "known_hosts");
+      string entry = hostname + " " + _e.HostKeyName + " " + Convert.ToBase64String(_e.HostKey);
+      string known = (File.Exists(known_hosts) ? File.ReadAllLines(known_hosts) : new string[0]).FirstOrDefault(l => l.StartsWith(hostname + " "));
+      if (known == null) {
+        File.AppendAllText(known_hosts, entry + "\n");
+      } else if (known != entry) {
+        Console.WriteLine(Program.IDEErrorString + "The host key of {0} differs from the one in {1}; refusing to connect", hostname, known_hosts);
       }
+      _e.CanTrust = known == null || known == entry;
     }
 
     public override void CacheKey(String _host, String _user, String _pass) {
@@ -280,6 +301,8 @@ namespace Igor {
       var connInfo = new ConnectionInfo(hostname, username, new AuthenticationMethod[] { kbAuth, connectionInfo });
       m_client = new SshClient(connInfo);
       m_scpClient = new ScpClient(connInfo);
+      m_client.HostKeyReceived += CheckHostKey;
+      m_scpClient.HostKeyReceived += CheckHostKey;
 
       SetupPPK(hostname, username, password);
       Renci.SshNet.IPrivateKeySource key = null;
@@ -308,6 +331,8 @@ namespace Igor {
       }
       m_client = new SshClient(hostname, username, key);
       m_scpClient = new ScpClient(hostname, username, key);
+      m_client.HostKeyReceived += CheckHostKey;
+      m_scpClient.HostKeyReceived += CheckHostKey;
 
       StringBuilder homedirString = new StringBuilder();
       // The home directory is captured once here; plink_script uses it to place temporary scripts.
@@ -420,12 +445,19 @@ namespace Igor {
           remote += directoryinfo.Name;
         }
         m_scpClient.Connect();
-        m_scpClient.Upload(directoryinfo, remote);
+        try {
+          m_scpClient.Upload(directoryinfo, remote);
+        } finally {
+          m_scpClient.Disconnect();
+        }
       } else {
         m_scpClient.Connect();
-        m_scpClient.Upload(new FileInfo(local), remote);
+        try {
+          m_scpClient.Upload(new FileInfo(local), remote);
+        } finally {
+          m_scpClient.Disconnect();
+        }
       }
-      m_scpClient.Disconnect();
       return 0;
     }
 
@@ -435,8 +467,11 @@ namespace Igor {
       FileInfo local_info = new FileInfo(local);
       // The download writes over an existing file without shortening it.
       local_info.Delete();
-      m_scpClient.Download(remote, local_info);
-      m_scpClient.Disconnect();
+      try {
+        m_scpClient.Download(remote, local_info);
+      } finally {
+        m_scpClient.Disconnect();
+      }
       return 0;
     }
 

@@ -66,6 +66,17 @@ namespace Igor.Tests
         }
 
         [Fact]
+        public void Run_HostShowingAnotherKeyIsRefused()
+        {
+            var igor = new IgorProcess("remote-host-key");
+            string host = (string)JsonNode.Parse(File.ReadAllText(igor.InWork("devices.json")))["linux"]["remote"]["hostname"];
+            File.WriteAllText(igor.InWork("user", "known_hosts"), host + " ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIBmVoF6W8nK1p0p3h5XqfS0Q3n2hJcGk8k5dW1yq0Z7a\n");
+            Assert.NotEqual(0, Remote(igor, "Run", out string output));
+            Assert.Contains("The host key of " + host + " differs", output);
+            Assert.DoesNotContain("Hello from the example game", output);
+        }
+
+        [Fact]
         public void Package_TwiceCopiesTheZipBack()
         {
             var igor = new IgorProcess("remote-package");
