@@ -517,7 +517,7 @@ namespace Igor
 
 			string androidRunPath = BuildEnv.MacroExpand("${runtimeLocation}/android/runner", null);
 
-			string tempDir = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), mRunnerTarget, BuildEnv.GetVariable("config"));
+			string tempDir = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), mRunnerTarget, BuildEnv.GetVariable("config"), AndroidUtils.GetPackageName(mOptionTarget));
 
 			if (File.Exists(Path.Combine(tempDir, "gradle", gradle_tool_filename)))
 			{

@@ -63,8 +63,8 @@ namespace Igor
                 linux_install_dir = homedir + "/GameMakerStudio2";
             }
 
-            // On a non-Linux host with no install_dir in the device options, linux_install_dir
-            // stays null and every remote path built from it starts with nothing.
+            // On a non-Linux host with no install_dir in the device options, the install dir is
+            // ~/GameMakerStudio2 on the remote machine (set below once its home is known).
             if (TargetOptions.ContainsKey("install_dir"))
             {
                 linux_install_dir = TargetOptions["install_dir"] as string;
@@ -103,7 +103,7 @@ namespace Igor
 
                 // Only a "~/" prefix form is replaced, e.g. "~/GMS2" becomes "/home/u/GMS2" when
                 // homedir is "/home/u"; a bare "~" is left as is.
-                linux_install_dir = linux_install_dir.Replace("~/", SSH.s_putty.homedir + "/");
+                linux_install_dir = (linux_install_dir ?? "~/GameMakerStudio2").Replace("~/", SSH.s_putty.homedir + "/");
             }
         }
 

@@ -181,7 +181,7 @@ namespace Igor
                     }
                 }
 
-                var ws = new ClientWebSocket();
+                using var ws = new ClientWebSocket();
                 string uri = string.Format("ws://{0}/{1}", url, build_id);
                 ws.ConnectAsync(new Uri(uri), CancellationToken.None).Wait();
 

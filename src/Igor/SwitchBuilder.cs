@@ -565,7 +565,7 @@ namespace Igor
                 // Queries ControlTarget for the default target; the first Target element with a
                 // Name is used, and an empty result leaves the name "".
                 Command.ExecuteCommandSyncGetOutput(Path.Combine(Pref_SwitchSDKDir, "Tools", "CommandLineTools", "ControlTarget.exe"), "get-default " + platformArg + " --xml", deviceList, false, false);
-                if (deviceList != null)
+                if (!String.IsNullOrWhiteSpace(deviceList.ToString()))
                 {
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(deviceList.ToString());
