@@ -50,7 +50,7 @@ using Igor.Builders.Mac;
         public MacBuilder()
         {
             PlatformOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
-            suppress_build = Boolean.Parse(BuildEnv.GetPlatformSetting("machine.Platform Settings.macOS.suppress_build", ""));
+            suppress_build = Boolean.Parse(BuildEnv.GetPlatformSetting("machine.Platform Settings.macOS.suppress_build", "False"));
             if (Program.Runtime != "YYC")
             {
                 suppress_build = false;

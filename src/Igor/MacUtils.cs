@@ -30,7 +30,7 @@ namespace Igor
                 return;
             }
             Console.WriteLine("Streaming command...");
-            Command.ExecuteCommandSyncStream("/bin/bash", "-c \"" + command + "\"");
+            Command.ExecuteCommandSyncStream("/bin/bash", "-c \"" + LocalSSH.EscapeQuotes(command) + "\"");
         }
 
         public static string
@@ -890,9 +890,9 @@ namespace Igor
 
         public static bool PodInstall(YYDictionary<string, object> _platformOptions, string _projectName, string _outputDirKey, string _pathMoniker)
         {
-            string output_dir     = ((_platformOptions[_outputDirKey] as string) + "/" + _pathMoniker).Replace("~/", SSH.s_putty.homedir + "/");
+            string output_dir     = BuildEnv.MacroExpand(((_platformOptions[_outputDirKey] as string) + "/" + _pathMoniker).Replace(" ", "_").Replace("~/", SSH.s_putty.homedir + "/"));
             string projectName    = Utils.MakeValidNameNoSquareBrackets(_projectName);
-            string pathToPodFile  = Utils.BashEscapeString(output_dir) + "/" + projectName;
+            string pathToPodFile  = output_dir + "/" + projectName;
 
 
             try
@@ -1168,6 +1168,7 @@ namespace Igor
                             else
                             {
                                 err = e.Message;
+                                throw;
                             }
                         }
                         finally
@@ -1621,6 +1622,7 @@ namespace Igor
                             else
                             {
                                 err = e.Message;
+                                throw;
                             }
                         }
                         finally

@@ -104,9 +104,8 @@ namespace Igor
             {
                 device = BuildEnv.GetDevice("ios", false);
             }
-            // bool.Parse throws on anything other than True or False in any letter case, so an
-            // unset setting that comes back as the empty default stops construction here.
-            m_suppressBuild = bool.Parse(BuildEnv.GetPlatformSetting("machine.Platform Settings.iOS.suppress_build", ""));
+            // An unset setting comes back as the default False.
+            m_suppressBuild = bool.Parse(BuildEnv.GetPlatformSetting("machine.Platform Settings.iOS.suppress_build", "False"));
 
             if (device != null && device.ContainsKey("hostname"))
             {
@@ -1201,13 +1200,11 @@ namespace Igor
                             currentRuntime = sOutputLine;
                             currentRuntime = currentRuntime.Replace("--", "");
                             currentRuntime = currentRuntime.Trim();
-                        } else if(sOutputLine.Trim().Contains("unavailable"))
+                        } else if(sOutputLine.Trim().Contains("unavailable") || !currentRuntime.StartsWith("iOS"))
                         {
                             continue;
                         } else
                         {
-                            // Devices listed before any runtime line are grouped under the empty
-                            // key.
                             if (!availableDevices.ContainsKey(currentRuntime))
                             {
                                 availableDevices[currentRuntime] = new List<string>();

@@ -94,9 +94,8 @@ namespace Igor
             {
                 targetOptions = BuildEnv.GetDevice("mac", false);
             }
-            // Boolean.Parse throws if the setting is missing or is not "True" or "False", so this
-            // setting must always be present.
-            m_suppressBuild = Boolean.Parse(BuildEnv.GetPlatformSetting("machine.Platform Settings.tvOS.suppress_build"));
+            // Boolean.Parse throws if the setting is not "True" or "False"; a missing one is False.
+            m_suppressBuild = Boolean.Parse(BuildEnv.GetPlatformSetting("machine.Platform Settings.tvOS.suppress_build", "False"));
 
             if (targetOptions != null && targetOptions.ContainsKey("hostname"))
                 hostname = targetOptions["hostname"] as string;
@@ -831,9 +830,8 @@ namespace Igor
         {
             string remote_output_dir = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"))["option_tvos_output_dir"] as string;
             remote_output_dir = remote_output_dir + "/" + TVOS_OUTPUT_MONIKER;
-            // Unlike CreateTvOSExecutableYYC, this path is not macro-expanded before "~/" is
-            // replaced.
-            string expandedOutputPath = remote_output_dir.Replace("~/", SSH.s_putty.homedir + "/");
+            // Macro-expanded before "~/" is replaced, as in CreateTvOSExecutableYYC.
+            string expandedOutputPath = BuildEnv.MacroExpand(remote_output_dir).Replace("~/", SSH.s_putty.homedir + "/");
 
             string tvos_project_name = Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string);
 
@@ -1094,9 +1092,9 @@ namespace Igor
                                 current_key = current_key.Trim();
                                 continue;
                             }
-                            if (sim.Trim().Contains("unavailable"))
+                            if (sim.Trim().Contains("unavailable") || !current_key.StartsWith("tvOS"))
                             {
-                                continue; // filter out junk
+                                continue; // filter out junk and other platforms' simulators
                             }
                             if (!available_sims.ContainsKey(current_key))
                             {

@@ -21,7 +21,7 @@ namespace Igor.Tests
         /// <summary>A work folder whose target options (the example's &lt;platform&gt;-target.json) pick the device.</summary>
         private static IgorProcess Apple(string name, string platform, string device)
         {
-            foreach (string dir in new[] { "GameBuilds", "Library", ".devices", ".ssh/authorized_keys" })
+            foreach (string dir in new[] { "GameBuilds", "Game_Builds", "Library", ".devices", ".ssh/authorized_keys" })
             {
                 MacTests.Shell("rm -rf " + Mac(dir));
             }
@@ -75,13 +75,14 @@ namespace Igor.Tests
                 .ToDictionary(s => (string)s["device"], s => (string)s["version"] + " " + (string)s["status"]);
         }
 
-        [Fact]
-        public void DetectSimulators_ListsTheAvailableSimulatorsOfEveryPlatform()
+        [Theory]
+        [InlineData("ios", IPhoneSimulator, "iOS 17.2")]
+        [InlineData("tvos", AppleTVSimulator, "tvOS 17.2")]
+        public void DetectSimulators_ListsTheAvailableSimulatorsOfThePlatform(string platform, string simulator, string runtime)
         {
-            var simulators = Simulators(Apple("simulators", "ios", IPhoneSimulator), "ios");
-            Assert.Equal(2, simulators.Count);
-            Assert.Equal("iOS 17.2 platformdevice_status_shutdown", simulators[IPhoneSimulator]);
-            Assert.Equal("tvOS 17.2 platformdevice_status_shutdown", simulators[AppleTVSimulator]);
+            var simulators = Simulators(Apple("simulators", platform, simulator), platform);
+            Assert.Equal(simulator, Assert.Single(simulators).Key);
+            Assert.Equal(runtime + " platformdevice_status_shutdown", simulators[simulator]);
         }
 
         [Fact]
@@ -89,9 +90,8 @@ namespace Igor.Tests
         {
             var igor = Apple("launch-simulator", "tvos", AppleTVSimulator);
             igor.Igor("tvos", "LaunchSimulator", out string output).ShouldBe(0, output);
-            var simulators = Simulators(igor, "tvos");
-            Assert.Equal("tvOS 17.2 platformdevice_status_unknown", simulators[AppleTVSimulator]);
-            Assert.Equal("iOS 17.2 platformdevice_status_shutdown", simulators[IPhoneSimulator]);
+            Assert.Equal("tvOS 17.2 platformdevice_status_unknown", Simulators(igor, "tvos")[AppleTVSimulator]);
+            Assert.Equal("iOS 17.2 platformdevice_status_shutdown", Simulators(igor, "ios")[IPhoneSimulator]);
         }
 
         [Theory]
@@ -100,6 +100,7 @@ namespace Igor.Tests
         public void Compile_WritesOptionsIniAndTheXcodeProject(string platform, string section)
         {
             var igor = Apple("compile", platform, Device(platform, false));
+            MacTests.WithoutPreference(igor, "machine.Platform Settings." + section.Trim('[', ']') + ".suppress_build");
             igor.Igor(platform, "Compile", out string output).ShouldBe(0, output);
             string ini = File.ReadAllText(igor.InWork("out", "options.ini"));
             Assert.StartsWith(section, ini);
@@ -159,19 +160,20 @@ namespace Igor.Tests
         }
 
         [Theory]
-        [InlineData("ios", "VM")]
-        [InlineData("tvos", "VM")]
-        [InlineData("tvos", "YYC")]
-        public void CocoaPods_RunAndPackageBuildTheWorkspace(string platform, string runtime)
+        [InlineData("ios", "VM", "Game Builds", "Game_Builds")]
+        [InlineData("tvos", "VM", "GameBuilds", "GameBuilds")]
+        [InlineData("tvos", "YYC", "GameBuilds/${project_name}", "GameBuilds/Example")]
+        public void CocoaPods_RunAndPackageBuildTheWorkspace(string platform, string runtime, string outputDir, string onMac)
         {
             var igor = Apple("pods", platform, Device(platform, true));
+            Ps4Tests.SetPlatformOption(igor, "option_" + platform + "_output_dir", "~/" + outputDir);
             igor.Set("projectPath", LinuxTests.CopyProjectWithScript(igor, "show_debug_message(\"Hello from the example game\");\n"));
             igor.Set("projectDir", igor.InWork("game"));
             Directory.CreateDirectory(igor.InWork("game", "extensions", "Analytics"));
             File.WriteAllText(igor.InWork("game", "extensions", "Analytics", "Analytics.yy"),
                 "{\"ioscodeinjection\": \"<YYIosCocoaPods>pod 'Analytics'</YYIosCocoaPods>\", \"tvoscodeinjection\": \"<YYTvosCocoaPods>pod 'Analytics'</YYTvosCocoaPods>\"}");
             igor.Igor(platform, "Run", out string output, "-runtime=" + runtime).ShouldBe(0, output);
-            Assert.Contains("-workspace " + GameOnMac(platform) + "/Example/Example.xcworkspace", output);
+            Assert.Contains("-workspace " + Mac(onMac, platform == "ios" ? "GM_IOS" : "GM_TVOS", "Example", "Example", "Example.xcworkspace"), output);
             Assert.Contains(Game + "\n** TEST SUCCEEDED **", output);
             igor.Igor(platform, "Package", out output, "-runtime=" + runtime).ShouldBe(0, output);
             Assert.Contains("Installing Analytics", output);

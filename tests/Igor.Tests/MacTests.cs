@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Igor.Tests
@@ -38,6 +39,14 @@ namespace Igor.Tests
             return igor;
         }
 
+        /// <summary>Leaves the setting out of the work folder's preferences, as for a user who never set it.</summary>
+        internal static void WithoutPreference(IgorProcess igor, string key)
+        {
+            JsonObject settings = JsonNode.Parse(File.ReadAllText(igor.InWork("preferences.json"))).AsObject();
+            settings.Remove(key);
+            File.WriteAllText(igor.InWork("preferences.json"), settings.ToJsonString());
+        }
+
         /// <summary>
         /// Runs mac Run until the output shows the marker, then ends it: a VM run follows the runner's log on the Mac
         /// until the IDE stops it.
@@ -72,6 +81,7 @@ namespace Igor.Tests
         public void Compile_WritesOptionsIniAndTheGameZip()
         {
             var igor = Mac("compile");
+            WithoutPreference(igor, "machine.Platform Settings.macOS.suppress_build");
             igor.Igor("mac", "Compile", out string output).ShouldBe(0, output);
             string ini = File.ReadAllText(igor.InWork("out", "options.ini"));
             Assert.Contains("[Mac]", ini);

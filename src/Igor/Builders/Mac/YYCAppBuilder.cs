@@ -160,7 +160,7 @@ namespace Igor.Builders.Mac
 			string fullRemoteInstallDirectoryPath = RemoteInstallDirectory + "/" + ProjectName + ".app";
 			// Removes the previous .app so the cp in PackageArchive does not merge into it and
 			// leave stale files behind.
-			SSH.s_putty.plink("rm -rf " + fullRemoteInstallDirectoryPath);
+			SSH.s_putty.plink("rm -rf " + Utils.BashEscapeString(fullRemoteInstallDirectoryPath));
 		}
 
 		void PackageArchive()
