@@ -41,7 +41,7 @@ namespace Igor.Tests
 
         public void Dispose() => File.Delete(Mac(".devices"));
 
-        private static string GameOnMac(string platform) => Mac("GameBuilds", platform == "ios" ? "GM_IOS" : "GM_TVOS", "Example");
+        private static string GameOnMac(string platform, string folder = "GameBuilds") => Mac(folder, platform == "ios" ? "GM_IOS" : "GM_TVOS", "Example");
 
         [Theory]
         [InlineData("ios", "Test iPhone (17.1.2)", "Living Room")]
@@ -173,7 +173,7 @@ namespace Igor.Tests
             File.WriteAllText(igor.InWork("game", "extensions", "Analytics", "Analytics.yy"),
                 "{\"ioscodeinjection\": \"<YYIosCocoaPods>pod 'Analytics'</YYIosCocoaPods>\", \"tvoscodeinjection\": \"<YYTvosCocoaPods>pod 'Analytics'</YYTvosCocoaPods>\"}");
             igor.Igor(platform, "Run", out string output, "-runtime=" + runtime).ShouldBe(0, output);
-            Assert.Contains("-workspace " + Mac(onMac, platform == "ios" ? "GM_IOS" : "GM_TVOS", "Example", "Example", "Example.xcworkspace"), output);
+            Assert.Contains("-workspace " + GameOnMac(platform, onMac) + "/Example/Example.xcworkspace", output);
             Assert.Contains(Game + "\n** TEST SUCCEEDED **", output);
             igor.Igor(platform, "Package", out output, "-runtime=" + runtime).ShouldBe(0, output);
             Assert.Contains("Installing Analytics", output);
