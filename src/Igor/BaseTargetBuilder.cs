@@ -34,17 +34,16 @@ namespace Igor
 			{
 				cacheFolder = Path.Combine(
 						BuildEnv.Macros["asset_compiler_cache_directory"] as string,
-						BuildEnv.Macros["project_cache_directory_name"] as string);
+						cacheFolder);
 			}
 			if (subdir != null) cacheFolder = Path.Combine(cacheFolder, subdir);
 
-			string test_dir = cacheFolder;
-			Console.Out.WriteLine("Cleaning {0}", test_dir);
-			if (!Utils.CleanDirectory(test_dir))
+			Console.Out.WriteLine("Cleaning {0}", cacheFolder);
+			if (!Utils.CleanDirectory(cacheFolder))
 			{
 				// A folder that cannot be deleted stops the build, since a later build would mix
 				// old files.
-				Console.Out.WriteLine(Program.IDEErrorString + "Cache directory \"{0}\" could not be deleted, perhaps a process is locking the directory? Please try again.", test_dir);
+				Console.Out.WriteLine(Program.IDEErrorString + "Cache directory \"{0}\" could not be deleted, perhaps a process is locking the directory? Please try again.", cacheFolder);
 				Program.Exit(-1);
 			}
 		}
