@@ -14,12 +14,12 @@ namespace Igor
 		{
 			// The hash is taken before the upload so the check compares the remote copy with the
 			// local file as it was sent.
-			string md5 = Igor.Utils.FileGetMD5(inputfile);
-			int ret = Igor.Command.ExecuteCommandSync(Path.Combine(workingFolder, "bin", "putty", "pscp"), "-batch -q -pw " + QuoteArgument(password) + " " + QuoteArgument(inputfile) + " " + QuoteArgument(username + "@" + hostname + ":" + outputfile), false);
+			string md5 = Utils.FileGetMD5(inputfile);
+			int ret = Command.ExecuteCommandSync(Path.Combine(workingFolder, "bin", "putty", "pscp"), "-batch -q -pw " + QuoteArgument(password) + " " + QuoteArgument(inputfile) + " " + QuoteArgument(username + "@" + hostname + ":" + outputfile), false);
 			StringBuilder returnedMD5 = new StringBuilder();
 			// The md5 output has the form "MD5 (file) = hash", so cut keeps the text after '=',
 			// which starts with a space. That space is why the result is trimmed below.
-			Igor.Command.ExecuteCommandSyncGetOutput(Path.Combine(workingFolder, "bin", "putty", "plink"), "-batch -pw " + QuoteArgument(password) + " " + QuoteArgument(username + "@" + hostname) + " " + QuoteArgument(" md5 " + QuoteRemoteShell(outputfile) + " | cut -d'=' -f2 ") + " ", returnedMD5);
+			Command.ExecuteCommandSyncGetOutput(Path.Combine(workingFolder, "bin", "putty", "plink"), "-batch -pw " + QuoteArgument(password) + " " + QuoteArgument(username + "@" + hostname) + " " + QuoteArgument(" md5 " + QuoteRemoteShell(outputfile) + " | cut -d'=' -f2 ") + " ", returnedMD5);
 			if (returnedMD5.ToString().Trim() != md5)
 			{
 				// A mismatch is only printed. The returned code is still pscp's exit code.
@@ -30,7 +30,7 @@ namespace Igor
 
 		public static int pscp_from_host(string workingFolder, string username, string password, string hostname, string inputfile, string outputfile)
 		{
-			return Igor.Command.ExecuteCommandSync(Path.Combine(workingFolder, "bin", "putty", "pscp"), "-batch -q -pw " + QuoteArgument(password) + " " + QuoteArgument(username + "@" + hostname + ":" + inputfile) + " " + QuoteArgument(outputfile), false);
+			return Command.ExecuteCommandSync(Path.Combine(workingFolder, "bin", "putty", "pscp"), "-batch -q -pw " + QuoteArgument(password) + " " + QuoteArgument(username + "@" + hostname + ":" + inputfile) + " " + QuoteArgument(outputfile), false);
 		}
 
 		/// <summary>
