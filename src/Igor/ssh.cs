@@ -297,8 +297,8 @@ namespace Igor {
 	}
       });
 
-      var connectionInfo = new PasswordAuthenticationMethod(username, password);
-      var connInfo = new ConnectionInfo(hostname, username, new AuthenticationMethod[] { kbAuth, connectionInfo });
+      var passwordAuth = new PasswordAuthenticationMethod(username, password);
+      var connInfo = new ConnectionInfo(hostname, username, new AuthenticationMethod[] { kbAuth, passwordAuth });
       m_client = new SshClient(connInfo);
       m_scpClient = new ScpClient(connInfo);
       m_client.HostKeyReceived += CheckHostKey;
