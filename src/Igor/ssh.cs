@@ -119,7 +119,7 @@ namespace Igor {
         exit_event.Set();
       };
 
-      return new LocalProcessResult(result, exit_event); ;
+      return new LocalProcessResult(result, exit_event);
     }
 
     public override int pscp(String local, String remote, bool recursive = false) {
@@ -305,7 +305,7 @@ namespace Igor {
       m_scpClient.HostKeyReceived += CheckHostKey;
 
       SetupPPK(hostname, username, password);
-      Renci.SshNet.IPrivateKeySource key = null;
+      IPrivateKeySource key = null;
       int attemptIdx = 0;
       while (key == null) {
       try {
@@ -316,9 +316,9 @@ namespace Igor {
           if (attemptIdx == 0) {
             // Cannot open existing key, delete it and try regenerating
             File.Delete(ssh_key_path);
-            File.Delete(System.IO.Path.Combine(BuildEnv.GetVariable("userDir"), "evdaren.ppk"));
+            File.Delete(Path.Combine(BuildEnv.GetVariable("userDir"), "evdaren.ppk"));
             if (Program.s_runningOnMac || Program.s_runningOnLinux) {
-              File.Delete(System.IO.Path.Combine(BuildEnv.GetVariable("userDir"), "evdaren.ppk.pub"));
+              File.Delete(Path.Combine(BuildEnv.GetVariable("userDir"), "evdaren.ppk.pub"));
             }
             SetupPPK(hostname,username,password);
             key = null;
@@ -377,7 +377,7 @@ namespace Igor {
             ClientReleaseConnection();
         })));
         var mergedStream = new RealSSH.MergedReadStream(new List<Stream> { cmd.OutputStream, cmd.ExtendedOutputStream });
-        _stream = new System.IO.StreamReader(mergedStream);
+        _stream = new StreamReader(mergedStream);
       } catch (Exception e) {
             Console.WriteLine("WARNING: Unable to connect to remote client:{0}", e.ToString());
             // Only reached when setup failed, so the callback that would release the hold never
