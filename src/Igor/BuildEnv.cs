@@ -55,25 +55,25 @@ namespace Igor
             
             if (Devices.ContainsKey(platform))
             {
-                YYDictionary<string, object> templist = Devices[platform] as YYDictionary<string, object>;
+                YYDictionary<string, object> platformDevices = Devices[platform] as YYDictionary<string, object>;
                 // Lookup order is a direct entry under the platform, then the User group, then
                 // Auto; the first match wins.
-                if (templist.ContainsKey(Program.Device))
+                if (platformDevices.ContainsKey(Program.Device))
                 {
-                    return templist[Program.Device] as YYDictionary<string, object>;
+                    return platformDevices[Program.Device] as YYDictionary<string, object>;
                 }
-                if (templist.ContainsKey("User"))
+                if (platformDevices.ContainsKey("User"))
                 {
-                    YYDictionary<string, object> userlist = templist["User"] as YYDictionary<string, object>;
+                    YYDictionary<string, object> userlist = platformDevices["User"] as YYDictionary<string, object>;
                     if (userlist.ContainsKey(Program.Device))
                     {
                         return userlist[Program.Device] as YYDictionary<string, object>;
                     }
                 }
-                if (templist.ContainsKey("Auto"))
+                if (platformDevices.ContainsKey("Auto"))
                 {
                     // There may or may not be an Auto dictionary
-                    YYDictionary<string, object> autodict = templist["Auto"] as YYDictionary<string, object>;
+                    YYDictionary<string, object> autodict = platformDevices["Auto"] as YYDictionary<string, object>;
                     if (autodict.ContainsKey(Program.Device))
                     {
                         return autodict[Program.Device] as YYDictionary<string, object>;
@@ -86,11 +86,11 @@ namespace Igor
                     Console.Error.WriteLine("Warning! unable to find device \"{0}\", valid devices are ...", Program.Device);
                     // Warning lists every candidate name, flattening the User and Auto groups into
                     // their child device names.
-                    foreach (var key in templist.Keys)
+                    foreach (var key in platformDevices.Keys)
                     {
                         if (key == "Auto" || key == "User")
                         {
-                            foreach (var child_key in (templist[key] as YYDictionary<string, object>).Keys)
+                            foreach (var child_key in (platformDevices[key] as YYDictionary<string, object>).Keys)
                             {
                                 Console.Error.WriteLine("\"{0}\"", child_key);
                             }
