@@ -288,13 +288,13 @@ namespace Igor
         // returns a JSON options dictionary
         public static YYDictionary<string, object> GetJsonOptions(string _path)
         {
-            YYDictionary<string, object> _options = null;
+            YYDictionary<string, object> options = null;
 
             // A cached path is returned without rereading the file, so edits on disk after the
             // first load are not seen.
             if (s_JsonCache.ContainsKey(_path))
             {
-                _options = s_JsonCache[_path];
+                options = s_JsonCache[_path];
             }
             else
             {
@@ -317,25 +317,25 @@ namespace Igor
                             s_JsonCache[_path] = (YYDictionary<string, object>)new JsonParser(json).Decode();
                         }
 
-                        _options = s_JsonCache[_path];
+                        options = s_JsonCache[_path];
                     }
                     else
                     {
                         Console.WriteLine("Failed to load Options from " + _path);
                         // Missing files and parse failures are not cached, so every later call
                         // retries the load and prints the message again.
-                        _options = new YYDictionary<string, object>();
+                        options = new YYDictionary<string, object>();
                     }
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine("Failed to load Options from " + _path);
                     Console.WriteLine(e.Message);
-                    _options = new YYDictionary<string, object>();
+                    options = new YYDictionary<string, object>();
                 }
             }
 
-            return _options;
+            return options;
         }
 
         public static void SetEnvironmentVariables(YYDictionary<string, string> _env)
