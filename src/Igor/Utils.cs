@@ -231,7 +231,7 @@ namespace Igor
 			}
 			if (_removeUnknown)
 			{
-				text = System.Text.RegularExpressions.Regex.Replace(text, @"\$\{[A-Za-z0-9_]+\}", "");
+				text = Regex.Replace(text, @"\$\{[A-Za-z0-9_]+\}", "");
 			}
 			File.WriteAllText(_file, text);
 		}
@@ -429,7 +429,7 @@ namespace Igor
 				}
 				catch (IOException) when (i < 50)
 				{
-					System.Threading.Thread.Sleep(100);
+					Thread.Sleep(100);
 				}
 			}
 		}
