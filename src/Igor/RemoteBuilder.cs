@@ -5,13 +5,10 @@ using System.Net;
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Threading;
-using Igor.ns4;
-using Igor.ns3;
-using Igor.ns2;
 
 namespace Igor
 {
-    class RemoteBuilder : Class10
+    class RemoteBuilder : BaseTargetBuilder
     {
         /// <summary>
         /// Treats path as inside folder only if its full path starts with folder's full path plus a
@@ -59,8 +56,8 @@ namespace Igor
                         Console.WriteLine("Please check the remote worker is running and try again.");
                         Console.WriteLine("");
                         // On a connection failure the error is printed and -1 is passed to
-                        // Program.smethod_13.
-                        Program.smethod_13(-1);
+                        // Program.Exit.
+                        Program.Exit(-1);
                     }
                 }
                 return;
@@ -81,25 +78,25 @@ namespace Igor
                     }
                 };
                 formContent.Add(new FormUrlEncodedContent(dictionary));
-                var memoryStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Class8.string_1));
+                var memoryStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(BuildEnv.RemoteLicenseFile));
                 formContent.Add(new StreamContent(memoryStream));
                 // Sends the part after the first dot, so Program.string_3 must contain a dot or
                 // indexing throws.
                 formContent.Add(new StringContent(Program.string_3.Split('.')[1]));
-                string text = Class8.yydictionary_2["project_name"] as string;
+                string text = BuildEnv.Macros["project_name"] as string;
                 formContent.Add(new StringContent(text));
                 formContent.Add(new StringContent(command));
                 formContent.Add(new StringContent(Program.string_0));
                 formContent.Add(new StringContent(Program.string_1));
-                // Sends the debugger port only when Program.bool_3 is set and the key exists;
+                // Sends the debugger port only when Program.IsDebug is set and the key exists;
                 // otherwise it sends an empty part, so the part count stays the same.
-                string text2 = (Program.bool_3 && Class8.smethod_6("debuggerPort")) ? Class8.smethod_7("debuggerPort") : string.Empty;
+                string text2 = (Program.IsDebug && BuildEnv.HasVariable("debuggerPort")) ? BuildEnv.GetVariable("debuggerPort") : string.Empty;
                 formContent.Add(new StringContent(text2));
                 // The target options part is added last and only when the key exists, so it never
                 // shifts the position of the earlier parts.
-                if (Class8.smethod_6("targetOptions"))
+                if (BuildEnv.HasVariable("targetOptions"))
                 {
-                    YYDictionary<string, object> dictionary2 = Class8.smethod_11(Class8.smethod_7("targetOptions"));
+                    YYDictionary<string, object> dictionary2 = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("targetOptions"));
                     System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                     string value = javaScriptSerializer.Serialize(dictionary2);
                     formContent.Add(new StringContent(value));
@@ -123,7 +120,7 @@ namespace Igor
                     Console.WriteLine("");
                     Console.WriteLine("Please check the remote worker is running and try again.");
                     Console.WriteLine("");
-                    Program.smethod_13(-1);
+                    Program.Exit(-1);
                 }
 
                 YYDictionary<string, object> response = null;
@@ -133,7 +130,7 @@ namespace Igor
                 {
                     // An unparsable reply leaves response null. In that case the folder sync is
                     // skipped and build_id stays 0.
-                    response = new Class32(text3).method_0() as YYDictionary<string, object>;
+                    response = new JsonParser(text3).Decode() as YYDictionary<string, object>;
                 }
                 catch (Exception)
                 {
@@ -153,9 +150,9 @@ namespace Igor
                         // so the port is dropped. In the format string, {2} (the id) comes before
                         // {1} (the folder).
                         build_id = ulong.Parse(response["build_id"] as string);
-                        int num = Command.smethod_0(
-                            Path.Combine(Class8.smethod_7("runtimeLocation"), "bin", "FolderSync.exe"),
-                            string.Format("send {0} \"{2}\" \"{1}\"", url.Split(':')[0], Class8.smethod_7("projectDir"), build_id),
+                        int num = Command.ExecuteCommandSync(
+                            Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "bin", "FolderSync.exe"),
+                            string.Format("send {0} \"{2}\" \"{1}\"", url.Split(':')[0], BuildEnv.GetVariable("projectDir"), build_id),
                             true, "", null, false, "", false);
                         if (num != 0)
                         {
@@ -163,9 +160,9 @@ namespace Igor
                             // progress is read.
                             throw new Exception("Error sending project to worker");
                         }
-                        num = Command.smethod_0(
-                            Path.Combine(Class8.smethod_7("runtimeLocation"), "bin", "FolderSync.exe"),
-                            string.Format("send {0} \"{2}\" \"{1}\"", url.Split(':')[0], Class8.smethod_7("runtimeLocation"), build_id + 1ul),
+                        num = Command.ExecuteCommandSync(
+                            Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "bin", "FolderSync.exe"),
+                            string.Format("send {0} \"{2}\" \"{1}\"", url.Split(':')[0], BuildEnv.GetVariable("runtimeLocation"), build_id + 1ul),
                             true, "", null, false, "", false);
                         if (num != 0)
                         {
@@ -225,7 +222,7 @@ namespace Igor
                             string msgText = System.Text.Encoding.UTF8.GetString(messageBuffer.ToArray(), 0, messageBuffer.Count);
                             try
                             {
-                                var recv = new Class32(msgText).method_0() as YYDictionary<string, object>;
+                                var recv = new JsonParser(msgText).Decode() as YYDictionary<string, object>;
                                 if (recv.ContainsKey("progress") && !string.IsNullOrWhiteSpace(recv["progress"] as string)) Console.WriteLine(recv["progress"]);
                             }
                             catch (Exception)
@@ -282,7 +279,7 @@ namespace Igor
 
                 Console.Out.WriteLine("Getting Output: " + string.Format("http://{0}/output/{1}/manifest", url, build_id));
 
-                var filename = Class8.smethod_7("targetFile");
+                var filename = BuildEnv.GetVariable("targetFile");
 
                 // Any existing file at targetFile is removed first. With more than one result,
                 // that path is then used as a folder.
@@ -318,7 +315,7 @@ namespace Igor
 
                     if (results.Count > 1)
                     {
-                        Class49.smethod_15(filename);
+                        Utils.ForceDirectories(filename);
 
                         foreach (var res in results)
                         {
@@ -340,7 +337,7 @@ namespace Igor
                                 continue;
                             }
                             Console.WriteLine("- " + path + " : " + zip.Length);
-                            Class49.smethod_15(Path.GetDirectoryName(path));
+                            Utils.ForceDirectories(Path.GetDirectoryName(path));
                             File.WriteAllBytes(path, zip);
                         }
                     }
@@ -352,7 +349,7 @@ namespace Igor
                         var n = client.GetAsync(string.Format("http://{0}/output/{1}/{2}", url, build_id, res)).Result;
                         var zip = n.Content.ReadAsByteArrayAsync().Result;
                         Console.Out.WriteLine("- " + filename + " : " + zip.Length);
-                        Class49.smethod_15(Path.GetDirectoryName(filename));
+                        Utils.ForceDirectories(Path.GetDirectoryName(filename));
                         File.WriteAllBytes(filename, zip);
                     }
                 }
