@@ -83,33 +83,31 @@ namespace Igor
                 // Sends the part after the first dot, so Program.string_3 must contain a dot or
                 // indexing throws.
                 formContent.Add(new StringContent(Program.string_3.Split('.')[1]));
-                string text = BuildEnv.Macros["project_name"] as string;
-                formContent.Add(new StringContent(text));
+                formContent.Add(new StringContent(BuildEnv.Macros["project_name"] as string));
                 formContent.Add(new StringContent(command));
                 formContent.Add(new StringContent(Program.string_0));
                 formContent.Add(new StringContent(Program.string_1));
                 // Sends the debugger port only when Program.IsDebug is set and the key exists;
                 // otherwise it sends an empty part, so the part count stays the same.
-                string text2 = (Program.IsDebug && BuildEnv.HasVariable("debuggerPort")) ? BuildEnv.GetVariable("debuggerPort") : string.Empty;
-                formContent.Add(new StringContent(text2));
+                string debuggerPort = (Program.IsDebug && BuildEnv.HasVariable("debuggerPort")) ? BuildEnv.GetVariable("debuggerPort") : string.Empty;
+                formContent.Add(new StringContent(debuggerPort));
                 // The target options part is added last and only when the key exists, so it never
                 // shifts the position of the earlier parts.
                 if (BuildEnv.HasVariable("targetOptions"))
                 {
-                    YYDictionary<string, object> dictionary2 = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("targetOptions"));
+                    YYDictionary<string, object> targetOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("targetOptions"));
                     System.Web.Script.Serialization.JavaScriptSerializer javaScriptSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                    string value = javaScriptSerializer.Serialize(dictionary2);
-                    formContent.Add(new StringContent(value));
+                    formContent.Add(new StringContent(javaScriptSerializer.Serialize(targetOptions)));
                 }
-                var text3 = "";
+                var responseText = "";
                 try
                 {
                     var result = client.PostAsync(string.Format("http://{0}", url), formContent).Result;
-                    text3 = result.Content.ReadAsStringAsync().Result;
-                    Console.WriteLine(text3);
+                    responseText = result.Content.ReadAsStringAsync().Result;
+                    Console.WriteLine(responseText);
                     if (result.StatusCode != HttpStatusCode.OK)
                     {
-                        Console.Out.WriteLine("Error '" + result.StatusCode.ToString() + "' occurred on remote worker: " + text3);
+                        Console.Out.WriteLine("Error '" + result.StatusCode.ToString() + "' occurred on remote worker: " + responseText);
                         return;
                     }
                 }
@@ -130,7 +128,7 @@ namespace Igor
                 {
                     // An unparsable reply leaves response null. In that case the folder sync is
                     // skipped and build_id stays 0.
-                    response = new JsonParser(text3).Decode() as YYDictionary<string, object>;
+                    response = new JsonParser(responseText).Decode() as YYDictionary<string, object>;
                 }
                 catch (Exception)
                 {
@@ -150,21 +148,21 @@ namespace Igor
                         // so the port is dropped. In the format string, {2} (the id) comes before
                         // {1} (the folder).
                         build_id = ulong.Parse(response["build_id"] as string);
-                        int num = Command.ExecuteCommandSync(
+                        int exitCode = Command.ExecuteCommandSync(
                             Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "bin", "FolderSync.exe"),
                             string.Format("send {0} \"{2}\" \"{1}\"", url.Split(':')[0], BuildEnv.GetVariable("projectDir"), build_id),
                             true, "", null, false, "", false);
-                        if (num != 0)
+                        if (exitCode != 0)
                         {
                             // This is not caught here, so a failed sync ends DoCommand before any
                             // progress is read.
                             throw new Exception("Error sending project to worker");
                         }
-                        num = Command.ExecuteCommandSync(
+                        exitCode = Command.ExecuteCommandSync(
                             Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "bin", "FolderSync.exe"),
                             string.Format("send {0} \"{2}\" \"{1}\"", url.Split(':')[0], BuildEnv.GetVariable("runtimeLocation"), build_id + 1ul),
                             true, "", null, false, "", false);
-                        if (num != 0)
+                        if (exitCode != 0)
                         {
                             throw new Exception("Error sending runtime to worker");
                         }
@@ -172,8 +170,8 @@ namespace Igor
                     else if (key == "Error")
                     {
                         Console.Out.WriteLine("Error occurred on remote worker:");
-                        string value3 = response.ContainsKey("message") ? (response["message"] as string) : "No message.";
-                        Console.Out.WriteLine(value3);
+                        string message = response.ContainsKey("message") ? (response["message"] as string) : "No message.";
+                        Console.Out.WriteLine(message);
                         return;
                     }
                 }
@@ -258,18 +256,18 @@ namespace Igor
                 }
 
                 var resultMessage = client.GetAsync(string.Format("http://{0}/output/{1}/manifest", url, build_id)).Result;
-                int num1 = 0;
+                int manifestTries = 0;
                 // Retries until the manifest comes back as text/plain, up to 10 more requests. The
                 // sleeps grow from 0 to 9 seconds, about 45 seconds in total, and the first retry
                 // is not delayed. After that, the last body is read as the manifest even if it is
                 // not text/plain.
                 while (resultMessage.Content.Headers.ContentType.MediaType != "text/plain")
                 {
-                    if (num1 >= 10)
+                    if (manifestTries >= 10)
                         break;
                     resultMessage = client.GetAsync(string.Format("http://{0}/output/{1}/manifest", url, build_id)).Result;
-                    Thread.Sleep(num1 * 1000);
-                    num1 += 1;
+                    Thread.Sleep(manifestTries * 1000);
+                    manifestTries += 1;
                 }
                 StringReader reader = new StringReader(resultMessage.Content.ReadAsStringAsync().Result);
                 List<string> results = new List<string>();
@@ -357,14 +355,14 @@ namespace Igor
                 // The clear request is retried with the same backoff and limit as the manifest
                 // request.
                 var resultClear = client.GetAsync(string.Format("http://{0}/output/{1}/clear", url, build_id)).Result;
-                int num2 = 0;
+                int clearTries = 0;
                 while (resultClear.Content.Headers.ContentType.MediaType != "text/plain")
                 {
-                    if (num2 >= 10)
+                    if (clearTries >= 10)
                         break;
                     resultClear = client.GetAsync(string.Format("http://{0}/output/{1}/clear", url, build_id)).Result;
-                    Thread.Sleep(num2 * 1000);
-                    num2 += 1;
+                    Thread.Sleep(clearTries * 1000);
+                    clearTries += 1;
                 }
             }
 
