@@ -104,21 +104,21 @@ namespace Igor
 
 			YYDictionary<string, object> platformOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
 
-			int poolGarlicSize = (int) Convert.ToInt32(platformOptions["option_ps4_garlic"]);
-			int poolOnionSize = (int) Convert.ToInt32(platformOptions["option_ps4_onion"]);
+			int poolGarlicSize = Convert.ToInt32(platformOptions["option_ps4_garlic"]);
+			int poolOnionSize = Convert.ToInt32(platformOptions["option_ps4_onion"]);
 
 			// stored in MB
-			int poolNeoGarlicSize = (int) Convert.ToInt32(platformOptions["option_ps4_neo_garlic"]);
-			int poolNeoOnionSize = (int) Convert.ToInt32(platformOptions["option_ps4_neo_onion"]);
+			int poolNeoGarlicSize = Convert.ToInt32(platformOptions["option_ps4_neo_garlic"]);
+			int poolNeoOnionSize = Convert.ToInt32(platformOptions["option_ps4_neo_onion"]);
 
 			int maxDisplayWidth = -1;
 			int maxDisplayHeight = -1;
 
 			if (platformOptions["option_ps4_max_display_width"] != null)
-				maxDisplayWidth = (int)Convert.ToInt32(platformOptions["option_ps4_max_display_width"]);
+				maxDisplayWidth = Convert.ToInt32(platformOptions["option_ps4_max_display_width"]);
 
 			if (platformOptions["option_ps4_max_display_height"] != null)
-				maxDisplayHeight = (int)Convert.ToInt32(platformOptions["option_ps4_max_display_height"]);
+				maxDisplayHeight = Convert.ToInt32(platformOptions["option_ps4_max_display_height"]);
 
 			// Check for base limits
 			if (poolGarlicSize + poolOnionSize > (4600 + 52)) // 52 is reserved and unusable on top by default, so this is really 4652 total
@@ -575,7 +575,7 @@ namespace Igor
 				}
 
 				// game.yydebug is kept in the package only when YYDebug is set.
-				if (!(bool)Program.YYDebug)
+				if (!Program.YYDebug)
 				{
 					File.Delete(Path.Combine(dstDir, "game.yydebug"));
 				}

@@ -183,7 +183,7 @@ namespace Igor
 		}
 		string BoolToStr(bool b)
 		{
-			if (!(bool)b)
+			if (!b)
 				return "0";
 			else
 
@@ -902,7 +902,7 @@ namespace Igor
 
 				// install it to whatever was selected
 				if (!_final || GetNativeCpuType() == m_device_arch)
-					return DoInstall(fullname.ToString(), bundlepath, certificate_file);
+					return DoInstall(fullname, bundlepath, certificate_file);
 			}
 
 			return null;
