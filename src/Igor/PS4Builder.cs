@@ -393,36 +393,36 @@ namespace Igor
                 {
                     // targ_path uses forward slashes inside the image, while orig_path keeps the
                     // Windows backslashes relative to the build directory.
-                    string update = file.Substring(baseGames.Length + 1);
-                    string update2 = update.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"games/" + update2 + "\" orig_path=\"app\\games\\" + update + "\"/>";
+                    string relativePath = file.Substring(baseGames.Length + 1);
+                    string targetPath = relativePath.Replace(@"\", "/");
+                    String twstring = "    <file targ_path=\"games/" + targetPath + "\" orig_path=\"app\\games\\" + relativePath + "\"/>";
                     tw.WriteLine(twstring);
                 }
 
                 string basemodule = Path.Combine(_BuildDir, "app", "sce_module");
                 foreach (string file in Directory.GetFiles(basemodule, "*", SearchOption.AllDirectories))
                 {
-                    string update = file.Substring(basemodule.Length + 1);
-                    string update2 = update.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"sce_module/" + update2 + "\" orig_path=\"app\\sce_module\\" + update + "\"/>";
+                    string relativePath = file.Substring(basemodule.Length + 1);
+                    string targetPath = relativePath.Replace(@"\", "/");
+                    String twstring = "    <file targ_path=\"sce_module/" + targetPath + "\" orig_path=\"app\\sce_module\\" + relativePath + "\"/>";
                     tw.WriteLine(twstring);
                 }
 
                 string basesys = Path.Combine(_BuildDir, "app", "sce_sys");
                 foreach (string file in Directory.GetFiles(basesys, "*", SearchOption.AllDirectories))
                 {
-                    string update = file.Substring(basesys.Length + 1);
-                    string update2 = update.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"sce_sys/" + update2 + "\" orig_path=\"app\\sce_sys\\" + update + "\"/>";
+                    string relativePath = file.Substring(basesys.Length + 1);
+                    string targetPath = relativePath.Replace(@"\", "/");
+                    String twstring = "    <file targ_path=\"sce_sys/" + targetPath + "\" orig_path=\"app\\sce_sys\\" + relativePath + "\"/>";
                     tw.WriteLine(twstring);
                 }
 
                 string baseps4 = Path.Combine(_BuildDir, "app", "ps4");
                 foreach (string file in Directory.GetFiles(baseps4, "*", SearchOption.AllDirectories))
                 {
-                    string update = file.Substring(baseps4.Length + 1);
-                    string update2 = update.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"ps4/" + update2 + "\" orig_path=\"app\\ps4\\" + update + "\"/>";
+                    string relativePath = file.Substring(baseps4.Length + 1);
+                    string targetPath = relativePath.Replace(@"\", "/");
+                    String twstring = "    <file targ_path=\"ps4/" + targetPath + "\" orig_path=\"app\\ps4\\" + relativePath + "\"/>";
                     tw.WriteLine(twstring);
                 }
 
@@ -521,7 +521,7 @@ namespace Igor
 
 			// This snapshot is taken before Compile so the later difference holds only files the
 			// compiler created. Those files are the ones moved into app/games.
-			string[] dirsBeforeBuild = Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories); // at this stage, it should contain small pngs of the exif screenshot
+			string[] filesBeforeBuild = Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories); // at this stage, it should contain small pngs of the exif screenshot
 
 			Compile("", true);
 
@@ -529,10 +529,10 @@ namespace Igor
 
 			// Any path that existed before the build is removed from this list, so pre-existing
 			// files stay where they are.
-			List<string> filesToRemove = new List<string>(Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories));
+			List<string> filesToMove = new List<string>(Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories));
 
-			foreach (var i in dirsBeforeBuild)
-				filesToRemove.Remove(i);
+			foreach (var i in filesBeforeBuild)
+				filesToMove.Remove(i);
 
 			if (Program.Runtime == "YYC")
 			{
@@ -540,38 +540,38 @@ namespace Igor
 					// copied to eboot.bin below.
 					runnerExePath = BuildYYC();
 	
-					foreach (string file in filesToRemove)
+					foreach (string file in filesToMove)
 					{
 						// The path relative to outputFolder is kept, so a file compiled to
 						// outputFolder\sub\a.dat is moved to app/games/sub/a.dat. The +1 skips the
 						// separator after outputFolder.
-						string update = file.Substring(outputFolder.Length + 1).Replace(@"\", "/");
+						string relativePath = file.Substring(outputFolder.Length + 1).Replace(@"\", "/");
 					    // An existing destination file is deleted first, and a failed delete is
 					    // ignored so the move is still attempted.
 					    try
 					    {
-					        File.Delete(Path.Combine(dstDir, update));
+					        File.Delete(Path.Combine(dstDir, relativePath));
 					    }
 					    catch (Exception)
 					    {
 					    }
 
-					    Utils.Move(file, Path.Combine(dstDir, update));
+					    Utils.Move(file, Path.Combine(dstDir, relativePath));
 					}
 			}
 			else
 			{
-				foreach (string file in filesToRemove)
+				foreach (string file in filesToMove)
 				{
-					string update = file.Substring(outputFolder.Length + 1).Replace(@"\", "/");
+					string relativePath = file.Substring(outputFolder.Length + 1).Replace(@"\", "/");
 				    try
 				    {
-				        File.Delete(Path.Combine(dstDir, update));
+				        File.Delete(Path.Combine(dstDir, relativePath));
 				    }
 				    catch (Exception)
 				    {
 				    }
-				    Utils.Move(file, Path.Combine(dstDir, update));
+				    Utils.Move(file, Path.Combine(dstDir, relativePath));
 				}
 
 				// game.yydebug is kept in the package only when YYDebug is set.
@@ -666,14 +666,14 @@ namespace Igor
 				StringBuilder psoutput = new StringBuilder();
 				Command.ExecuteCommandSyncGetOutput(pubToolsPath, "img_info \"" + pkgFile + "\"", psoutput);
 
-				string expr = psoutput.ToString();
+				string imgInfo = psoutput.ToString();
 
 				// The title ID is taken from a "Title ID: XXXX" line of the img_info output. When
 				// no such line is found, the whole output is echoed before exiting.
-				Match titleIdMatch = Regex.Match(expr, @"^\s*Title ID:\s*(\w+)\s*$",RegexOptions.IgnoreCase | RegexOptions.Multiline);
+				Match titleIdMatch = Regex.Match(imgInfo, @"^\s*Title ID:\s*(\w+)\s*$",RegexOptions.IgnoreCase | RegexOptions.Multiline);
 				if (!titleIdMatch.Success)
 				{
-					foreach( string line in Regex.Split(expr, "\r\n|\r|\n"))
+					foreach( string line in Regex.Split(imgInfo, "\r\n|\r|\n"))
 						Console.WriteLine("> " + line);
 					Console.WriteLine("Title ID not found in img_info output");
 					Program.Exit(1);
