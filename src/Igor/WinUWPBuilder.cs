@@ -110,15 +110,15 @@ namespace Igor
 					throw (new Exception(String.Format("Error connecting to device {0}.", m_hostname)));
 				}
 
-				string tmp = info["OsVersion"] as string;
+				string osVersion = info["OsVersion"] as string;
 				// This reads OsVersion, which must be present and non-null. If none of amd64, x86
 				// or arm appears in it, m_arch stays null, and the later lookups that use it will
 				// fail.
-				if (tmp.Contains("amd64"))
+				if (osVersion.Contains("amd64"))
 					m_arch = "x64";
-				else if (tmp.Contains("x86"))
+				else if (osVersion.Contains("x86"))
 					m_arch = "x86";
-				else if (tmp.Contains("arm"))
+				else if (osVersion.Contains("arm"))
 					m_arch = "arm";
 				// The device architecture is recorded here, before m_arch is used for anything
 				// else, and is later compared with the chosen native cpu.
@@ -598,10 +598,10 @@ namespace Igor
 			{
 				// The cast throws if the JSON root is not an object, and that case is reported as
 				// null, the same as a parse failure.
-				YYDictionary<string, object> package_list = (YYDictionary<string, object>)new JsonParser(json_text).Decode();
-				if (package_list == null)
+				YYDictionary<string, object> decoded = (YYDictionary<string, object>)new JsonParser(json_text).Decode();
+				if (decoded == null)
 					Console.WriteLine("Unable to decode the returned string from dpdeploy (null info):" + json_text);
-				return package_list;
+				return decoded;
 			}
 			catch (Exception)
 			{
@@ -837,10 +837,10 @@ namespace Igor
 				}
 
 				// now build the manifest for this specific project
-				string yyc_appx_name = PlatformOptions["option_windowsuap_display_name"] as string;
+				string display_name = PlatformOptions["option_windowsuap_display_name"] as string;
 				// The manifest, service config and resources.pri are made per architecture,
 				// because the manifest embeds m_arch.
-				BuildWindowsUAPManifest(package_name, yyc_appx_name, Path.Combine(package_data, "AppxManifest.xml"));
+				BuildWindowsUAPManifest(package_name, display_name, Path.Combine(package_data, "AppxManifest.xml"));
 
 				// build the Xbox services config file
 				XboxLiveConfig(package_data);
@@ -1070,13 +1070,13 @@ namespace Igor
 
 		string StrKeepChars(string s, string chars)
 		{
-			string str2 = "";
+			string kept = "";
 			foreach (var c in s)
 			{
 				if (chars.Contains(c))
-					str2 += c;
+					kept += c;
 			}
-			return str2;
+			return kept;
 		}
 
 		private void LaunchWindowsUniversalAppWithConsoleOutput(YYDictionary<string, object> packageInfo)
@@ -1135,15 +1135,15 @@ namespace Igor
 			// kill the current process if it is running - note: dpdeploy seems to deadlock if the process is not running
 			DpDeploy("stop " + fullname);
 
-			YYDictionary<string, object> appv2_info = BuildWindowsUAPProject(sPackageName, null, false);
+			YYDictionary<string, object> packageInfo = BuildWindowsUAPProject(sPackageName, null, false);
 
 			Console.WriteLine("Igor complete.");
 
-			if (appv2_info != null)
+			if (packageInfo != null)
 			{
 				if (!Program.IsDebug)
 				{
-					LaunchWindowsUniversalAppWithConsoleOutput(appv2_info);
+					LaunchWindowsUniversalAppWithConsoleOutput(packageInfo);
 				}
 				else
 				{
@@ -1152,7 +1152,7 @@ namespace Igor
 
 					if (m_ishostlocal)
 					{
-						string nameofpkg = appv2_info["PackageRelativeId"].ToString();
+						string nameofpkg = packageInfo["PackageRelativeId"].ToString();
 						// The "!App" suffix is removed to get the package family folder under
 						// LocalAppData\Packages, whose TempState folder receives the .yydebug
 						// file.
@@ -1167,7 +1167,7 @@ namespace Igor
 						Program.MoveFile(GetHostAddressIP(), m_yydebugFile, false);
 					}
 					// run the application
-					LaunchWindowsUniversalApp(appv2_info);
+					LaunchWindowsUniversalApp(packageInfo);
 				}
 			}
 			else
@@ -1259,7 +1259,7 @@ namespace Igor
 			string target_file = Path.Combine(folder_name, Path.GetFileName(we_specified_the_executable_name));
 
 			// build it						
-			YYDictionary<string, object> appv2_info = BuildWindowsUAPProject(PlatformOptions["option_windowsuap_package_name"] as string, target_file, true);
+			YYDictionary<string, object> packageInfo = BuildWindowsUAPProject(PlatformOptions["option_windowsuap_package_name"] as string, target_file, true);
 
 			// for BOTOX we must expand these to the correct file names
 			if (PackageOptions.ContainsKey("Store"))
@@ -1277,9 +1277,9 @@ namespace Igor
 
 			Console.WriteLine("Igor complete.");
 
-			if (appv2_info != null)
+			if (packageInfo != null)
 			{
-				LaunchWindowsUniversalApp(appv2_info);
+				LaunchWindowsUniversalApp(packageInfo);
 			}
 		}
 
@@ -1302,11 +1302,11 @@ namespace Igor
 			if (runtime == "YYC")
 				machine += string.Format(" /llvmSource=\"{0}/yyc/\" ", BuildEnv.variables["runtimeLocation"]);
 
-			string sandbox = "True";
+			string show = "True";
 			string baseProjectPath = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "BaseProject", "BaseProject.yyp");
 			string outputFolderPath = BuildEnv.GetVariable("outputFolder");
 
-			string options = Program.CommonBuildOptions + " " + machine + " " + "/nodnd " + config + " /o=\"" + outputFolderPath + "\" /sh=" + sandbox + " ";
+			string options = Program.CommonBuildOptions + " " + machine + " " + "/nodnd " + config + " /o=\"" + outputFolderPath + "\" /sh=" + show + " ";
 			options += "/optionsini=\"" + Path.Combine(outputFolderPath, "options.ini") + "\" ";
 
 			// /cvm is added only for the non-YYC runtime.
