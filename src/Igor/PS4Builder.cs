@@ -357,8 +357,6 @@ namespace Igor
         }
         void MakePS4Package(string _filename, string _BuildDir, string _configdir)
         {
-            StringBuilder retval = new StringBuilder();
-
             YYDictionary<string, object> platformOptions = BuildEnv.GetJsonOptions( BuildEnv.GetVariable("platformConfig"));
 
             string ContentID = platformOptions["option_ps4_package_id"] as string;
@@ -395,8 +393,7 @@ namespace Igor
                     // Windows backslashes relative to the build directory.
                     string relativePath = file.Substring(baseGames.Length + 1);
                     string targetPath = relativePath.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"games/" + targetPath + "\" orig_path=\"app\\games\\" + relativePath + "\"/>";
-                    tw.WriteLine(twstring);
+                    tw.WriteLine("    <file targ_path=\"games/" + targetPath + "\" orig_path=\"app\\games\\" + relativePath + "\"/>");
                 }
 
                 string basemodule = Path.Combine(_BuildDir, "app", "sce_module");
@@ -404,8 +401,7 @@ namespace Igor
                 {
                     string relativePath = file.Substring(basemodule.Length + 1);
                     string targetPath = relativePath.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"sce_module/" + targetPath + "\" orig_path=\"app\\sce_module\\" + relativePath + "\"/>";
-                    tw.WriteLine(twstring);
+                    tw.WriteLine("    <file targ_path=\"sce_module/" + targetPath + "\" orig_path=\"app\\sce_module\\" + relativePath + "\"/>");
                 }
 
                 string basesys = Path.Combine(_BuildDir, "app", "sce_sys");
@@ -413,8 +409,7 @@ namespace Igor
                 {
                     string relativePath = file.Substring(basesys.Length + 1);
                     string targetPath = relativePath.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"sce_sys/" + targetPath + "\" orig_path=\"app\\sce_sys\\" + relativePath + "\"/>";
-                    tw.WriteLine(twstring);
+                    tw.WriteLine("    <file targ_path=\"sce_sys/" + targetPath + "\" orig_path=\"app\\sce_sys\\" + relativePath + "\"/>");
                 }
 
                 string baseps4 = Path.Combine(_BuildDir, "app", "ps4");
@@ -422,8 +417,7 @@ namespace Igor
                 {
                     string relativePath = file.Substring(baseps4.Length + 1);
                     string targetPath = relativePath.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"ps4/" + targetPath + "\" orig_path=\"app\\ps4\\" + relativePath + "\"/>";
-                    tw.WriteLine(twstring);
+                    tw.WriteLine("    <file targ_path=\"ps4/" + targetPath + "\" orig_path=\"app\\ps4\\" + relativePath + "\"/>");
                 }
 
                 // eboot.bin is listed on its own because it sits directly in app rather than in
@@ -495,8 +489,6 @@ namespace Igor
 
 		public override void Package()
 		{
-			string orbisrun = Path.Combine(Pref_PS4ToolsDir, "Tools", "Target Manager Server", "bin", "orbis-run");
-
 			string dstDir;
 			string pubToolsPath = Path.Combine(Pref_PS4ToolsDir, "Tools", "Publishing Tools", "bin", "orbis-pub-cmd");
 			string targetMachinePath = Path.Combine(Pref_PS4ToolsDir, "Tools", "Target Manager Server", "bin", "orbis-ctrl");

@@ -944,15 +944,10 @@ namespace Igor
 			packageId.name = package_name;   // APP_NAME
 			packageId.publisher = ExtractPfxPublisherName();  // CERT_PUB;
 			YYDictionary<string, object> packageVersion = VersionNumUtil.GetVersionDictionary(PlatformOptions["option_windowsuap_version"] as string);
-			var Build = packageVersion["major"];
-			var Build_rev = packageVersion["minor"];
-			var QFE = packageVersion["build"];
-			var Revision = packageVersion["revision"];
-
-			long MAJ = long.Parse(Build as string);
-			long MIN = long.Parse(Build_rev as string);
-			long BUILD = long.Parse(QFE as string);
-			long REV = long.Parse(Revision as string);
+			long MAJ = long.Parse(packageVersion["major"] as string);
+			long MIN = long.Parse(packageVersion["minor"] as string);
+			long BUILD = long.Parse(packageVersion["build"] as string);
+			long REV = long.Parse(packageVersion["revision"] as string);
 
 			packageId.Version = (ulong)((MAJ << 48) | (MIN << 32) | (BUILD << 16) | (REV));
 
