@@ -393,8 +393,8 @@ namespace Igor
 		{
 			uint colour = Convert.ToUInt32(PlatformOptions[option]);
 			// Swaps the low and high bytes, so the stored value is read as BGR and written out as
-			// RGB hex. For example, 0x0000FF (red in BGR terms) is emitted as "#FF0000"? No: the
-			// low byte moves to the top, so 0x0000FF becomes 0xFF0000 and is written as "#FF0000".
+			// RGB hex. For example, 0x0000FF (red in BGR terms) becomes 0xFF0000 and is written as
+			// "#FF0000".
 			colour = (((colour & 0xFF) << 16) | (colour & 0xFF00) | ((colour & 0xFF0000) >> 16));   //winUAP stores the colour as bgr
 			return "#" + colour.ToString("X6");
 		}
@@ -1290,7 +1290,7 @@ namespace Igor
 				runtimeString = "llvm-winUAP";
 			}
 
-			// The runner type is taken from runner_type["winuwp"], and the machine name depends on
+			// The target mask is taken from TargetMask["winuwp"], and the machine name depends on
 			// the runtime, just as in MachineTypeName.
 			string machine = String.Format("/m={1} /tgt={0}", Targets.TargetMask["winuwp"], runtimeString);
 
