@@ -301,7 +301,6 @@ namespace Igor
 				if (!Directory.Exists(Path.Combine(pathPartOfOutputFolder, "sce_module")))
 					Directory.CreateDirectory(Path.Combine(pathPartOfOutputFolder, "sce_module"));
 
-				string optionsPath = Path.Combine(GetDefaultConfigurationPath(), "PS4");
 				string currentConfiguration = BuildEnv.GetVariable("config");
 
 				Utils.CopyDirectory(Path.Combine(BuildEnv.MacroExpand("${base_options_dir}", null), "ps4", "sce_sys"), Path.Combine(pathPartOfOutputFolder, "sce_sys"));
