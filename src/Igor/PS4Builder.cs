@@ -104,21 +104,21 @@ namespace Igor
 
 			YYDictionary<string, object> platformOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
 
-			int poolGarlicSize = (int) Convert.ToInt32(platformOptions["option_ps4_garlic"]);
-			int poolOnionSize = (int) Convert.ToInt32(platformOptions["option_ps4_onion"]);
+			int poolGarlicSize = Convert.ToInt32(platformOptions["option_ps4_garlic"]);
+			int poolOnionSize = Convert.ToInt32(platformOptions["option_ps4_onion"]);
 
 			// stored in MB
-			int poolNeoGarlicSize = (int) Convert.ToInt32(platformOptions["option_ps4_neo_garlic"]);
-			int poolNeoOnionSize = (int) Convert.ToInt32(platformOptions["option_ps4_neo_onion"]);
+			int poolNeoGarlicSize = Convert.ToInt32(platformOptions["option_ps4_neo_garlic"]);
+			int poolNeoOnionSize = Convert.ToInt32(platformOptions["option_ps4_neo_onion"]);
 
 			int maxDisplayWidth = -1;
 			int maxDisplayHeight = -1;
 
 			if (platformOptions["option_ps4_max_display_width"] != null)
-				maxDisplayWidth = (int)Convert.ToInt32(platformOptions["option_ps4_max_display_width"]);
+				maxDisplayWidth = Convert.ToInt32(platformOptions["option_ps4_max_display_width"]);
 
 			if (platformOptions["option_ps4_max_display_height"] != null)
-				maxDisplayHeight = (int)Convert.ToInt32(platformOptions["option_ps4_max_display_height"]);
+				maxDisplayHeight = Convert.ToInt32(platformOptions["option_ps4_max_display_height"]);
 
 			// Check for base limits
 			if (poolGarlicSize + poolOnionSize > (4600 + 52)) // 52 is reserved and unusable on top by default, so this is really 4652 total
@@ -301,7 +301,6 @@ namespace Igor
 				if (!Directory.Exists(Path.Combine(pathPartOfOutputFolder, "sce_module")))
 					Directory.CreateDirectory(Path.Combine(pathPartOfOutputFolder, "sce_module"));
 
-				string optionsPath = Path.Combine(GetDefaultConfigurationPath(), "PS4");
 				string currentConfiguration = BuildEnv.GetVariable("config");
 
 				Utils.CopyDirectory(Path.Combine(BuildEnv.MacroExpand("${base_options_dir}", null), "ps4", "sce_sys"), Path.Combine(pathPartOfOutputFolder, "sce_sys"));
@@ -357,8 +356,6 @@ namespace Igor
         }
         void MakePS4Package(string _filename, string _BuildDir, string _configdir)
         {
-            StringBuilder retval = new StringBuilder();
-
             YYDictionary<string, object> platformOptions = BuildEnv.GetJsonOptions( BuildEnv.GetVariable("platformConfig"));
 
             string ContentID = platformOptions["option_ps4_package_id"] as string;
@@ -393,37 +390,33 @@ namespace Igor
                 {
                     // targ_path uses forward slashes inside the image, while orig_path keeps the
                     // Windows backslashes relative to the build directory.
-                    string update = file.Substring(baseGames.Length + 1);
-                    string update2 = update.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"games/" + update2 + "\" orig_path=\"app\\games\\" + update + "\"/>";
-                    tw.WriteLine(twstring);
+                    string relativePath = file.Substring(baseGames.Length + 1);
+                    string targetPath = relativePath.Replace(@"\", "/");
+                    tw.WriteLine("    <file targ_path=\"games/" + targetPath + "\" orig_path=\"app\\games\\" + relativePath + "\"/>");
                 }
 
                 string basemodule = Path.Combine(_BuildDir, "app", "sce_module");
                 foreach (string file in Directory.GetFiles(basemodule, "*", SearchOption.AllDirectories))
                 {
-                    string update = file.Substring(basemodule.Length + 1);
-                    string update2 = update.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"sce_module/" + update2 + "\" orig_path=\"app\\sce_module\\" + update + "\"/>";
-                    tw.WriteLine(twstring);
+                    string relativePath = file.Substring(basemodule.Length + 1);
+                    string targetPath = relativePath.Replace(@"\", "/");
+                    tw.WriteLine("    <file targ_path=\"sce_module/" + targetPath + "\" orig_path=\"app\\sce_module\\" + relativePath + "\"/>");
                 }
 
                 string basesys = Path.Combine(_BuildDir, "app", "sce_sys");
                 foreach (string file in Directory.GetFiles(basesys, "*", SearchOption.AllDirectories))
                 {
-                    string update = file.Substring(basesys.Length + 1);
-                    string update2 = update.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"sce_sys/" + update2 + "\" orig_path=\"app\\sce_sys\\" + update + "\"/>";
-                    tw.WriteLine(twstring);
+                    string relativePath = file.Substring(basesys.Length + 1);
+                    string targetPath = relativePath.Replace(@"\", "/");
+                    tw.WriteLine("    <file targ_path=\"sce_sys/" + targetPath + "\" orig_path=\"app\\sce_sys\\" + relativePath + "\"/>");
                 }
 
                 string baseps4 = Path.Combine(_BuildDir, "app", "ps4");
                 foreach (string file in Directory.GetFiles(baseps4, "*", SearchOption.AllDirectories))
                 {
-                    string update = file.Substring(baseps4.Length + 1);
-                    string update2 = update.Replace(@"\", "/");
-                    String twstring = "    <file targ_path=\"ps4/" + update2 + "\" orig_path=\"app\\ps4\\" + update + "\"/>";
-                    tw.WriteLine(twstring);
+                    string relativePath = file.Substring(baseps4.Length + 1);
+                    string targetPath = relativePath.Replace(@"\", "/");
+                    tw.WriteLine("    <file targ_path=\"ps4/" + targetPath + "\" orig_path=\"app\\ps4\\" + relativePath + "\"/>");
                 }
 
                 // eboot.bin is listed on its own because it sits directly in app rather than in
@@ -495,8 +488,6 @@ namespace Igor
 
 		public override void Package()
 		{
-			string orbisrun = Path.Combine(Pref_PS4ToolsDir, "Tools", "Target Manager Server", "bin", "orbis-run");
-
 			string dstDir;
 			string pubToolsPath = Path.Combine(Pref_PS4ToolsDir, "Tools", "Publishing Tools", "bin", "orbis-pub-cmd");
 			string targetMachinePath = Path.Combine(Pref_PS4ToolsDir, "Tools", "Target Manager Server", "bin", "orbis-ctrl");
@@ -521,7 +512,7 @@ namespace Igor
 
 			// This snapshot is taken before Compile so the later difference holds only files the
 			// compiler created. Those files are the ones moved into app/games.
-			string[] dirsBeforeBuild = Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories); // at this stage, it should contain small pngs of the exif screenshot
+			string[] filesBeforeBuild = Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories); // at this stage, it should contain small pngs of the exif screenshot
 
 			Compile("", true);
 
@@ -529,10 +520,10 @@ namespace Igor
 
 			// Any path that existed before the build is removed from this list, so pre-existing
 			// files stay where they are.
-			List<string> filesToRemove = new List<string>(Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories));
+			List<string> filesToMove = new List<string>(Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories));
 
-			foreach (var i in dirsBeforeBuild)
-				filesToRemove.Remove(i);
+			foreach (var i in filesBeforeBuild)
+				filesToMove.Remove(i);
 
 			if (Program.Runtime == "YYC")
 			{
@@ -540,42 +531,42 @@ namespace Igor
 					// copied to eboot.bin below.
 					runnerExePath = BuildYYC();
 	
-					foreach (string file in filesToRemove)
+					foreach (string file in filesToMove)
 					{
 						// The path relative to outputFolder is kept, so a file compiled to
 						// outputFolder\sub\a.dat is moved to app/games/sub/a.dat. The +1 skips the
 						// separator after outputFolder.
-						string update = file.Substring(outputFolder.Length + 1).Replace(@"\", "/");
+						string relativePath = file.Substring(outputFolder.Length + 1).Replace(@"\", "/");
 					    // An existing destination file is deleted first, and a failed delete is
 					    // ignored so the move is still attempted.
 					    try
 					    {
-					        File.Delete(Path.Combine(dstDir, update));
+					        File.Delete(Path.Combine(dstDir, relativePath));
 					    }
 					    catch (Exception)
 					    {
 					    }
 
-					    Utils.Move(file, Path.Combine(dstDir, update));
+					    Utils.Move(file, Path.Combine(dstDir, relativePath));
 					}
 			}
 			else
 			{
-				foreach (string file in filesToRemove)
+				foreach (string file in filesToMove)
 				{
-					string update = file.Substring(outputFolder.Length + 1).Replace(@"\", "/");
+					string relativePath = file.Substring(outputFolder.Length + 1).Replace(@"\", "/");
 				    try
 				    {
-				        File.Delete(Path.Combine(dstDir, update));
+				        File.Delete(Path.Combine(dstDir, relativePath));
 				    }
 				    catch (Exception)
 				    {
 				    }
-				    Utils.Move(file, Path.Combine(dstDir, update));
+				    Utils.Move(file, Path.Combine(dstDir, relativePath));
 				}
 
 				// game.yydebug is kept in the package only when YYDebug is set.
-				if (!(bool)Program.YYDebug)
+				if (!Program.YYDebug)
 				{
 					File.Delete(Path.Combine(dstDir, "game.yydebug"));
 				}
@@ -666,14 +657,14 @@ namespace Igor
 				StringBuilder psoutput = new StringBuilder();
 				Command.ExecuteCommandSyncGetOutput(pubToolsPath, "img_info \"" + pkgFile + "\"", psoutput);
 
-				string expr = psoutput.ToString();
+				string imgInfo = psoutput.ToString();
 
 				// The title ID is taken from a "Title ID: XXXX" line of the img_info output. When
 				// no such line is found, the whole output is echoed before exiting.
-				Match titleIdMatch = Regex.Match(expr, @"^\s*Title ID:\s*(\w+)\s*$",RegexOptions.IgnoreCase | RegexOptions.Multiline);
+				Match titleIdMatch = Regex.Match(imgInfo, @"^\s*Title ID:\s*(\w+)\s*$",RegexOptions.IgnoreCase | RegexOptions.Multiline);
 				if (!titleIdMatch.Success)
 				{
-					foreach( string line in Regex.Split(expr, "\r\n|\r|\n"))
+					foreach( string line in Regex.Split(imgInfo, "\r\n|\r|\n"))
 						Console.WriteLine("> " + line);
 					Console.WriteLine("Title ID not found in img_info output");
 					Program.Exit(1);
