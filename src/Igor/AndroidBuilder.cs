@@ -87,9 +87,9 @@ namespace Igor
 		{
 			get
 			{
-				bool systemWide = false;
-				bool.TryParse(BuildEnv.GetPlatformSetting("machine.Platform Settings." + mPreferenceTarget + ".Packaging.full_install", ""), out systemWide);
-				return systemWide;
+				bool fullInstall = false;
+				bool.TryParse(BuildEnv.GetPlatformSetting("machine.Platform Settings." + mPreferenceTarget + ".Packaging.full_install", ""), out fullInstall);
+				return fullInstall;
 			}
 		}
 
@@ -109,7 +109,7 @@ namespace Igor
 			}
 			File.Move(Path.Combine(BuildEnv.GetVariable("outputFolder"), BuildEnv.Macros["project_name"]?.ToString() + ".zip"), Path.Combine(BuildEnv.GetVariable("outputFolder"), "GameAssetsDROID.zip"));
 
-			string result = "v" + AndroidUtils.GetPackageVersion();
+			string version = "v" + AndroidUtils.GetPackageVersion();
 
 			string sAPKFileName = "";
 
@@ -135,7 +135,7 @@ namespace Igor
 					arch_string += "x86_64_";
 				}
 
-				sAPKFileName = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), BuildEnv.Macros["project_name"]?.ToString() + "_" + arch_string + result + ".apk");
+				sAPKFileName = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), BuildEnv.Macros["project_name"]?.ToString() + "_" + arch_string + version + ".apk");
 			}
 			else
 			{
@@ -366,14 +366,14 @@ namespace Igor
 				Utils.MakeZipFile(assetPath, expansionFile, ".ogg");
 			}
 
-			YYDictionary<string, string> EnvVarJSON = new YYDictionary<string, string>
+			YYDictionary<string, string> gradleEnv = new YYDictionary<string, string>
 			{
 				{ "JAVA_HOME", AndroidUtils.AndroidPaths["jdk_location"] as string },
 				{ "ANDROID_HOME", AndroidUtils.AndroidPaths["sdk_location"] as string },
 				{ "ANDROID_NDK_HOME", AndroidUtils.AndroidPaths["ndk_location"] as string }
 			};
 			// Gradle reads JDK, SDK and NDK locations from these environment variables.
-			BuildEnv.SetEnvironmentVariables(EnvVarJSON);
+			BuildEnv.SetEnvironmentVariables(gradleEnv);
 
 			// Copy gradle stuff to temp directory to avoid lock issues in the build and RootFiles
 			Utils.CopyDirectoryExpand(Path.Combine(runPath, "gradle"), Path.Combine(androidBuildPath, "gradle"), env);
@@ -656,12 +656,12 @@ namespace Igor
 		{
 			string cfg = string.Format("/cfg=\"{0}\"", active_config);
 
-			string timtf_android = "android";
+			string machineTypeName = "android";
 			if (runtime == "YYC")
 			{
-				timtf_android = "llvm-android";
+				machineTypeName = "llvm-android";
 			}
-			string targ = string.Format("/m={1} /tgt={0}", Targets.TargetMask["android"], timtf_android);
+			string targ = string.Format("/m={1} /tgt={0}", Targets.TargetMask["android"], machineTypeName);
 			if (runtime == "YYC")
 			{
 				targ += string.Format(" /llvmSource=\"{0}/yyc/\" ", BuildEnv.variables["runtimeLocation"]);
