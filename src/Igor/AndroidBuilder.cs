@@ -178,7 +178,6 @@ namespace Igor
 			// written to targetFile separately further down.
 			sTargetFile = Path.ChangeExtension(sTargetFile, ".apk");
 			string sExeFile = Path.ChangeExtension(sTargetFile, ".exe");
-			string adbPath = AndroidUtils.adb_path;
 			string runPath = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), mRunnerTarget, "runner");
 			bool bUseExpansion = AndroidUtils.APKExpansion(mOptionTarget);
 			bool bUseDynamicAssetDelivery = AndroidUtils.DynamicAssetDelivery(mOptionTarget);
@@ -289,7 +288,6 @@ namespace Igor
 			if (0 == (architecture & AndroidUtils.Architecture.ARM64))
 				Utils.CleanDirectory(Path.Combine(androidBuildPath, "src/main/jniLibs/arm64-v8a"));
 
-			string outputFolder = null;
 			string assetPath = null;
 			string expandedPath = null;
 
@@ -319,7 +317,6 @@ namespace Igor
 			else
 			{
 				// We will create an extra zip and copy it to the build location, abuse the existing CopyDir util to keep zip structure
-				outputFolder = BuildEnv.GetVariable("outputFolder");
 				assetPath = BuildEnv.GetVariable("outputFolder") + "_assets";
 				Utils.CleanDirectory(assetPath);
 				Utils.ForceDirectories(assetPath);
@@ -514,8 +511,6 @@ namespace Igor
 		{
 			PreCleanStep();
 			string gradle_tool_filename = Program.s_runningOnLinux || Program.s_runningOnMac ? "gradlew" : "gradlew.bat";
-
-			string androidRunPath = BuildEnv.MacroExpand("${runtimeLocation}/android/runner", null);
 
 			string tempDir = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), mRunnerTarget, BuildEnv.GetVariable("config"), AndroidUtils.GetPackageName(mOptionTarget));
 
