@@ -835,8 +835,7 @@ namespace Igor
             else
             {
                 string validProjectName = Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string);
-                string tempOutputFolder2 = Path.GetDirectoryName(BuildEnv.GetVariable("compile_output_file_name"));
-                string packageFolder = Path.Combine(tempOutputFolder2, "package");
+                string packageFolder = Path.Combine(tempOutputFolder, "package");
                 if (Directory.Exists(packageFolder))
                 {
                     Utils.DeleteFiles(packageFolder);
@@ -879,7 +878,7 @@ namespace Igor
                 this.PrePackageStep();
 
                 string newZipName = validProjectName + ".zip";
-                string newZipPath = Path.Combine(tempOutputFolder2, newZipName);
+                string newZipPath = Path.Combine(tempOutputFolder, newZipName);
                 Utils.MakeZipFile(packageFolder, newZipPath, "");
 
                 this.PostPackageStep();
