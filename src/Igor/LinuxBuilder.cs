@@ -650,7 +650,7 @@ namespace Igor
                 extraOpts = "--appimage-extract-and-run";
             }
 
-            int plink_ret = 0;
+            int pscp_ret = 0;
             if (!Program.IsRerun)
             {
                 string projectPath = BuildEnv.GetVariable("projectPath");
@@ -682,7 +682,7 @@ namespace Igor
                 Console.Out.WriteLine("Transferring Assets...");
                 // Only the result of this transfer decides whether the game is launched below; on
                 // a rerun it stays 0.
-                plink_ret = SSH.s_putty.pscp(assetsZipPath, LinuxPathCombine(linux_install_dir, Path.GetFileName(assetsZipPath)));
+                pscp_ret = SSH.s_putty.pscp(assetsZipPath, LinuxPathCombine(linux_install_dir, Path.GetFileName(assetsZipPath)));
 
                 plink("mkdir -p " + Utils.BashEscapeString(workdir), true);
 
@@ -703,7 +703,7 @@ namespace Igor
                 }
             }
 
-            if (plink_ret == 0)
+            if (pscp_ret == 0)
             {
                 // Execute game via ssh
                 Console.WriteLine("\nIgor complete.");
