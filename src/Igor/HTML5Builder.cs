@@ -489,9 +489,9 @@ namespace Igor
                     // process, unlike the shell-launch path below.
                     return;
                 }
-                catch (Exception y)
+                catch (Exception ex)
                 {
-                    Console.Out.WriteLine(y.ToString());
+                    Console.Out.WriteLine(ex.ToString());
                     return;
                 }
                 finally
@@ -659,9 +659,9 @@ namespace Igor
                     }
                     return;
                 }
-                catch (Exception y)
+                catch (Exception ex)
                 {
-                    Console.Out.WriteLine(y.ToString());
+                    Console.Out.WriteLine(ex.ToString());
                     return;
                 }
                 finally
