@@ -55,12 +55,12 @@ namespace Igor
                 tgt += " /studio ";
             }
 
-            string fu = Path.Combine(BuildEnv.Macros["project_cache_directory_name"] as string, "functionsUsed.txt");
+            string functionsUsedFile = Path.Combine(BuildEnv.Macros["project_cache_directory_name"] as string, "functionsUsed.txt");
             string baseproject = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "BaseProject", "BaseProject.yyp");
 
             string outputFolder = BuildEnv.GetVariable("outputFolder");
 
-            string argString = $"{Program.CommonBuildOptions} {tgt} /nodnd {cfg} /fU=\"{fu}\" /o=\"{outputFolder}\" /optionsini=\"{Path.Combine(outputFolder, "options.ini")}\" ";
+            string argString = $"{Program.CommonBuildOptions} {tgt} /nodnd {cfg} /fU=\"{functionsUsedFile}\" /o=\"{outputFolder}\" /optionsini=\"{Path.Combine(outputFolder, "options.ini")}\" ";
 
             if (runtime != "YYC")
             {
