@@ -87,9 +87,9 @@ namespace Igor
 		{
 			get
 			{
-				bool systemWide = false;
-				bool.TryParse(BuildEnv.GetPlatformSetting("machine.Platform Settings." + mPreferenceTarget + ".Packaging.full_install", ""), out systemWide);
-				return systemWide;
+				bool fullInstall = false;
+				bool.TryParse(BuildEnv.GetPlatformSetting("machine.Platform Settings." + mPreferenceTarget + ".Packaging.full_install", ""), out fullInstall);
+				return fullInstall;
 			}
 		}
 
@@ -109,7 +109,7 @@ namespace Igor
 			}
 			File.Move(Path.Combine(BuildEnv.GetVariable("outputFolder"), BuildEnv.Macros["project_name"]?.ToString() + ".zip"), Path.Combine(BuildEnv.GetVariable("outputFolder"), "GameAssetsDROID.zip"));
 
-			string result = "v" + AndroidUtils.GetPackageVersion();
+			string version = "v" + AndroidUtils.GetPackageVersion();
 
 			string sAPKFileName = "";
 
@@ -135,7 +135,7 @@ namespace Igor
 					arch_string += "x86_64_";
 				}
 
-				sAPKFileName = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), BuildEnv.Macros["project_name"]?.ToString() + "_" + arch_string + result + ".apk");
+				sAPKFileName = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), BuildEnv.Macros["project_name"]?.ToString() + "_" + arch_string + version + ".apk");
 			}
 			else
 			{
@@ -178,7 +178,6 @@ namespace Igor
 			// written to targetFile separately further down.
 			sTargetFile = Path.ChangeExtension(sTargetFile, ".apk");
 			string sExeFile = Path.ChangeExtension(sTargetFile, ".exe");
-			string adbPath = AndroidUtils.adb_path;
 			string runPath = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), mRunnerTarget, "runner");
 			bool bUseExpansion = AndroidUtils.APKExpansion(mOptionTarget);
 			bool bUseDynamicAssetDelivery = AndroidUtils.DynamicAssetDelivery(mOptionTarget);
@@ -289,7 +288,6 @@ namespace Igor
 			if (0 == (architecture & AndroidUtils.Architecture.ARM64))
 				Utils.CleanDirectory(Path.Combine(androidBuildPath, "src/main/jniLibs/arm64-v8a"));
 
-			string outputFolder = null;
 			string assetPath = null;
 			string expandedPath = null;
 
@@ -319,7 +317,6 @@ namespace Igor
 			else
 			{
 				// We will create an extra zip and copy it to the build location, abuse the existing CopyDir util to keep zip structure
-				outputFolder = BuildEnv.GetVariable("outputFolder");
 				assetPath = BuildEnv.GetVariable("outputFolder") + "_assets";
 				Utils.CleanDirectory(assetPath);
 				Utils.ForceDirectories(assetPath);
@@ -366,14 +363,14 @@ namespace Igor
 				Utils.MakeZipFile(assetPath, expansionFile, ".ogg");
 			}
 
-			YYDictionary<string, string> EnvVarJSON = new YYDictionary<string, string>
+			YYDictionary<string, string> gradleEnv = new YYDictionary<string, string>
 			{
 				{ "JAVA_HOME", AndroidUtils.AndroidPaths["jdk_location"] as string },
 				{ "ANDROID_HOME", AndroidUtils.AndroidPaths["sdk_location"] as string },
 				{ "ANDROID_NDK_HOME", AndroidUtils.AndroidPaths["ndk_location"] as string }
 			};
 			// Gradle reads JDK, SDK and NDK locations from these environment variables.
-			BuildEnv.SetEnvironmentVariables(EnvVarJSON);
+			BuildEnv.SetEnvironmentVariables(gradleEnv);
 
 			// Copy gradle stuff to temp directory to avoid lock issues in the build and RootFiles
 			Utils.CopyDirectoryExpand(Path.Combine(runPath, "gradle"), Path.Combine(androidBuildPath, "gradle"), env);
@@ -515,8 +512,6 @@ namespace Igor
 			PreCleanStep();
 			string gradle_tool_filename = Program.s_runningOnLinux || Program.s_runningOnMac ? "gradlew" : "gradlew.bat";
 
-			string androidRunPath = BuildEnv.MacroExpand("${runtimeLocation}/android/runner", null);
-
 			string tempDir = Path.Combine(BuildEnv.MacroExpand("${project_cache_directory_name}", null), mRunnerTarget, BuildEnv.GetVariable("config"), AndroidUtils.GetPackageName(mOptionTarget));
 
 			if (File.Exists(Path.Combine(tempDir, "gradle", gradle_tool_filename)))
@@ -656,12 +651,12 @@ namespace Igor
 		{
 			string cfg = string.Format("/cfg=\"{0}\"", active_config);
 
-			string timtf_android = "android";
+			string machineTypeName = "android";
 			if (runtime == "YYC")
 			{
-				timtf_android = "llvm-android";
+				machineTypeName = "llvm-android";
 			}
-			string targ = string.Format("/m={1} /tgt={0}", Targets.TargetMask["android"], timtf_android);
+			string targ = string.Format("/m={1} /tgt={0}", Targets.TargetMask["android"], machineTypeName);
 			if (runtime == "YYC")
 			{
 				targ += string.Format(" /llvmSource=\"{0}/yyc/\" ", BuildEnv.variables["runtimeLocation"]);

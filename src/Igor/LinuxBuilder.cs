@@ -650,7 +650,7 @@ namespace Igor
                 extraOpts = "--appimage-extract-and-run";
             }
 
-            int plink_ret = 0;
+            int pscp_ret = 0;
             if (!Program.IsRerun)
             {
                 string projectPath = BuildEnv.GetVariable("projectPath");
@@ -682,7 +682,7 @@ namespace Igor
                 Console.Out.WriteLine("Transferring Assets...");
                 // Only the result of this transfer decides whether the game is launched below; on
                 // a rerun it stays 0.
-                plink_ret = SSH.s_putty.pscp(assetsZipPath, LinuxPathCombine(linux_install_dir, Path.GetFileName(assetsZipPath)));
+                pscp_ret = SSH.s_putty.pscp(assetsZipPath, LinuxPathCombine(linux_install_dir, Path.GetFileName(assetsZipPath)));
 
                 plink("mkdir -p " + Utils.BashEscapeString(workdir), true);
 
@@ -703,7 +703,7 @@ namespace Igor
                 }
             }
 
-            if (plink_ret == 0)
+            if (pscp_ret == 0)
             {
                 // Execute game via ssh
                 Console.WriteLine("\nIgor complete.");
@@ -835,8 +835,7 @@ namespace Igor
             else
             {
                 string validProjectName = Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string);
-                string tempOutputFolder2 = Path.GetDirectoryName(BuildEnv.GetVariable("compile_output_file_name"));
-                string packageFolder = Path.Combine(tempOutputFolder2, "package");
+                string packageFolder = Path.Combine(tempOutputFolder, "package");
                 if (Directory.Exists(packageFolder))
                 {
                     Utils.DeleteFiles(packageFolder);
@@ -879,7 +878,7 @@ namespace Igor
                 this.PrePackageStep();
 
                 string newZipName = validProjectName + ".zip";
-                string newZipPath = Path.Combine(tempOutputFolder2, newZipName);
+                string newZipPath = Path.Combine(tempOutputFolder, newZipName);
                 Utils.MakeZipFile(packageFolder, newZipPath, "");
 
                 this.PostPackageStep();
