@@ -265,7 +265,7 @@ namespace Igor
             // is presumably the root document.
             string index_name = (PlatformOptions.ContainsKey("option_html5_outputname") ? PlatformOptions["option_html5_outputname"].ToString() : "");
 
-            string port = BuildEnv.GetPlatformSetting("machine.Platform Settings.HTML5.default_webserver_port", "51264"); ;
+            string port = BuildEnv.GetPlatformSetting("machine.Platform Settings.HTML5.default_webserver_port", "51264");
             string address = BuildEnv.GetPlatformSetting("machine.Platform Settings.HTML5.default_web_address", "http://localhost");
             string allowedIps = BuildEnv.GetPlatformSetting("machine.Platform Settings.HTML5.default_allowed_ips", "");
 
