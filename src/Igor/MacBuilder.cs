@@ -375,16 +375,16 @@ using Igor.Builders.Mac;
             string projectFolder = Utils.MakeValidName(Path.GetFileName(_dir));
 
             // convert from png to icns and slap it into place
-            string remote_path_expanded = Utils.BashEscapeString(remote_install_path);
+            string remote_path_escaped = Utils.BashEscapeString(remote_install_path);
             string iconcreate_source = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "yyc", "mac", "bin", "iconcreate.sh");
-            string iconcreate_target = remote_path_expanded + "/" + "iconcreate.sh";
+            string iconcreate_target = remote_path_escaped + "/" + "iconcreate.sh";
             SSH.s_putty.pscp(iconcreate_source, iconcreate_target);
 
             string icon_source = Path.GetFullPath(BuildEnv.MacroExpand(PlatformOptions["option_mac_icon_png"] as String));
             icon_source = icon_source.Replace('\\','/');
-            SSH.s_putty.pscp(icon_source, remote_path_expanded + "/" + "icon512.png");
-            SSH.s_putty.plink("chmod +x " + remote_path_expanded + "/" + "iconcreate.sh", true);
-            SSH.s_putty.plink(remote_path_expanded + "/" + "iconcreate.sh " + remote_path_expanded + "/" + "icon512.png " + remote_path_expanded + "/" + projectFolder + "FromPC/" + projectFolder + "/Supporting\\ Files/" + "icon.icns", true);
+            SSH.s_putty.pscp(icon_source, remote_path_escaped + "/" + "icon512.png");
+            SSH.s_putty.plink("chmod +x " + remote_path_escaped + "/" + "iconcreate.sh", true);
+            SSH.s_putty.plink(remote_path_escaped + "/" + "iconcreate.sh " + remote_path_escaped + "/" + "icon512.png " + remote_path_escaped + "/" + projectFolder + "FromPC/" + projectFolder + "/Supporting\\ Files/" + "icon.icns", true);
         }
 
         public static int SystemIntInfo(string property)
@@ -406,38 +406,38 @@ using Igor.Builders.Mac;
             return -1;
         }
 
-        private void MacSendAndRunXCode(string _dir, bool _bLaunchDebugger, string option_mac_output_dir)
+        private void MacSendAndRunXCode(string _dir, bool _bLaunchDebugger, string remote_install_dir)
         {
             string projectFolder = Utils.MakeValidName(Path.GetFileName(_dir));
 
-            option_mac_output_dir = BuildEnv.MacroExpand(option_mac_output_dir);
+            remote_install_dir = BuildEnv.MacroExpand(remote_install_dir);
 
             if (Program.IsRerun == false)
             {
                 // check install path
-                SSH.s_putty.plink("mkdir -p " + Utils.BashEscapeString(option_mac_output_dir) + "/" + projectFolder + "/", true);
+                SSH.s_putty.plink("mkdir -p " + Utils.BashEscapeString(remote_install_dir) + "/" + projectFolder + "/", true);
 
                 // make a FromPC folder on the mac to receive the project
-                SSH.s_putty.plink("mkdir -p " + Utils.BashEscapeString(option_mac_output_dir) + "/" + projectFolder + "FromPC", true);
+                SSH.s_putty.plink("mkdir -p " + Utils.BashEscapeString(remote_install_dir) + "/" + projectFolder + "FromPC", true);
 
                 // write the build output folder into an xcconfig file that will be picked up by the xcode build
                 FileStream fs = File.Open(Path.Combine(_dir, "__yy_certificate.xcconfg"), FileMode.Create);
                 StreamWriter wtr = new StreamWriter(fs);
-                wtr.WriteLine("CONFIGURATION_BUILD_DIR=" + option_mac_output_dir);
+                wtr.WriteLine("CONFIGURATION_BUILD_DIR=" + remote_install_dir);
                 wtr.Close();
                 fs.Close();
 
                 // send project to mac
-                SSH.s_putty.pscp(_dir + "/", option_mac_output_dir + "/" + projectFolder + "FromPC/", true);
+                SSH.s_putty.pscp(_dir + "/", remote_install_dir + "/" + projectFolder + "FromPC/", true);
 
                 // configure projects prebuild icon artwork
                 CreateIconOnMac(_dir);
 
 
-                RemoteBuildStep(option_mac_output_dir + "/" + projectFolder + "FromPC/");
+                RemoteBuildStep(remote_install_dir + "/" + projectFolder + "FromPC/");
 
                 // transfer project files from the *FromPC folder to user visible folder
-                SSH.s_putty.plink("rsync -c -r -l " + Utils.BashEscapeString(option_mac_output_dir) + "/" + projectFolder + "FromPC/ " + Utils.BashEscapeString(option_mac_output_dir) + "/" + projectFolder, true);
+                SSH.s_putty.plink("rsync -c -r -l " + Utils.BashEscapeString(remote_install_dir) + "/" + projectFolder + "FromPC/ " + Utils.BashEscapeString(remote_install_dir) + "/" + projectFolder, true);
             }
 
             if ((suppress_build == false) && !Program.IsRerun)
@@ -458,13 +458,13 @@ using Igor.Builders.Mac;
                 string final_app_name = MacUtils.GetMacYYCAppName();
 
                 // purge the old application
-                SSH.s_putty.plink("rm -rf " + Utils.BashEscapeString(option_mac_output_dir) + "/" + final_app_name, true);
+                SSH.s_putty.plink("rm -rf " + Utils.BashEscapeString(remote_install_dir) + "/" + final_app_name, true);
 
                 StreamReader stdout = null;
-                ISSHAsyncResult asyncResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(option_mac_output_dir) + "/" + projectFolder + "; " +
+                ISSHAsyncResult asyncResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(remote_install_dir) + "/" + projectFolder + "; " +
                     ((Program.s_runningOnMac) ? "" : MacUtils.GetSecurityUnlockCommand(password) + ";") +
                     "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -xcconfig \"" + 
-                    Utils.BashEscapeString(option_mac_output_dir) + "/" + projectFolder + "/__yy_certificate.xcconfg\" " + addl_build_args + " build;", out stdout);
+                    Utils.BashEscapeString(remote_install_dir) + "/" + projectFolder + "/__yy_certificate.xcconfg\" " + addl_build_args + " build;", out stdout);
                 var xr = new XCodeOutputReader(stdout, asyncResult);
                 xr.Process(Console.Out);
             }
@@ -472,7 +472,7 @@ using Igor.Builders.Mac;
             if (suppress_build == false)
             {
                 // set remote debugger file path (and clear output file if it exists)
-                string debugfile = option_mac_output_dir + "/debug.log";
+                string debugfile = remote_install_dir + "/debug.log";
                 SSH.s_putty.plink("echo Starting... >" + Utils.BashEscapeString(debugfile), true);
                 // send args
                 string args = " --args" +
@@ -482,7 +482,7 @@ using Igor.Builders.Mac;
 
                 string appName = MacUtils.GetMacYYCAppName();
 
-                string remote_pathName = Utils.BashEscapeString(option_mac_output_dir) + "/" + appName;
+                string remote_pathName = Utils.BashEscapeString(remote_install_dir) + "/" + appName;
 
                 PostRunStep();
 
@@ -524,7 +524,7 @@ using Igor.Builders.Mac;
             }
             else
             {
-                SSH.s_putty.plink("open " + Utils.BashEscapeString(option_mac_output_dir) + "/" + projectFolder + "FromPC//" + Utils.BashEscapeString(projectFolder) + ".xcodeproj ", true);
+                SSH.s_putty.plink("open " + Utils.BashEscapeString(remote_install_dir) + "/" + projectFolder + "FromPC//" + Utils.BashEscapeString(projectFolder) + ".xcodeproj ", true);
                 Console.WriteLine("Igor complete.");
             }
         }
@@ -738,13 +738,13 @@ using Igor.Builders.Mac;
             string target_name = Path.GetFileName(local_target_folder);
 
             string remote_archive = target_name + ".zip";
-            string remote_temp_folder = "/tmp/" + remote_archive;
+            string remote_zip = "/tmp/" + remote_archive;
             string remote_wd = string.Empty;
-            string remote_cmd = string.Format("rm -f {0}; cd {1}; zip -r {0} {2}", Utils.BashEscapeString(remote_temp_folder), Utils.BashEscapeString(local_target_folder + "/.."), Utils.BashEscapeString("./" + target_name));
+            string remote_cmd = string.Format("rm -f {0}; cd {1}; zip -r {0} {2}", Utils.BashEscapeString(remote_zip), Utils.BashEscapeString(local_target_folder + "/.."), Utils.BashEscapeString("./" + target_name));
             MacUtils.RunCommandOnMac(remote_wd, remote_cmd, true);
             // now fetch the file
             string localTmpFile = Path.Combine(_DestFolder, remote_archive);
-            SSH.s_putty.pscp_from_host(remote_wd, remote_temp_folder, localTmpFile);
+            SSH.s_putty.pscp_from_host(remote_wd, remote_zip, localTmpFile);
         }
 
         static public string GetMacBuildOptions(string active_config, string runtime)
