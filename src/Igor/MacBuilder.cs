@@ -734,13 +734,12 @@ using Igor.Builders.Mac;
             }
             SSH.s_putty = new RealSSH();
             SSH.s_putty.Connect(username, hostname, password);
-            string local_target_folder = _targetFolder;
-            string target_name = Path.GetFileName(local_target_folder);
+            string target_name = Path.GetFileName(_targetFolder);
 
             string remote_archive = target_name + ".zip";
             string remote_zip = "/tmp/" + remote_archive;
             string remote_wd = string.Empty;
-            string remote_cmd = string.Format("rm -f {0}; cd {1}; zip -r {0} {2}", Utils.BashEscapeString(remote_zip), Utils.BashEscapeString(local_target_folder + "/.."), Utils.BashEscapeString("./" + target_name));
+            string remote_cmd = string.Format("rm -f {0}; cd {1}; zip -r {0} {2}", Utils.BashEscapeString(remote_zip), Utils.BashEscapeString(_targetFolder + "/.."), Utils.BashEscapeString("./" + target_name));
             MacUtils.RunCommandOnMac(remote_wd, remote_cmd, true);
             // now fetch the file
             string localTmpFile = Path.Combine(_DestFolder, remote_archive);

@@ -112,10 +112,8 @@ namespace Igor
             Console.WriteLine("InstallRunnerOnMac");
             string local_dmg = Path.Combine(workingFolder, "mac", "Mac-YoYoRunner-Release.dmg");
 
-            string install_path = remote_install_path;
-
             YYDictionary<string, string> install_options = new YYDictionary<string, string>();
-            install_options["YYMacInstallDir"] = install_path;
+            install_options["YYMacInstallDir"] = remote_install_path;
             install_options["YYMacDMGName"] = "Mac-YoYoRunner-Release.dmg";
             install_options["YYMacDMGMD5"] = Utils.FileGetMD5(local_dmg);
             install_options["YYMacForAppStore"] = ((bool)platformOptions["option_mac_build_app_store"] ? "1" : "0");
@@ -150,7 +148,7 @@ namespace Igor
                 else
                 if (output.IndexOf("CopyDMG") >= 0)
                 {
-                    if (SSH.s_putty.pscp(local_dmg, install_path + "/Mac-YoYoRunner-Release.dmg", false) != 0)
+                    if (SSH.s_putty.pscp(local_dmg, remote_install_path + "/Mac-YoYoRunner-Release.dmg", false) != 0)
                     {
                         dmg_complete = true; // Errror
                     }
@@ -171,10 +169,8 @@ namespace Igor
             Console.WriteLine("InstallApplicationOvenOnMac");
             string local_dmg = Path.Combine(workingFolder, "mac", "Application-Oven-1.0.dmg");
 
-            string install_path = remote_install_path;
-
             YYDictionary<string, string> install_options = new YYDictionary<string, string>();
-            install_options["YYMacInstallDir"] = install_path;
+            install_options["YYMacInstallDir"] = remote_install_path;
             install_options["YYMacDMGName"] = "Application-Oven-1.0.dmg";
             install_options["YYMacDMGMD5"] = Utils.FileGetMD5(local_dmg);
 
@@ -212,7 +208,7 @@ namespace Igor
         if (output == "CopyDMG")
                 {
                     Console.WriteLine("COPY DMG");
-                    if (SSH.s_putty.pscp(local_dmg, install_path + "/Application-Oven-1.0.dmg", false) != 0)
+                    if (SSH.s_putty.pscp(local_dmg, remote_install_path + "/Application-Oven-1.0.dmg", false) != 0)
                     {
                         Console.WriteLine("Failed to copy DMG");
                         dmg_complete = true; // Errror
@@ -278,8 +274,7 @@ namespace Igor
             Console.WriteLine("RunOnMac");
             SSH.s_putty.plink("mkdir -p \"" + remote_install_path + "\"", true);
 
-            string remote_install_appdir = remote_install_path;
-            string remote_exe = remote_install_appdir + "/YoYo Runner.app";
+            string remote_exe = remote_install_path + "/YoYo Runner.app";
 
             if (Program.s_runningOnMac)
             {
@@ -354,11 +349,11 @@ namespace Igor
             string runner_log_file = remote_install_path + "/debug.log";
 
             string log_file_options = " -debugoutput \"" + runner_log_file + "\" -output \"" + runner_log_file + "\"";
-            string args = " --args -game \"" + remote_install_appdir + "/" + Path.GetFileName(_zip) + "\"" + log_file_options + (Program.BuildType.ToLower() == "run" ? " -runTest" : "");
+            string args = " --args -game \"" + remote_install_path + "/" + Path.GetFileName(_zip) + "\"" + log_file_options + (Program.BuildType.ToLower() == "run" ? " -runTest" : "");
 
             SSH.s_putty.plink("echo Starting... >" + Utils.BashEscapeString(runner_log_file), true);
 
-            exitCode = SSH.s_putty.pscp(_zip, remote_install_appdir + "/" + Path.GetFileName(_zip), false);
+            exitCode = SSH.s_putty.pscp(_zip, remote_install_path + "/" + Path.GetFileName(_zip), false);
             builder.PostRunStep();
             if (exitCode == 0)
             {
@@ -918,7 +913,7 @@ namespace Igor
                 }
 
                 // Make sure the shell configuration file exists
-                string bashrcTouch = MacUtils.RunCommandOnMac("~/", "touch " + shellFileForUser, true);
+                MacUtils.RunCommandOnMac("~/", "touch " + shellFileForUser, true);
                 Console.WriteLine("User's shell configuration file: " + shellFileForUser);
 
                 // Check if CocoaPods is installed
@@ -1220,8 +1215,7 @@ namespace Igor
             string remote_install_path)
         {
             Console.WriteLine("iosInitialSetup...");
-            string install_path = remote_install_path;
-            RunCommandOnMac(workingFolder, "mkdir -p " + install_path, true);
+            RunCommandOnMac(workingFolder, "mkdir -p " + remote_install_path, true);
         }
 
         public static void
@@ -1667,8 +1661,7 @@ namespace Igor
             string remote_install_path)
         {
             Console.WriteLine("tvosInitialSetup...");
-            string install_path = remote_install_path;
-            RunCommandOnMac(workingFolder, "mkdir -p " + install_path, true);
+            RunCommandOnMac(workingFolder, "mkdir -p " + remote_install_path, true);
         }
 
         public static bool
