@@ -1006,7 +1006,7 @@ namespace Igor
             bool tunnel_open = false;
 
             // discover the XCode launch script
-            string workingfilepath = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string xcode_app_path = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
 			Console.WriteLine("_dir is " + _dir);
 			Console.WriteLine("output_dir is" + output_dir);
@@ -1067,9 +1067,9 @@ namespace Igor
             string projectFile = _podfilePresent ? projectName + ".xcworkspace" : projectName + ".xcodeproj";
 
             sb.Clear();
-            if (workingfilepath.Length > 1)
+            if (xcode_app_path.Length > 1)
             {
-                RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "; open  -a '" + workingfilepath + "' " + Utils.BashEscapeString(projectFile), true);
+                RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "; open  -a '" + xcode_app_path + "' " + Utils.BashEscapeString(projectFile), true);
             }
             else
             {
@@ -1259,7 +1259,7 @@ namespace Igor
             }
 
             // discover the XCode launch script
-            string workingfilepath = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string xcode_app_path = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
             string output_dir = iosGetOutputDir(PlatformOptions).Replace("~/", SSH.s_putty.homedir + "/");
 
@@ -1329,13 +1329,13 @@ namespace Igor
 
                     Console.WriteLine("Found archive " + archive_path);
 
-                    if (workingfilepath.Length < 1)
+                    if (xcode_app_path.Length < 1)
                     {
                         RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open '" + archive_path + "'; ", true);
                     }
                     else
                     {
-                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open -a '" + workingfilepath + "' '" + archive_path + "'; ", true);
+                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open -a '" + xcode_app_path + "' '" + archive_path + "'; ", true);
                     }
 
                     Console.WriteLine("Package now open in Xcode Organizer on Mac.");
@@ -1343,13 +1343,13 @@ namespace Igor
                 else
                 {
                     // Open target project, if Xcode path is specified use that else use default.
-                    if (workingfilepath.Length < 1)
+                    if (xcode_app_path.Length < 1)
                     {
                         RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                     }
                     else
                     {
-                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open -a '" + workingfilepath + "' " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
+                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open -a '" + xcode_app_path + "' " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                     }
                 }
             }
@@ -1453,7 +1453,7 @@ namespace Igor
             bool tunnel_open = false;
 
             // discover the XCode launch script
-            string workingfilepath = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string xcode_app_path = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
 			Console.WriteLine("_dir is " + _dir);
 			Console.WriteLine("output_dir is" + output_dir);
@@ -1514,9 +1514,9 @@ namespace Igor
             string projectFile = _podfilePresent ? projectName + ".xcworkspace" : projectName + ".xcodeproj";
 
             sb.Clear();
-            if (workingfilepath.Length > 1)
+            if (xcode_app_path.Length > 1)
             {
-                RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "; open  -a '" + workingfilepath + "' " + Utils.BashEscapeString(projectFile), true);
+                RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "; open  -a '" + xcode_app_path + "' " + Utils.BashEscapeString(projectFile), true);
             }
             else
             {
@@ -1684,7 +1684,7 @@ namespace Igor
             }
 
             // discover the XCode launch script
-            string workingfilepath = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string xcode_app_path = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
             string output_dir = tvosGetOutputDir(PlatformOptions).Replace("~/", SSH.s_putty.homedir + "/");
 
@@ -1754,13 +1754,13 @@ namespace Igor
 
                     Console.WriteLine("Found archive " + archive_path);
 
-                    if (workingfilepath.Length < 1)
+                    if (xcode_app_path.Length < 1)
                     {
                         RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open '" + archive_path + "'; ", true);
                     }
                     else
                     {
-                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open -a '" + workingfilepath + "' '" + archive_path + "'; ", true);
+                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open -a '" + xcode_app_path + "' '" + archive_path + "'; ", true);
                     }
 
                     Console.WriteLine("Package now open in Xcode Organizer on Mac.");
@@ -1768,13 +1768,13 @@ namespace Igor
                 else
                 {
                     // Open target project, if Xcode path is specified use that else use default.
-                    if (workingfilepath.Length < 1)
+                    if (xcode_app_path.Length < 1)
                     {
                         RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                     }
                     else
                     {
-                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open -a '" + workingfilepath + "' " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
+                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open -a '" + xcode_app_path + "' " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                     }
                 }
             }
