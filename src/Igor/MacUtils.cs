@@ -342,9 +342,9 @@ namespace Igor
                 return runner_process.ExitCode;
             }
 
-            string app_pathname = "Mac_Runner";
+            string process_name = "Mac_Runner";
 
-            int exitCode = SSH.s_putty.plink(" killall \"" + app_pathname + "\"", false);
+            int exitCode = SSH.s_putty.plink(" killall \"" + process_name + "\"", false);
 
             string runner_log_file = remote_install_path + "/debug.log";
 
@@ -479,13 +479,13 @@ namespace Igor
         public static void
         SignMacApp(string output_file, string _password, string macsigningid)
         {
-            StringBuilder out_put = new StringBuilder();
+            StringBuilder output = new StringBuilder();
             if (SSH.s_putty.plink(MacUtils.GetSecurityUnlockCommand(_password) + " && security find-certificate -c " + QuoteShellArgument(macsigningid), false) != 0)
             {
                 throw new Exception(String.Format(Program.IDEErrorString + "Could not find matching certificate for {0}, please check your 'Signing Identifier' in your macOS Options", macsigningid));
             }
 
-            int result = SSH.s_putty.plink_get_output(MacUtils.GetSecurityUnlockCommand(_password) + "; codesign -f -s " + Utils.BashEscapeString(macsigningid) + " --no-strict --deep " + Utils.BashEscapeString(output_file), out_put, true);
+            int result = SSH.s_putty.plink_get_output(MacUtils.GetSecurityUnlockCommand(_password) + "; codesign -f -s " + Utils.BashEscapeString(macsigningid) + " --no-strict --deep " + Utils.BashEscapeString(output_file), output, true);
 
             // Apple ID might not be the specific identifier that matches a certificate that's why we should try again
             // with 'X.509 Certificate Common Name'
@@ -503,12 +503,12 @@ namespace Igor
 
                 if (!string.IsNullOrEmpty(common_name))
                 {
-                    out_put.Clear();
-                    result = SSH.s_putty.plink_get_output(MacUtils.GetSecurityUnlockCommand(_password) + "; codesign -f -s " + QuoteShellArgument(common_name) + " --no-strict --deep " + Utils.BashEscapeString(output_file), out_put, true);
+                    output.Clear();
+                    result = SSH.s_putty.plink_get_output(MacUtils.GetSecurityUnlockCommand(_password) + "; codesign -f -s " + QuoteShellArgument(common_name) + " --no-strict --deep " + Utils.BashEscapeString(output_file), output, true);
                 }
             }
 
-            string codesign_output = out_put.ToString();
+            string codesign_output = output.ToString();
 
             // Mono and codesign bug. https://github.com/mono/mono/issues/7705
             // Known issue. It's ok.
@@ -538,12 +538,12 @@ namespace Igor
 
         static string GetCodeSigningIdentity(string _identityName, string _password)
         {
-            StringBuilder out_put = new StringBuilder();
+            StringBuilder output = new StringBuilder();
             if (SSH.s_putty.plink_get_output(
                 MacUtils.GetSecurityUnlockCommand(_password) + " && security find-identity -p codesigning",
-                out_put, true) == 0)
+                output, true) == 0)
             {
-                StringReader sr = new StringReader(out_put.ToString());
+                StringReader sr = new StringReader(output.ToString());
                 string strLine = string.Empty;
                 while ((strLine = sr.ReadLine()) != null)
                 {
@@ -586,18 +586,18 @@ namespace Igor
         {
             Console.WriteLine("CopyAPPFromMacTo");
 
-            string kMacAppName = targetAppName ?? PlatformOptions["option_mac_display_name"] as string;
+            string appName = targetAppName ?? PlatformOptions["option_mac_display_name"] as string;
             string output_dir = PlatformOptions["option_mac_output_dir"] as string;
             output_dir = output_dir + "/" + MacBuilder.MAC_OUTPUT_MONIKER;
 
             string output_dir_expanded = output_dir.Replace("~/", SSH.s_putty.homedir + "/");
-            string remote_app = output_dir_expanded + "/" + kMacAppName + ".app";
+            string remote_app = output_dir_expanded + "/" + appName + ".app";
 
             Console.WriteLine("Igor Debug: " + Utils.BashEscapeString(output_dir));
-            Console.WriteLine("Igor Debug: " + kMacAppName);
+            Console.WriteLine("Igor Debug: " + appName);
             YYDictionary<string, string> pkg_options = new YYDictionary<string, string>();
             pkg_options["YYMacOutputDir"] = Utils.BashEscapeString(output_dir);
-            pkg_options["YYMacDisplayName"] = kMacAppName;
+            pkg_options["YYMacDisplayName"] = appName;
             pkg_options["YYDMGInstallDir"] = Utils.BashEscapeString(output_dir + "/" + DmgWorkingDirectory);
             pkg_options["YYMacIconsetName"] = "dmg_icon";
             pkg_options["YYMacInstallerBackgroundName"] = "installer_background.png";
@@ -661,10 +661,10 @@ namespace Igor
                     Thread.Sleep(1);
                 }
                 
-                string local_dmg_output_dir = pkg_options["YYMacOutputDir"] + Utils.BashEscapeString($"/{DmgWorkingDirectory}");
-                SSH.s_putty.plink("mkdir -p " + local_dmg_output_dir, true);
-                SSH.s_putty.plink("mkdir -p " + local_dmg_output_dir + Utils.BashEscapeString($"/{pkg_options["YYMacIconsetName"]}.iconset"), true);
-                SSH.s_putty.plink("mkdir -p " + local_dmg_output_dir + Utils.BashEscapeString($"/support"), true);
+                string dmg_working_dir = pkg_options["YYMacOutputDir"] + Utils.BashEscapeString($"/{DmgWorkingDirectory}");
+                SSH.s_putty.plink("mkdir -p " + dmg_working_dir, true);
+                SSH.s_putty.plink("mkdir -p " + dmg_working_dir + Utils.BashEscapeString($"/{pkg_options["YYMacIconsetName"]}.iconset"), true);
+                SSH.s_putty.plink("mkdir -p " + dmg_working_dir + Utils.BashEscapeString($"/support"), true);
 
                 SSH.s_putty.pscp_to_host(null, outputFolder + "/support/eula-resources-template.xml", output_dir_expanded + $"/{DmgWorkingDirectory}/support/eula-resources-template.xml");
                 SSH.s_putty.pscp_to_host(null, outputFolder + "/support/template.applescript", output_dir_expanded + $"/{DmgWorkingDirectory}/support/template.applescript");
@@ -688,12 +688,12 @@ namespace Igor
 
                 SSH.s_putty.plink_script(Path.Combine(outputFolder, "dmg_app.sh"), true);
 
-                string local_file = Path.Combine(outputFolder, kMacAppName + ".dmg");
-                string remote_file = output_dir_expanded + "/" + kMacAppName + ".dmg";
+                string local_file = Path.Combine(outputFolder, appName + ".dmg");
+                string remote_file = output_dir_expanded + "/" + appName + ".dmg";
 
                 SSH.s_putty.pscp_from_host(workingFolder, remote_file, local_file);
 
-                File.Copy(Path.Combine(outputFolder, kMacAppName + ".dmg"), _fname, true);
+                File.Copy(Path.Combine(outputFolder, appName + ".dmg"), _fname, true);
             }
 
             bool openInExplorer = Program.s_runningOnMac;
@@ -824,8 +824,8 @@ namespace Igor
 
         public static void SetUpBrewShellEnv(string configFile) 
         {
-            string archCommand = RunCommandOnMac("~/", "uname -m", true);
-            string brewPath = archCommand.Contains("arm64") ? "/opt/homebrew" : "/usr/local";
+            string arch = RunCommandOnMac("~/", "uname -m", true);
+            string brewPath = arch.Contains("arm64") ? "/opt/homebrew" : "/usr/local";
 
             // Ensure brew shellenv is sourced in the shell configuration file
             string setupCommand = $"if ! grep -q 'brew shellenv' {configFile}; then echo 'eval \"$({brewPath}/bin/brew shellenv)\"' >> {configFile}; fi";
@@ -893,16 +893,16 @@ namespace Igor
             try
             {
                 //figure out CPU ARCH type
-                string cpuArchCmd = MacUtils.RunCommandOnMac("~/", "uname -m || sysctl -n hw.machine", true);
-                Console.WriteLine("User's bash CPU architecture : " + cpuArchCmd);
+                string cpuArch = MacUtils.RunCommandOnMac("~/", "uname -m || sysctl -n hw.machine", true);
+                Console.WriteLine("User's bash CPU architecture : " + cpuArch);
 
                 string shellFileForUser;
                 //set shell file
-                if (cpuArchCmd.Contains("x86_64"))
+                if (cpuArch.Contains("x86_64"))
                 {
                     shellFileForUser = "~/.bash_profile";
                 }
-                else if (cpuArchCmd.Contains("arm64"))
+                else if (cpuArch.Contains("arm64"))
                 {
                     shellFileForUser = "~/.profile";
                 }
