@@ -24,12 +24,12 @@ namespace Igor
 
         public override string MachineTypeName()
         {
-            string lLab = "ios";
+            string machineType = "ios";
             if (Program.Runtime == "YYC")
             {
-                lLab = "llvm-ios";
+                machineType = "llvm-ios";
             }
-            return lLab;
+            return machineType;
         }
 
         static private bool IsUsingCocoaPods()
@@ -572,14 +572,14 @@ namespace Igor
         void RunYYC()
         {
             YYDictionary<string, object> device = BuildEnv.GetDevice("ios", false);
-            YYDictionary<string, object> PlatFormOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
+            YYDictionary<string, object> PlatformOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
             var signingCertificate = "Apple Development";
             string Pref_ApplicationName = Path.Combine(BuildEnv.GetVariable("outputFolder"), Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string));
             // An explicit target device overrides the configured one. Without it, the device entry
             // must have a device key.
             string deviceID = BuildEnv.HasVariable("targetDevice") ? BuildEnv.GetVariable("targetDevice") : device["device"] as string;
 
-            MacUtils.iosSendAndRunXCode(BuildEnv.GetVariable("runtimeLocation"), Pref_ApplicationName, null, false, signingCertificate, "iOS", deviceID, BuildEnv.GetVariable("lastTargetDevice"), m_suppressBuild, Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string), PlatFormOptions, "", remote_install_path, IsUsingCocoaPods());
+            MacUtils.iosSendAndRunXCode(BuildEnv.GetVariable("runtimeLocation"), Pref_ApplicationName, null, false, signingCertificate, "iOS", deviceID, BuildEnv.GetVariable("lastTargetDevice"), m_suppressBuild, Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string), PlatformOptions, "", remote_install_path, IsUsingCocoaPods());
             PostRunStep();
             System.Console.Out.WriteLine("-----------------------------------------------------------");
         }
@@ -654,7 +654,7 @@ namespace Igor
                 LaunchSimulator();
             }
 
-            YYDictionary<string, object> PlatFormOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
+            YYDictionary<string, object> PlatformOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
             // A rerun skips the compile and the extension sources, and reuses the previous output.
             if (!Program.IsRerun)
             {
@@ -671,10 +671,10 @@ namespace Igor
                 return;
             }
 
-            string Igor_FatalErrorDebugFile = "";
+            string yydebugFile = "";
             // The debug file comes from the project zip. The ExtractYYDebugFile call returns its
             // path, which is passed to the run step.
-            Igor_FatalErrorDebugFile = Utils.ExtractYYDebugFile((Path.Combine(BuildEnv.GetVariable("outputFolder"), BuildEnv.Macros["project_name"] + ".zip")));
+            yydebugFile = Utils.ExtractYYDebugFile((Path.Combine(BuildEnv.GetVariable("outputFolder"), BuildEnv.Macros["project_name"] + ".zip")));
 
             var signingCertificate = "Apple Development";
             string Pref_ApplicationName = Path.Combine(BuildEnv.GetVariable("outputFolder"), Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string));
@@ -691,7 +691,7 @@ namespace Igor
             // runs the post-run step.
             if (device.ContainsKey("hostmac"))
             {
-                MacUtils.iosSendAndRunXCode(BuildEnv.GetVariable("runtimeLocation"), Pref_ApplicationName, IPAddress, false, signingCertificate, "iOS", deviceID, BuildEnv.GetVariable("lastTargetDevice"), m_suppressBuild, Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string), PlatFormOptions, Igor_FatalErrorDebugFile, remote_install_path, IsUsingCocoaPods());
+                MacUtils.iosSendAndRunXCode(BuildEnv.GetVariable("runtimeLocation"), Pref_ApplicationName, IPAddress, false, signingCertificate, "iOS", deviceID, BuildEnv.GetVariable("lastTargetDevice"), m_suppressBuild, Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string), PlatformOptions, yydebugFile, remote_install_path, IsUsingCocoaPods());
             }
             PostRunStep();
         }
@@ -781,13 +781,13 @@ namespace Igor
                 }
 
                 System.IO.StreamReader reader = null;
-                var their_results = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(remoteDirPath) + "/" + Pref_ApplicationName + "; " +
+                var buildResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(remoteDirPath) + "/" + Pref_ApplicationName + "; " +
                                     "security unlock-keychain -p " + ShellQuote(this.password) + "; " +
                                     "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -sdk iphoneos " +
                                     "-xcconfig \"" + Utils.BashEscapeString(remoteDirPath) + "/" + Pref_ApplicationName + "/__yy_certificate.xcconfig" + "\" " +
                                     "-scheme " + Pref_ApplicationName + " archive ; ", out reader);
-                XCodeOutputReader xor = new XCodeOutputReader(reader, their_results);
-                xor.Process(Console.Out);
+                XCodeOutputReader outputReader = new XCodeOutputReader(reader, buildResult);
+                outputReader.Process(Console.Out);
 
                 // get archive and open in XCode organizer.
                 strBuilder.Clear();
@@ -910,7 +910,7 @@ namespace Igor
                     Pref_MacPassword = Utils.Decrypt(MacUtils.s_pubTargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                 }
                 System.IO.StreamReader reader = null;
-                var their_results = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName) + "/; " +
+                var buildResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName) + "/; " +
                                     (String.IsNullOrWhiteSpace(Pref_MacPassword) ? "" : ("security unlock-keychain -p " + ShellQuote(Pref_MacPassword) + ";")) +
                                     "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " +
                                     Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName + "/" + MacUtils.s_ProjectName + ".xcworkspace") + " " +
@@ -918,8 +918,8 @@ namespace Igor
                                     "\"" + Utils.BashEscapeString(Pref_MacInstallDir + "/" + MacUtils.s_ProjectName) + "/__yy_certificate.xcconfig" + "\" " +
                                     "-scheme " +
                                     MacUtils.s_ProjectName + " archive ; ", out reader);
-                XCodeOutputReader xor = new XCodeOutputReader(reader, their_results);
-                xor.Process(Console.Out);
+                XCodeOutputReader outputReader = new XCodeOutputReader(reader, buildResult);
+                outputReader.Process(Console.Out);
 
                 // get archive and open in XCode organizer.
                 var strBuilder = new StringBuilder();
@@ -949,10 +949,10 @@ namespace Igor
 
         public void LaunchXcWorkspaceYYC()
         {
-            var PlatFormOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
+            var PlatformOptions = BuildEnv.GetJsonOptions(BuildEnv.GetVariable("platformConfig"));
             // Tilde is expanded here, but spaces are not replaced, unlike the path that
             // HandleExtensions builds.
-            var remoteDirPath = ((PlatFormOptions["option_ios_output_dir"] as string) + "/" + IOS_PATH_MONIKER).Replace("~/", SSH.s_putty.homedir + "/");
+            var remoteDirPath = ((PlatformOptions["option_ios_output_dir"] as string) + "/" + IOS_PATH_MONIKER).Replace("~/", SSH.s_putty.homedir + "/");
             var Pref_ApplicationName = Utils.MakeValidNameNoSquareBrackets(BuildEnv.Macros["project_name"] as string);
             StringBuilder strBuilder = new StringBuilder();
             string Pref_XCodeDeveloperRoot = MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "xcode-select -p | sed 's/.app.*/.app/'", true);
@@ -964,7 +964,7 @@ namespace Igor
             }
 
             System.IO.StreamReader reader = null;
-            var their_results = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(remoteDirPath) + "/" + Pref_ApplicationName + "; " +
+            var buildResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(remoteDirPath) + "/" + Pref_ApplicationName + "; " +
                                 "security unlock-keychain -p " + ShellQuote(this.password) + "; " +
                                 "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " +
                                 Utils.BashEscapeString(remoteDirPath + "/" + Pref_ApplicationName + "/" + Pref_ApplicationName + ".xcworkspace") + " " +
@@ -972,8 +972,8 @@ namespace Igor
                                 "\"" + Utils.BashEscapeString(remoteDirPath) + "/" + Pref_ApplicationName + "/__yy_certificate.xcconfig" + "\" " +
                                 "-scheme " +
                                 Pref_ApplicationName + " archive ; ", out reader);
-            XCodeOutputReader xor = new XCodeOutputReader(reader, their_results);
-            xor.Process(Console.Out);
+            XCodeOutputReader outputReader = new XCodeOutputReader(reader, buildResult);
+            outputReader.Process(Console.Out);
 
             // get archive and open in XCode organizer.
             strBuilder.Clear();
@@ -1002,7 +1002,7 @@ namespace Igor
         public static string GetiOSBuildOptions(string active_config, string runtime)
         {
             // generate compiler arguments
-            string parms = string.Format("/cfg=\"{0}\"", active_config);
+            string cfg = string.Format("/cfg=\"{0}\"", active_config);
 
             var machineType = "ios";
             if (runtime == "YYC")
@@ -1011,15 +1011,15 @@ namespace Igor
             }
             // /tgt takes the numeric mask for ios from Targets.TargetMask. /m must match
             // MachineTypeName for the same runtime.
-            string parms1 = string.Format("/m={1} /tgt={0}", Targets.TargetMask["ios"], machineType);
+            string tgt = string.Format("/m={1} /tgt={0}", Targets.TargetMask["ios"], machineType);
 
             if (runtime == "YYC")
             {
-                parms1 = parms1 + string.Format(" /llvmSource=\"{0}/yyc/\" ", BuildEnv.variables["runtimeLocation"]);
+                tgt = tgt + string.Format(" /llvmSource=\"{0}/yyc/\" ", BuildEnv.variables["runtimeLocation"]);
             }
             else
             {
-                parms1 = parms1 + string.Format(" /studio ");
+                tgt = tgt + string.Format(" /studio ");
             }
 
             var sh = "True";
@@ -1027,15 +1027,15 @@ namespace Igor
 
             var outputFolder = BuildEnv.GetVariable("outputFolder");
 
-            string parms2 = Program.CommonBuildOptions + " " + parms1 + " /nodnd " + parms + " /v /hprt=51269 /o=\"" + outputFolder + "\" /sh=" + sh + " /optionsini=\"" + Path.Combine(outputFolder, "options.ini") + "\" ";
+            string args = Program.CommonBuildOptions + " " + tgt + " /nodnd " + cfg + " /v /hprt=51269 /o=\"" + outputFolder + "\" /sh=" + sh + " /optionsini=\"" + Path.Combine(outputFolder, "options.ini") + "\" ";
             // /cvm is added only for the VM runtime, mirroring the /studio option above.
             if (runtime != "YYC")
             {
-                parms2 = parms2 + " /cvm ";
+                args = args + " /cvm ";
             }
-            parms2 = parms2 + "/baseproject=\"" + projectLoc + "\" \"" + BuildEnv.GetVariable("projectPath") + "\"";
+            args = args + "/baseproject=\"" + projectLoc + "\" \"" + BuildEnv.GetVariable("projectPath") + "\"";
 
-            return parms2;
+            return args;
         }
 
         // Output detected iOS devices to compile_output_file_name as JSON
@@ -1230,7 +1230,7 @@ namespace Igor
                 foreach (KeyValuePair<string, List<string>> runtime in availableDevices)
                 {
 
-                    foreach (var t in runtime.Value)
+                    foreach (var deviceLine in runtime.Value)
                     {
                         string runtimeSDKVersion = runtime.Key;
 
@@ -1240,7 +1240,7 @@ namespace Igor
                         */
                         YYDictionary<string, object> device_info = new YYDictionary<string, object>();
 
-                        Match match = DeviceInformationPattern.Match(t.Trim());
+                        Match match = DeviceInformationPattern.Match(deviceLine.Trim());
                         if (!match.Success)
                             continue;
 
