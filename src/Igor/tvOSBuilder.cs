@@ -28,10 +28,10 @@ namespace Igor
 
         public override string MachineTypeName()
         {
-            string m_type = "tvos";
+            string machineName = "tvos";
             if (Program.Runtime == "YYC")
-                m_type = "llvm-tvos";
-            return m_type;
+                machineName = "llvm-tvos";
+            return machineName;
         }
 
         private static bool? isUsingCocoaPodsCached = default(bool?);
@@ -198,11 +198,11 @@ namespace Igor
                     {
                         if (!dev.ContainsKey("operatingSystemVersion"))
                             break;
-                        var foo = (dev["operatingSystemVersion"] as string);
+                        var osVersion = (dev["operatingSystemVersion"] as string);
                         // The OS version can carry a build suffix after a space, for example "17.2
                         // (21K365)". Only "17.2" is passed to Version.TryParse.
-                        var index = foo.IndexOf(' ');
-                        if (!Version.TryParse((index > 0) ? foo.Substring(0, index) : foo, out deviceOSVersion))
+                        var index = osVersion.IndexOf(' ');
+                        if (!Version.TryParse((index > 0) ? osVersion.Substring(0, index) : osVersion, out deviceOSVersion))
                             break;
                         Console.WriteLine("Device is on os {0}", deviceOSVersion.ToString());
                         break;
@@ -230,9 +230,9 @@ namespace Igor
                         {
                             if (!dev.ContainsKey("operatingSystemVersion"))
                                 break;
-                            var foo = (dev["operatingSystemVersion"] as string);
-                            var index = foo.IndexOf(' ');
-                            if (!Version.TryParse((index > 0) ? foo.Substring(0, index) : foo, out deviceOSVersion))
+                            var osVersion = (dev["operatingSystemVersion"] as string);
+                            var index = osVersion.IndexOf(' ');
+                            if (!Version.TryParse((index > 0) ? osVersion.Substring(0, index) : osVersion, out deviceOSVersion))
                                 break;
                             Console.WriteLine("Device is on os {0}", deviceOSVersion.ToString());
                             break;
@@ -250,9 +250,9 @@ namespace Igor
 
             // The pipeline keeps the version field of the last line after the tvOS SDK heading. If
             // the output cannot be parsed, sdkVersion stays null and the check below is skipped.
-            string sdkStingOutput = MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "xcodebuild -showsdks | grep tvOS.SDKs -A1 | tail -n1 | cut -d' ' -f2", true);
+            string sdkOutput = MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "xcodebuild -showsdks | grep tvOS.SDKs -A1 | tail -n1 | cut -d' ' -f2", true);
             var sdkVersion = (Version)null;
-            if (Version.TryParse(sdkStingOutput, out sdkVersion))
+            if (Version.TryParse(sdkOutput, out sdkVersion))
                 Console.WriteLine("tvOS SDK is {0}", sdkVersion);
 
             // Only the major version is compared. A device on 17.4 with SDK 17.0 passes, but a
@@ -348,7 +348,7 @@ namespace Igor
             if (!String.IsNullOrEmpty(hostname) && !String.IsNullOrEmpty(username))
             {
                 string outputpath = PlatformOptions["option_tvos_output_dir"] as string;
-                string tvos_project_name = PlatformOptions["option_tvos_bundle_name"] as string;
+                string tvos_bundle_name = PlatformOptions["option_tvos_bundle_name"] as string;
                 outputpath = outputpath + "/" + TVOS_OUTPUT_MONIKER;
                 // Unlike the constructor, this path is only macro-expanded. Spaces and parentheses
                 // are not replaced, and "~/" is left for the shell to expand.
@@ -382,9 +382,9 @@ namespace Igor
                 }
                 
                 if (physicalTvOSDeviceConnected && !string.IsNullOrEmpty(deviceIdentifier))
-                    MacUtils.RunCommandOnMac(workingFolder, "xcrun devicectl device uninstall app --device " + deviceIdentifier + " " + Utils.BashEscapeString(tvos_project_name), false);
+                    MacUtils.RunCommandOnMac(workingFolder, "xcrun devicectl device uninstall app --device " + deviceIdentifier + " " + Utils.BashEscapeString(tvos_bundle_name), false);
                 else
-                    MacUtils.RunCommandOnMac(workingFolder, "xcrun simctl uninstall booted " + Utils.BashEscapeString(tvos_project_name), false);
+                    MacUtils.RunCommandOnMac(workingFolder, "xcrun simctl uninstall booted " + Utils.BashEscapeString(tvos_bundle_name), false);
             }
         }
         public override void Clean()
@@ -507,10 +507,10 @@ namespace Igor
             }
 
             String runtimeLocation = BuildEnv.GetVariable("runtimeLocation");
-            String temp_outputfolder = BuildEnv.GetVariable("outputFolder");
+            String outputFolder = BuildEnv.GetVariable("outputFolder");
 
-            String YYDebugFilename = Path.Combine(temp_outputfolder, BuildEnv.Macros["project_name"] + ".zip");
-            String YYDebugFile = Utils.ExtractYYDebugFile(YYDebugFilename);
+            String projectZip = Path.Combine(outputFolder, BuildEnv.Macros["project_name"] + ".zip");
+            String YYDebugFile = Utils.ExtractYYDebugFile(projectZip);
 
             // Users request we use per application prompt for each signing rather than store as well
             string certName = "Apple Development";
@@ -759,12 +759,12 @@ namespace Igor
         public void LaunchXcWorkspace(string _workingFolder, bool _suppressBuild, YYDictionary<string, object> _platformOptions)
         {
             // Get path to Xcode
-            string path = MacUtils.RunCommandOnMac(_workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string developerPath = MacUtils.RunCommandOnMac(_workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
             // Open in Xcode then build (with -suppress_build) or build (and execute Organizer.)
             string tvos_output_dir = MacUtils.tvosGetOutputDir(_platformOptions).Replace("~/", SSH.s_putty.homedir + "/");
 
-            if (path.Length < 1)
+            if (developerPath.Length < 1)
             {
                 MacUtils.RunCommandOnMac(_workingFolder, "cd " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/; open " + MacUtils.s_ProjectName +
                     ".xcworkspace; while [ ! -d  " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/" + MacUtils.s_ProjectName + ".xcodeproj/xc*data ]; do " +
@@ -772,7 +772,7 @@ namespace Igor
             }
             else
             {
-                MacUtils.RunCommandOnMac(_workingFolder, "cd " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/; open -a '" + path + "' " + MacUtils.s_ProjectName +
+                MacUtils.RunCommandOnMac(_workingFolder, "cd " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/; open -a '" + developerPath + "' " + MacUtils.s_ProjectName +
                     ".xcworkspace; while [ ! -d  " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/" + MacUtils.s_ProjectName + ".xcodeproj/xc*data ]; do " +
                     "sleep 2; done;", true);
             }
@@ -783,15 +783,15 @@ namespace Igor
 
                 // we use the current selected keychain (we need to unlock if we are working in background over remote ssh)
                 YYDictionary<string, Object> targetOptions = BuildEnv.GetDevice("tvos", false);
-                String password = targetOptions.ContainsKey("password") ? targetOptions["password"] as string : "";
+                String macPassword = targetOptions.ContainsKey("password") ? targetOptions["password"] as string : "";
                 // Credentials saved when publishing take priority over the plain tvOS password.
                 if (MacUtils.s_pubTargetOptions != null && MacUtils.s_pubTargetOptions.ContainsKey("encrypted_password"))
-                    password = Utils.Decrypt(MacUtils.s_pubTargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                    macPassword = Utils.Decrypt(MacUtils.s_pubTargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
 
                 StreamReader stdout = null;
                 ISSHAsyncResult asyncResult;
                 asyncResult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/; " +
-                    (String.IsNullOrWhiteSpace(password) ? "" : ("security unlock-keychain -p " + ShellQuote(password) + ";")) +
+                    (String.IsNullOrWhiteSpace(macPassword) ? "" : ("security unlock-keychain -p " + ShellQuote(macPassword) + ";")) +
                     "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -workspace " + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName + "/" + MacUtils.s_ProjectName + ".xcworkspace") + " -sdk appletvos -allowProvisioningUpdates -xcconfig \"" + Utils.BashEscapeString(tvos_output_dir + "/" + MacUtils.s_ProjectName) + "/__yy_certificate.xcconfig\" -scheme " + MacUtils.s_ProjectName + " archive ; ", out stdout);
 
                 var reader = new XCodeOutputReader(stdout, asyncResult);
@@ -809,13 +809,13 @@ namespace Igor
                 archivepath = archivepath.Replace("\r", "");
                 System.Console.WriteLine("Found archive " + archivepath);
 
-                if (path.Length < 1)
+                if (developerPath.Length < 1)
                 {
                     MacUtils.RunCommandOnMac(_workingFolder, "cd " + Utils.BashEscapeString(tvos_output_dir) + "/" + MacUtils.s_ProjectName + "; open '" + archivepath + "'; ", true);
                 }
                 else
                 {
-                    MacUtils.RunCommandOnMac(_workingFolder, "cd " + Utils.BashEscapeString(tvos_output_dir) + "/" + MacUtils.s_ProjectName + "; open -a '" + path + "' '" + archivepath + "'; ", true);
+                    MacUtils.RunCommandOnMac(_workingFolder, "cd " + Utils.BashEscapeString(tvos_output_dir) + "/" + MacUtils.s_ProjectName + "; open -a '" + developerPath + "' '" + archivepath + "'; ", true);
                 }
 
                 Console.Out.WriteLine("Package now open in Xcode Organizer on Mac.");
@@ -884,14 +884,14 @@ namespace Igor
 
         public static string GettvOSBuildOptions(string active_config, string runtime)
         {
-            string ar = String.Format("/cfg=\"{0}\"", active_config);
+            string cfg = String.Format("/cfg=\"{0}\"", active_config);
             // Output to Targets.cs contains the most up-to-date list of accepted build targets.
-            string m_type = "tvos";
+            string machineName = "tvos";
             if (runtime == "YYC")
-                m_type = "llvm-tvos";
+                machineName = "llvm-tvos";
             // /m selects the YYC or VM machine type. /tgt is the tvOS bit from the shared target
             // mask.
-            string target = String.Format("/m={1} /tgt={0}", Targets.TargetMask["tvos"], m_type);
+            string target = String.Format("/m={1} /tgt={0}", Targets.TargetMask["tvos"], machineName);
             if (runtime == "YYC")
             {
                 target += String.Format(" /llvmSource=\"{0}/yyc/\" ", BuildEnv.variables["runtimeLocation"]);
@@ -902,14 +902,14 @@ namespace Igor
             }
 
             string gmlusedfunctionFile = Path.Combine(BuildEnv.Macros["project_cache_directory_name"] as string, "functionsUsed.txt");
-            string yyName = "True";
+            string sh = "True";
 
 
             string baseProject = Path.Combine(BuildEnv.GetVariable("runtimeLocation"), "BaseProject", "BaseProject.yyp");
 
             String outputPath = BuildEnv.GetVariable("outputFolder");
             // The options.ini path must match the path that IniFile writes.
-            string arg = Program.CommonBuildOptions + " " + target + " /nodnd " + ar + " /fU=\"" + gmlusedfunctionFile + "\" /v /hprt=51269 /o=\"" + outputPath + "\" /sh=" + yyName + " /optionsini=\"" + Path.Combine(outputPath, "options.ini") + "\" ";
+            string arg = Program.CommonBuildOptions + " " + target + " /nodnd " + cfg + " /fU=\"" + gmlusedfunctionFile + "\" /v /hprt=51269 /o=\"" + outputPath + "\" /sh=" + sh + " /optionsini=\"" + Path.Combine(outputPath, "options.ini") + "\" ";
 
             if (runtime != "YYC")
             {
@@ -1037,10 +1037,10 @@ namespace Igor
         // Try and enumerate the available sims  
         public static void DetectSimulators()
         {
-            StringBuilder s_sim_output = new StringBuilder();
-            SSH.s_putty.plink_get_output("xcrun simctl list", s_sim_output, true);
+            StringBuilder simctl_output = new StringBuilder();
+            SSH.s_putty.plink_get_output("xcrun simctl list", simctl_output, true);
 
-            string output = new StringReader(s_sim_output.ToString()).ReadToEnd();
+            string output = new StringReader(simctl_output.ToString()).ReadToEnd();
             System.Console.Write(output);
 
             string[] sims = output.Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
@@ -1125,13 +1125,13 @@ namespace Igor
 
                 foreach (var item in available_sims)
                 {
-                    foreach (string i in item.Value)
+                    foreach (string deviceLine in item.Value)
                     {
                         string os = item.Key;
 
                         var entry = new YYDictionary<string, object>();
 
-                        Match match = DeviceInformationPattern.Match(i.Trim());
+                        Match match = DeviceInformationPattern.Match(deviceLine.Trim());
 
                         // Some xcrun lines are not recognized, skip them
                         if ( !match.Success ) continue; 
@@ -1160,7 +1160,7 @@ namespace Igor
                                 break;
                         }
 
-                        string s = Newtonsoft.Json.JsonConvert.SerializeObject(entry.ToDictionary(entry => entry.Key.ToString(), entry => entry.Value.ToString()));
+                        string s = Newtonsoft.Json.JsonConvert.SerializeObject(entry.ToDictionary(pair => pair.Key.ToString(), pair => pair.Value.ToString()));
                         w.WriteLine(string.Format("{0} {1}", (isFirst ? "" : ","), s));
                         isFirst = false;
                     }
