@@ -209,16 +209,14 @@ namespace Igor
                     remote_install_path = (options["option_ios_output_dir"] as string).Replace(" ", "_").Replace("~/", SSH.s_putty.homedir + "/").Replace("(", "_").Replace(")", "_");
                     remote_install_path = remote_install_path + "/" + IOS_PATH_MONIKER;
 
-                    string Pref_MacInstallDir = remote_install_path;
-
                     // The install directory must exist before the version check and later copies,
                     // and mkdir -p leaves an existing directory in place without failing.
-                    MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "mkdir -p " + Pref_MacInstallDir, true);
+                    MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "mkdir -p " + remote_install_path, true);
                     
                     // Verify device iOS version
                     if (BuildEnv.HasVariable("targetDevice"))
                     {
-                        CheckTargetVersion(Pref_MacInstallDir);
+                        CheckTargetVersion(remote_install_path);
                     }
                 }
             }
@@ -1150,7 +1148,7 @@ namespace Igor
             StringBuilder sb = new StringBuilder();
             SSH.s_putty.plink_get_output("xcrun simctl list", sb, true);
 						
-            string sOutput = new System.IO.StringReader(sb.ToString()).ReadToEnd();
+            string sOutput = sb.ToString();
 						Console.Write(sOutput);
 						
             // Lines are split on \n only, so any \r from SSH stays at the line end. Header lines
@@ -1256,9 +1254,8 @@ namespace Igor
                         device_info["device"] = udid;
                         device_info["type"] = "platformdevice_type_simulator";
 
-                        string state = status;
                         // Only Shutdown is mapped. Booted and every other state become unknown.
-                        switch(state)
+                        switch(status)
                         {
                             case "Shutdown":
                                 device_info["status"] = "platformdevice_status_shutdown";

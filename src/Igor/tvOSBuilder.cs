@@ -170,13 +170,12 @@ namespace Igor
                 .Replace("(", "_")
                 .Replace(")", "_");
             remote_install_path = remote_install_path + "/" + TVOS_OUTPUT_MONIKER;
-            string workingFolder = remote_install_path;
-            MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "mkdir -p " + workingFolder, true);
+            MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "mkdir -p " + remote_install_path, true);
 
             if (!BuildEnv.HasVariable("targetDevice"))
                 return;
 
-            var deviceOSVersion = (Version)null;
+            Version deviceOSVersion = null;
             var device = BuildEnv.GetVariable("targetDevice");
 
             // For build without physical device, skip device detection and version checking
@@ -251,7 +250,7 @@ namespace Igor
             // The pipeline keeps the version field of the last line after the tvOS SDK heading. If
             // the output cannot be parsed, sdkVersion stays null and the check below is skipped.
             string sdkOutput = MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "xcodebuild -showsdks | grep tvOS.SDKs -A1 | tail -n1 | cut -d' ' -f2", true);
-            var sdkVersion = (Version)null;
+            Version sdkVersion = null;
             if (Version.TryParse(sdkOutput, out sdkVersion))
                 Console.WriteLine("tvOS SDK is {0}", sdkVersion);
 
@@ -1040,7 +1039,7 @@ namespace Igor
             StringBuilder simctl_output = new StringBuilder();
             SSH.s_putty.plink_get_output("xcrun simctl list", simctl_output, true);
 
-            string output = new StringReader(simctl_output.ToString()).ReadToEnd();
+            string output = simctl_output.ToString();
             System.Console.Write(output);
 
             string[] sims = output.Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
