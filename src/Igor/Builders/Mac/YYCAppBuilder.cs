@@ -149,18 +149,18 @@ namespace Igor.Builders.Mac
 			// The keychain unlock is joined with ";" so it runs in the same remote shell as
 			// xcodebuild. The clean runs before the archive.
 			ISSHAsyncResult asyncResult = SSH.s_putty.plink_run_async("cd " + BashSafeRemoteInstallDirectory + "/" + ProjectName + "; " + MacUtils.GetSecurityUnlockCommand(Password) + ";xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " + buildParams + " clean;", out output);
-			XCodeOutputReader output_reader = new XCodeOutputReader(output, asyncResult);
-			output_reader.Process(Console.Out);
+			XCodeOutputReader cleanReader = new XCodeOutputReader(output, asyncResult);
+			cleanReader.Process(Console.Out);
 
 			// The -xcconfig file sets CONFIGURATION_BUILD_DIR to RemoteInstallDirectory.
 			asyncResult = SSH.s_putty.plink_run_async("cd " + BashSafeRemoteInstallDirectory + "/" + ProjectName + "; " + MacUtils.GetSecurityUnlockCommand(Password) + ";xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " + buildParams + " -xcconfig \"" + BashSafeRemoteInstallDirectory + "/" + ProjectName + "/__yy_certificate.xcconfg\" -scheme " + ProjectName + " archive;", out output);
-			XCodeOutputReader output_reader2 = new XCodeOutputReader(output, asyncResult);
-			output_reader2.Process(Console.Out);
+			XCodeOutputReader archiveReader = new XCodeOutputReader(output, asyncResult);
+			archiveReader.Process(Console.Out);
 
-			string fullRemoteInstallDirectoryPath = RemoteInstallDirectory + "/" + ProjectName + ".app";
+			string remoteAppPath = RemoteInstallDirectory + "/" + ProjectName + ".app";
 			// Removes the previous .app so the cp in PackageArchive does not merge into it and
 			// leave stale files behind.
-			SSH.s_putty.plink("rm -rf " + Utils.BashEscapeString(fullRemoteInstallDirectoryPath));
+			SSH.s_putty.plink("rm -rf " + Utils.BashEscapeString(remoteAppPath));
 		}
 
 		void PackageArchive()
