@@ -1084,10 +1084,10 @@ namespace Igor
                 Thread.Sleep(1000);
 
                 // NOTE : 'targetOptions' here for Cloud Build iOS device uses device specific 'password' in Cloud Settings while local build uses 'targetOptions'.
-                string test_password = s_TargetOptions.ContainsKey("password") ? s_TargetOptions["password"] as string : "";
+                string mac_password = s_TargetOptions.ContainsKey("password") ? s_TargetOptions["password"] as string : "";
                 if (s_TargetOptions.ContainsKey("encrypted_password"))
                 {
-                    test_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                    mac_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                 }
 
                 if (Program.IsDebug)
@@ -1133,13 +1133,13 @@ namespace Igor
                             ISSHAsyncResult cmdresult = null;
                             if (!_podfilePresent) {
                                 cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                                                                "security unlock-keychain -p " + QuoteShellArgument(test_password) + "; " +
+                                                                                "security unlock-keychain -p " + QuoteShellArgument(mac_password) + "; " +
                                                                                 "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                                 "-xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                                 "-scheme " + projectName + " " + command, out shellStream);
                             } else {
                                 cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                                                                "security unlock-keychain -p " + QuoteShellArgument(test_password) + "; " +
+                                                                                "security unlock-keychain -p " + QuoteShellArgument(mac_password) + "; " +
                                                                                 "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                                 "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " +
                                                                                 "-xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" " + idString + " " +
@@ -1178,13 +1178,13 @@ namespace Igor
                     ISSHAsyncResult cmdresult = null;
                     if (!_podfilePresent) {
                         cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; " +
-                                                                        "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                        "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                         "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                         "-xcconfig \"" + Utils.BashEscapeString(output_dir) + "/" + projectName + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                         "-scheme " + projectName + " " + command, out shellStream);
                     } else {
                         cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; " +
-                                                                        "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                        "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                         "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                         "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " +
                                                                         "-xcconfig \"" + Utils.BashEscapeString(output_dir) + "/" + projectName + "/__yy_certificate.xcconfig\" " + idString + " " +
@@ -1293,16 +1293,16 @@ namespace Igor
                 if (!_suppressBuild)
                 {
                     // NOTE : 'targetOptions' here for Cloud Build iOS device uses device specific 'password' in Cloud Settings while local build uses 'targetOptions'.
-                    string test_password = lastFoundAppleDevice.ContainsKey("password") ? lastFoundAppleDevice["password"] as string : "";
+                    string mac_password = lastFoundAppleDevice.ContainsKey("password") ? lastFoundAppleDevice["password"] as string : "";
                     if (s_TargetOptions != null && s_TargetOptions.ContainsKey("encrypted_password"))
                     {
-                        test_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                        mac_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                     }
 
                     StreamReader shellStream = null;
 
                     var result = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                            (string.IsNullOrWhiteSpace(test_password) ? "" : "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";") +
+                                            (string.IsNullOrWhiteSpace(mac_password) ? "" : "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";") +
                                             "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -sdk iphoneos " +
                         "-allowProvisioningUpdates -xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" -scheme " + projectName + " archive ; ", out shellStream);
 
@@ -1532,10 +1532,10 @@ namespace Igor
                 Thread.Sleep(1000);
 
                 // NOTE : 'targetOptions' here for Cloud Build iOS device uses device specific 'password' in Cloud Settings while local build uses 'targetOptions'.
-                string test_password = s_TargetOptions.ContainsKey("password") ? s_TargetOptions["password"] as string : "";
+                string mac_password = s_TargetOptions.ContainsKey("password") ? s_TargetOptions["password"] as string : "";
                 if (s_TargetOptions.ContainsKey("encrypted_password"))
                 {
-                    test_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                    mac_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                 }
 
                 if (Program.IsDebug)
@@ -1583,7 +1583,7 @@ namespace Igor
                             if (!_podfilePresent)
                             {
                                 cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                                                            "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                            "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                             "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                             "-xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                             "-scheme " + projectName + " " + command, out shellStream);
@@ -1591,7 +1591,7 @@ namespace Igor
                             else
                             {
                                 cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                                                            "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                            "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                             "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                             "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " +
                                                                             "-xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" " + idString + " " +
@@ -1631,7 +1631,7 @@ namespace Igor
                     ISSHAsyncResult cmdresult = null;
                     {
                         cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; " +
-                                                                    "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                    "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                     "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " + (_podfilePresent ? "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " : "") +
                                                                     "-xcconfig \"" + Utils.BashEscapeString(output_dir) + "/" + projectName + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                     "-scheme " + projectName + " " + command, out shellStream);
@@ -1717,16 +1717,16 @@ namespace Igor
                 if (!_suppressBuild)
                 {
                     // NOTE : 'targetOptions' here for Cloud Build iOS device uses device specific 'password' in Cloud Settings while local build uses 'targetOptions'.
-                    string test_password = lastFoundAppleDevice.ContainsKey("password") ? lastFoundAppleDevice["password"] as string : "";
+                    string mac_password = lastFoundAppleDevice.ContainsKey("password") ? lastFoundAppleDevice["password"] as string : "";
                     if (s_TargetOptions != null && s_TargetOptions.ContainsKey("encrypted_password"))
                     {
-                        test_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                        mac_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                     }
 
                     StreamReader shellStream = null;
 
                     var result = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                            (string.IsNullOrWhiteSpace(test_password) ? "" : "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";") +
+                                            (string.IsNullOrWhiteSpace(mac_password) ? "" : "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";") +
                                             "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -sdk appletvos " +
                         "-allowProvisioningUpdates -xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" -scheme " + projectName + " archive ; ", out shellStream);
 
