@@ -623,21 +623,21 @@ namespace Igor
                 macHomeDir = MacUtils.RunCommandOnMac(BuildEnv.GetVariable("runtimeLocation"), "echo ~", true);
             }
 
-            string extra = BuildEnv.GetVariable("assetCompiler");
+            string cmdString = BuildEnv.GetVariable("assetCompiler");
 
             if (Program.IsDebug)
             {
-                extra = extra + " /dbgp=" + BuildEnv.GetVariable("debuggerPort");
+                cmdString = cmdString + " /dbgp=" + BuildEnv.GetVariable("debuggerPort");
             }
             if (Program.YYDebug) {
-                extra = extra + " /debug";
+                cmdString = cmdString + " /debug";
             }
-            extra = extra + " /MacHomeDir=\"" + macHomeDir + "\" /llvmSource=\"" + llvmSourceFolder + "\" /optionsini=\"" + optionsINILocation + "\"";
+            cmdString = cmdString + " /MacHomeDir=\"" + macHomeDir + "\" /llvmSource=\"" + llvmSourceFolder + "\" /optionsini=\"" + optionsINILocation + "\"";
 
-            extra = extra + BuildEnv.GetBuildTypeCommandline(false);
+            cmdString = cmdString + BuildEnv.GetBuildTypeCommandline(false);
 
             PreBuildStep();
-            Program.ExecuteAssetCompiler(extra);
+            Program.ExecuteAssetCompiler(cmdString);
             PostBuildStep();
         }
 
