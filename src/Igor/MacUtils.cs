@@ -112,10 +112,8 @@ namespace Igor
             Console.WriteLine("InstallRunnerOnMac");
             string local_dmg = Path.Combine(workingFolder, "mac", "Mac-YoYoRunner-Release.dmg");
 
-            string install_path = remote_install_path;
-
             YYDictionary<string, string> install_options = new YYDictionary<string, string>();
-            install_options["YYMacInstallDir"] = install_path;
+            install_options["YYMacInstallDir"] = remote_install_path;
             install_options["YYMacDMGName"] = "Mac-YoYoRunner-Release.dmg";
             install_options["YYMacDMGMD5"] = Utils.FileGetMD5(local_dmg);
             install_options["YYMacForAppStore"] = ((bool)platformOptions["option_mac_build_app_store"] ? "1" : "0");
@@ -150,7 +148,7 @@ namespace Igor
                 else
                 if (output.IndexOf("CopyDMG") >= 0)
                 {
-                    if (SSH.s_putty.pscp(local_dmg, install_path + "/Mac-YoYoRunner-Release.dmg", false) != 0)
+                    if (SSH.s_putty.pscp(local_dmg, remote_install_path + "/Mac-YoYoRunner-Release.dmg", false) != 0)
                     {
                         dmg_complete = true; // Errror
                     }
@@ -171,10 +169,8 @@ namespace Igor
             Console.WriteLine("InstallApplicationOvenOnMac");
             string local_dmg = Path.Combine(workingFolder, "mac", "Application-Oven-1.0.dmg");
 
-            string install_path = remote_install_path;
-
             YYDictionary<string, string> install_options = new YYDictionary<string, string>();
-            install_options["YYMacInstallDir"] = install_path;
+            install_options["YYMacInstallDir"] = remote_install_path;
             install_options["YYMacDMGName"] = "Application-Oven-1.0.dmg";
             install_options["YYMacDMGMD5"] = Utils.FileGetMD5(local_dmg);
 
@@ -212,7 +208,7 @@ namespace Igor
         if (output == "CopyDMG")
                 {
                     Console.WriteLine("COPY DMG");
-                    if (SSH.s_putty.pscp(local_dmg, install_path + "/Application-Oven-1.0.dmg", false) != 0)
+                    if (SSH.s_putty.pscp(local_dmg, remote_install_path + "/Application-Oven-1.0.dmg", false) != 0)
                     {
                         Console.WriteLine("Failed to copy DMG");
                         dmg_complete = true; // Errror
@@ -278,8 +274,7 @@ namespace Igor
             Console.WriteLine("RunOnMac");
             SSH.s_putty.plink("mkdir -p \"" + remote_install_path + "\"", true);
 
-            string remote_install_appdir = remote_install_path;
-            string remote_exe = remote_install_appdir + "/YoYo Runner.app";
+            string remote_exe = remote_install_path + "/YoYo Runner.app";
 
             if (Program.s_runningOnMac)
             {
@@ -347,18 +342,18 @@ namespace Igor
                 return runner_process.ExitCode;
             }
 
-            string app_pathname = "Mac_Runner";
+            string process_name = "Mac_Runner";
 
-            int exitCode = SSH.s_putty.plink(" killall \"" + app_pathname + "\"", false);
+            int exitCode = SSH.s_putty.plink(" killall \"" + process_name + "\"", false);
 
             string runner_log_file = remote_install_path + "/debug.log";
 
             string log_file_options = " -debugoutput \"" + runner_log_file + "\" -output \"" + runner_log_file + "\"";
-            string args = " --args -game \"" + remote_install_appdir + "/" + Path.GetFileName(_zip) + "\"" + log_file_options + (Program.BuildType.ToLower() == "run" ? " -runTest" : "");
+            string args = " --args -game \"" + remote_install_path + "/" + Path.GetFileName(_zip) + "\"" + log_file_options + (Program.BuildType.ToLower() == "run" ? " -runTest" : "");
 
             SSH.s_putty.plink("echo Starting... >" + Utils.BashEscapeString(runner_log_file), true);
 
-            exitCode = SSH.s_putty.pscp(_zip, remote_install_appdir + "/" + Path.GetFileName(_zip), false);
+            exitCode = SSH.s_putty.pscp(_zip, remote_install_path + "/" + Path.GetFileName(_zip), false);
             builder.PostRunStep();
             if (exitCode == 0)
             {
@@ -484,13 +479,13 @@ namespace Igor
         public static void
         SignMacApp(string output_file, string _password, string macsigningid)
         {
-            StringBuilder out_put = new StringBuilder();
+            StringBuilder output = new StringBuilder();
             if (SSH.s_putty.plink(MacUtils.GetSecurityUnlockCommand(_password) + " && security find-certificate -c " + QuoteShellArgument(macsigningid), false) != 0)
             {
                 throw new Exception(String.Format(Program.IDEErrorString + "Could not find matching certificate for {0}, please check your 'Signing Identifier' in your macOS Options", macsigningid));
             }
 
-            int result = SSH.s_putty.plink_get_output(MacUtils.GetSecurityUnlockCommand(_password) + "; codesign -f -s " + Utils.BashEscapeString(macsigningid) + " --no-strict --deep " + Utils.BashEscapeString(output_file), out_put, true);
+            int result = SSH.s_putty.plink_get_output(MacUtils.GetSecurityUnlockCommand(_password) + "; codesign -f -s " + Utils.BashEscapeString(macsigningid) + " --no-strict --deep " + Utils.BashEscapeString(output_file), output, true);
 
             // Apple ID might not be the specific identifier that matches a certificate that's why we should try again
             // with 'X.509 Certificate Common Name'
@@ -508,12 +503,12 @@ namespace Igor
 
                 if (!string.IsNullOrEmpty(common_name))
                 {
-                    out_put.Clear();
-                    result = SSH.s_putty.plink_get_output(MacUtils.GetSecurityUnlockCommand(_password) + "; codesign -f -s " + QuoteShellArgument(common_name) + " --no-strict --deep " + Utils.BashEscapeString(output_file), out_put, true);
+                    output.Clear();
+                    result = SSH.s_putty.plink_get_output(MacUtils.GetSecurityUnlockCommand(_password) + "; codesign -f -s " + QuoteShellArgument(common_name) + " --no-strict --deep " + Utils.BashEscapeString(output_file), output, true);
                 }
             }
 
-            string codesign_output = out_put.ToString();
+            string codesign_output = output.ToString();
 
             // Mono and codesign bug. https://github.com/mono/mono/issues/7705
             // Known issue. It's ok.
@@ -543,12 +538,12 @@ namespace Igor
 
         static string GetCodeSigningIdentity(string _identityName, string _password)
         {
-            StringBuilder out_put = new StringBuilder();
+            StringBuilder output = new StringBuilder();
             if (SSH.s_putty.plink_get_output(
                 MacUtils.GetSecurityUnlockCommand(_password) + " && security find-identity -p codesigning",
-                out_put, true) == 0)
+                output, true) == 0)
             {
-                StringReader sr = new StringReader(out_put.ToString());
+                StringReader sr = new StringReader(output.ToString());
                 string strLine = string.Empty;
                 while ((strLine = sr.ReadLine()) != null)
                 {
@@ -591,18 +586,18 @@ namespace Igor
         {
             Console.WriteLine("CopyAPPFromMacTo");
 
-            string kMacAppName = targetAppName ?? PlatformOptions["option_mac_display_name"] as string;
+            string appName = targetAppName ?? PlatformOptions["option_mac_display_name"] as string;
             string output_dir = PlatformOptions["option_mac_output_dir"] as string;
             output_dir = output_dir + "/" + MacBuilder.MAC_OUTPUT_MONIKER;
 
             string output_dir_expanded = output_dir.Replace("~/", SSH.s_putty.homedir + "/");
-            string remote_app = output_dir_expanded + "/" + kMacAppName + ".app";
+            string remote_app = output_dir_expanded + "/" + appName + ".app";
 
             Console.WriteLine("Igor Debug: " + Utils.BashEscapeString(output_dir));
-            Console.WriteLine("Igor Debug: " + kMacAppName);
+            Console.WriteLine("Igor Debug: " + appName);
             YYDictionary<string, string> pkg_options = new YYDictionary<string, string>();
             pkg_options["YYMacOutputDir"] = Utils.BashEscapeString(output_dir);
-            pkg_options["YYMacDisplayName"] = kMacAppName;
+            pkg_options["YYMacDisplayName"] = appName;
             pkg_options["YYDMGInstallDir"] = Utils.BashEscapeString(output_dir + "/" + DmgWorkingDirectory);
             pkg_options["YYMacIconsetName"] = "dmg_icon";
             pkg_options["YYMacInstallerBackgroundName"] = "installer_background.png";
@@ -666,10 +661,10 @@ namespace Igor
                     Thread.Sleep(1);
                 }
                 
-                string local_dmg_output_dir = pkg_options["YYMacOutputDir"] + Utils.BashEscapeString($"/{DmgWorkingDirectory}");
-                SSH.s_putty.plink("mkdir -p " + local_dmg_output_dir, true);
-                SSH.s_putty.plink("mkdir -p " + local_dmg_output_dir + Utils.BashEscapeString($"/{pkg_options["YYMacIconsetName"]}.iconset"), true);
-                SSH.s_putty.plink("mkdir -p " + local_dmg_output_dir + Utils.BashEscapeString($"/support"), true);
+                string dmg_working_dir = pkg_options["YYMacOutputDir"] + Utils.BashEscapeString($"/{DmgWorkingDirectory}");
+                SSH.s_putty.plink("mkdir -p " + dmg_working_dir, true);
+                SSH.s_putty.plink("mkdir -p " + dmg_working_dir + Utils.BashEscapeString($"/{pkg_options["YYMacIconsetName"]}.iconset"), true);
+                SSH.s_putty.plink("mkdir -p " + dmg_working_dir + Utils.BashEscapeString($"/support"), true);
 
                 SSH.s_putty.pscp_to_host(null, outputFolder + "/support/eula-resources-template.xml", output_dir_expanded + $"/{DmgWorkingDirectory}/support/eula-resources-template.xml");
                 SSH.s_putty.pscp_to_host(null, outputFolder + "/support/template.applescript", output_dir_expanded + $"/{DmgWorkingDirectory}/support/template.applescript");
@@ -693,12 +688,12 @@ namespace Igor
 
                 SSH.s_putty.plink_script(Path.Combine(outputFolder, "dmg_app.sh"), true);
 
-                string local_file = Path.Combine(outputFolder, kMacAppName + ".dmg");
-                string remote_file = output_dir_expanded + "/" + kMacAppName + ".dmg";
+                string local_file = Path.Combine(outputFolder, appName + ".dmg");
+                string remote_file = output_dir_expanded + "/" + appName + ".dmg";
 
                 SSH.s_putty.pscp_from_host(workingFolder, remote_file, local_file);
 
-                File.Copy(Path.Combine(outputFolder, kMacAppName + ".dmg"), _fname, true);
+                File.Copy(Path.Combine(outputFolder, appName + ".dmg"), _fname, true);
             }
 
             bool openInExplorer = Program.s_runningOnMac;
@@ -829,8 +824,8 @@ namespace Igor
 
         public static void SetUpBrewShellEnv(string configFile) 
         {
-            string archCommand = RunCommandOnMac("~/", "uname -m", true);
-            string brewPath = archCommand.Contains("arm64") ? "/opt/homebrew" : "/usr/local";
+            string arch = RunCommandOnMac("~/", "uname -m", true);
+            string brewPath = arch.Contains("arm64") ? "/opt/homebrew" : "/usr/local";
 
             // Ensure brew shellenv is sourced in the shell configuration file
             string setupCommand = $"if ! grep -q 'brew shellenv' {configFile}; then echo 'eval \"$({brewPath}/bin/brew shellenv)\"' >> {configFile}; fi";
@@ -898,16 +893,16 @@ namespace Igor
             try
             {
                 //figure out CPU ARCH type
-                string cpuArchCmd = MacUtils.RunCommandOnMac("~/", "uname -m || sysctl -n hw.machine", true);
-                Console.WriteLine("User's bash CPU architecture : " + cpuArchCmd);
+                string cpuArch = MacUtils.RunCommandOnMac("~/", "uname -m || sysctl -n hw.machine", true);
+                Console.WriteLine("User's bash CPU architecture : " + cpuArch);
 
                 string shellFileForUser;
                 //set shell file
-                if (cpuArchCmd.Contains("x86_64"))
+                if (cpuArch.Contains("x86_64"))
                 {
                     shellFileForUser = "~/.bash_profile";
                 }
-                else if (cpuArchCmd.Contains("arm64"))
+                else if (cpuArch.Contains("arm64"))
                 {
                     shellFileForUser = "~/.profile";
                 }
@@ -918,7 +913,7 @@ namespace Igor
                 }
 
                 // Make sure the shell configuration file exists
-                string bashrcTouch = MacUtils.RunCommandOnMac("~/", "touch " + shellFileForUser, true);
+                MacUtils.RunCommandOnMac("~/", "touch " + shellFileForUser, true);
                 Console.WriteLine("User's shell configuration file: " + shellFileForUser);
 
                 // Check if CocoaPods is installed
@@ -1011,7 +1006,7 @@ namespace Igor
             bool tunnel_open = false;
 
             // discover the XCode launch script
-            string workingfilepath = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string xcode_app_path = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
 			Console.WriteLine("_dir is " + _dir);
 			Console.WriteLine("output_dir is" + output_dir);
@@ -1072,9 +1067,9 @@ namespace Igor
             string projectFile = _podfilePresent ? projectName + ".xcworkspace" : projectName + ".xcodeproj";
 
             sb.Clear();
-            if (workingfilepath.Length > 1)
+            if (xcode_app_path.Length > 1)
             {
-                RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "; open  -a '" + workingfilepath + "' " + Utils.BashEscapeString(projectFile), true);
+                RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "; open  -a '" + xcode_app_path + "' " + Utils.BashEscapeString(projectFile), true);
             }
             else
             {
@@ -1089,10 +1084,10 @@ namespace Igor
                 Thread.Sleep(1000);
 
                 // NOTE : 'targetOptions' here for Cloud Build iOS device uses device specific 'password' in Cloud Settings while local build uses 'targetOptions'.
-                string test_password = s_TargetOptions.ContainsKey("password") ? s_TargetOptions["password"] as string : "";
+                string mac_password = s_TargetOptions.ContainsKey("password") ? s_TargetOptions["password"] as string : "";
                 if (s_TargetOptions.ContainsKey("encrypted_password"))
                 {
-                    test_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                    mac_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                 }
 
                 if (Program.IsDebug)
@@ -1138,13 +1133,13 @@ namespace Igor
                             ISSHAsyncResult cmdresult = null;
                             if (!_podfilePresent) {
                                 cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                                                                "security unlock-keychain -p " + QuoteShellArgument(test_password) + "; " +
+                                                                                "security unlock-keychain -p " + QuoteShellArgument(mac_password) + "; " +
                                                                                 "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                                 "-xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                                 "-scheme " + projectName + " " + command, out shellStream);
                             } else {
                                 cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                                                                "security unlock-keychain -p " + QuoteShellArgument(test_password) + "; " +
+                                                                                "security unlock-keychain -p " + QuoteShellArgument(mac_password) + "; " +
                                                                                 "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                                 "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " +
                                                                                 "-xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" " + idString + " " +
@@ -1183,13 +1178,13 @@ namespace Igor
                     ISSHAsyncResult cmdresult = null;
                     if (!_podfilePresent) {
                         cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; " +
-                                                                        "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                        "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                         "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                         "-xcconfig \"" + Utils.BashEscapeString(output_dir) + "/" + projectName + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                         "-scheme " + projectName + " " + command, out shellStream);
                     } else {
                         cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; " +
-                                                                        "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                        "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                         "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                         "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " +
                                                                         "-xcconfig \"" + Utils.BashEscapeString(output_dir) + "/" + projectName + "/__yy_certificate.xcconfig\" " + idString + " " +
@@ -1220,8 +1215,7 @@ namespace Igor
             string remote_install_path)
         {
             Console.WriteLine("iosInitialSetup...");
-            string install_path = remote_install_path;
-            RunCommandOnMac(workingFolder, "mkdir -p " + install_path, true);
+            RunCommandOnMac(workingFolder, "mkdir -p " + remote_install_path, true);
         }
 
         public static void
@@ -1265,7 +1259,7 @@ namespace Igor
             }
 
             // discover the XCode launch script
-            string workingfilepath = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string xcode_app_path = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
             string output_dir = iosGetOutputDir(PlatformOptions).Replace("~/", SSH.s_putty.homedir + "/");
 
@@ -1299,16 +1293,16 @@ namespace Igor
                 if (!_suppressBuild)
                 {
                     // NOTE : 'targetOptions' here for Cloud Build iOS device uses device specific 'password' in Cloud Settings while local build uses 'targetOptions'.
-                    string test_password = lastFoundAppleDevice.ContainsKey("password") ? lastFoundAppleDevice["password"] as string : "";
+                    string mac_password = lastFoundAppleDevice.ContainsKey("password") ? lastFoundAppleDevice["password"] as string : "";
                     if (s_TargetOptions != null && s_TargetOptions.ContainsKey("encrypted_password"))
                     {
-                        test_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                        mac_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                     }
 
                     StreamReader shellStream = null;
 
                     var result = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                            (string.IsNullOrWhiteSpace(test_password) ? "" : "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";") +
+                                            (string.IsNullOrWhiteSpace(mac_password) ? "" : "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";") +
                                             "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -sdk iphoneos " +
                         "-allowProvisioningUpdates -xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" -scheme " + projectName + " archive ; ", out shellStream);
 
@@ -1335,13 +1329,13 @@ namespace Igor
 
                     Console.WriteLine("Found archive " + archive_path);
 
-                    if (workingfilepath.Length < 1)
+                    if (xcode_app_path.Length < 1)
                     {
                         RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open '" + archive_path + "'; ", true);
                     }
                     else
                     {
-                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open -a '" + workingfilepath + "' '" + archive_path + "'; ", true);
+                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open -a '" + xcode_app_path + "' '" + archive_path + "'; ", true);
                     }
 
                     Console.WriteLine("Package now open in Xcode Organizer on Mac.");
@@ -1349,13 +1343,13 @@ namespace Igor
                 else
                 {
                     // Open target project, if Xcode path is specified use that else use default.
-                    if (workingfilepath.Length < 1)
+                    if (xcode_app_path.Length < 1)
                     {
                         RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                     }
                     else
                     {
-                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open -a '" + workingfilepath + "' " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
+                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open -a '" + xcode_app_path + "' " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                     }
                 }
             }
@@ -1459,7 +1453,7 @@ namespace Igor
             bool tunnel_open = false;
 
             // discover the XCode launch script
-            string workingfilepath = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string xcode_app_path = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
 			Console.WriteLine("_dir is " + _dir);
 			Console.WriteLine("output_dir is" + output_dir);
@@ -1520,9 +1514,9 @@ namespace Igor
             string projectFile = _podfilePresent ? projectName + ".xcworkspace" : projectName + ".xcodeproj";
 
             sb.Clear();
-            if (workingfilepath.Length > 1)
+            if (xcode_app_path.Length > 1)
             {
-                RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "; open  -a '" + workingfilepath + "' " + Utils.BashEscapeString(projectFile), true);
+                RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "; open  -a '" + xcode_app_path + "' " + Utils.BashEscapeString(projectFile), true);
             }
             else
             {
@@ -1538,10 +1532,10 @@ namespace Igor
                 Thread.Sleep(1000);
 
                 // NOTE : 'targetOptions' here for Cloud Build iOS device uses device specific 'password' in Cloud Settings while local build uses 'targetOptions'.
-                string test_password = s_TargetOptions.ContainsKey("password") ? s_TargetOptions["password"] as string : "";
+                string mac_password = s_TargetOptions.ContainsKey("password") ? s_TargetOptions["password"] as string : "";
                 if (s_TargetOptions.ContainsKey("encrypted_password"))
                 {
-                    test_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                    mac_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                 }
 
                 if (Program.IsDebug)
@@ -1589,7 +1583,7 @@ namespace Igor
                             if (!_podfilePresent)
                             {
                                 cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                                                            "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                            "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                             "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                             "-xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                             "-scheme " + projectName + " " + command, out shellStream);
@@ -1597,7 +1591,7 @@ namespace Igor
                             else
                             {
                                 cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                                                            "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                            "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                             "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " +
                                                                             "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " +
                                                                             "-xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" " + idString + " " +
@@ -1637,7 +1631,7 @@ namespace Igor
                     ISSHAsyncResult cmdresult = null;
                     {
                         cmdresult = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; " +
-                                                                    "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";" +
+                                                                    "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";" +
                                                                     "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration " + (_podfilePresent ? "-workspace " + Utils.BashEscapeString(output_dir + "/" + projectName + "/" + projectFile) + " " : "") +
                                                                     "-xcconfig \"" + Utils.BashEscapeString(output_dir) + "/" + projectName + "/__yy_certificate.xcconfig\" " + idString + " " +
                                                                     "-scheme " + projectName + " " + command, out shellStream);
@@ -1667,8 +1661,7 @@ namespace Igor
             string remote_install_path)
         {
             Console.WriteLine("tvosInitialSetup...");
-            string install_path = remote_install_path;
-            RunCommandOnMac(workingFolder, "mkdir -p " + install_path, true);
+            RunCommandOnMac(workingFolder, "mkdir -p " + remote_install_path, true);
         }
 
         public static bool
@@ -1691,7 +1684,7 @@ namespace Igor
             }
 
             // discover the XCode launch script
-            string workingfilepath = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
+            string xcode_app_path = RunCommandOnMac(workingFolder, "xcode-select -p | sed 's/.app.*/.app/'", true);
 
             string output_dir = tvosGetOutputDir(PlatformOptions).Replace("~/", SSH.s_putty.homedir + "/");
 
@@ -1724,16 +1717,16 @@ namespace Igor
                 if (!_suppressBuild)
                 {
                     // NOTE : 'targetOptions' here for Cloud Build iOS device uses device specific 'password' in Cloud Settings while local build uses 'targetOptions'.
-                    string test_password = lastFoundAppleDevice.ContainsKey("password") ? lastFoundAppleDevice["password"] as string : "";
+                    string mac_password = lastFoundAppleDevice.ContainsKey("password") ? lastFoundAppleDevice["password"] as string : "";
                     if (s_TargetOptions != null && s_TargetOptions.ContainsKey("encrypted_password"))
                     {
-                        test_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
+                        mac_password = Utils.Decrypt(s_TargetOptions["encrypted_password"] as string, BuildEnv.License["email"]);
                     }
 
                     StreamReader shellStream = null;
 
                     var result = SSH.s_putty.plink_run_async("cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; " +
-                                            (string.IsNullOrWhiteSpace(test_password) ? "" : "security unlock-keychain -p " + QuoteShellArgument(test_password) + ";") +
+                                            (string.IsNullOrWhiteSpace(mac_password) ? "" : "security unlock-keychain -p " + QuoteShellArgument(mac_password) + ";") +
                                             "xcodebuild -allowProvisioningUpdates -allowProvisioningDeviceRegistration -sdk appletvos " +
                         "-allowProvisioningUpdates -xcconfig \"" + Utils.BashEscapeString(output_dir + "/" + projectName) + "/__yy_certificate.xcconfig\" -scheme " + projectName + " archive ; ", out shellStream);
 
@@ -1761,13 +1754,13 @@ namespace Igor
 
                     Console.WriteLine("Found archive " + archive_path);
 
-                    if (workingfilepath.Length < 1)
+                    if (xcode_app_path.Length < 1)
                     {
                         RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open '" + archive_path + "'; ", true);
                     }
                     else
                     {
-                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open -a '" + workingfilepath + "' '" + archive_path + "'; ", true);
+                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir) + "/" + projectName + "; open -a '" + xcode_app_path + "' '" + archive_path + "'; ", true);
                     }
 
                     Console.WriteLine("Package now open in Xcode Organizer on Mac.");
@@ -1775,13 +1768,13 @@ namespace Igor
                 else
                 {
                     // Open target project, if Xcode path is specified use that else use default.
-                    if (workingfilepath.Length < 1)
+                    if (xcode_app_path.Length < 1)
                     {
                         RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                     }
                     else
                     {
-                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open -a '" + workingfilepath + "' " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
+                        RunCommandOnMac(workingFolder, "cd " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/; open -a '" + xcode_app_path + "' " + projectName + ".xcodeproj; while [ ! -d  " + Utils.BashEscapeString(output_dir + "/" + projectName) + "/" + projectName + ".xcodeproj/xc*data ]; do sleep 2; done;", true);
                     }
                 }
             }
