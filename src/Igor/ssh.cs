@@ -98,14 +98,15 @@ namespace Igor {
       // position is saved and restored around each write, and writes continue at writePosition, so
       // appending never skips or repeats data the caller has not read yet.
       Process result = Command.ExecuteCommandASync("/bin/bash", "-c '" + home_str + EscapeSingleQuotes(command) + "'", (_output, _bError) => {
-        sb.Clear();
-
-        if (_output != null) { sb.Append(_output); }
-        // Every callback adds a line ending, so a null line still shows up as an empty line.
-        sb.Append("\r\n");
-
-        byte[] outBuffer = Encoding.UTF8.GetBytes(sb.ToString());
+        // stdout and stderr call back on their own threads, so sb is shared under the lock too.
         lock (ms) {
+          sb.Clear();
+
+          if (_output != null) { sb.Append(_output); }
+          // Every callback adds a line ending, so a null line still shows up as an empty line.
+          sb.Append("\r\n");
+
+          byte[] outBuffer = Encoding.UTF8.GetBytes(sb.ToString());
           long readPosition = ms.Position;
           ms.Position = writePosition;
           ms.Write(outBuffer, 0, outBuffer.Length);
